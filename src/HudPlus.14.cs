@@ -26,16 +26,6 @@ namespace RepoHudPlus
             public float layoutW;
         }
 
-        private class NameLabel
-        {
-            public TMP_Text t;
-            public string seen;
-            public bool isHost;
-            public bool separate;
-            public bool lobbyChecked;
-            public bool lobbyRow;
-        }
-
         private class HeadField
         {
             public string label;

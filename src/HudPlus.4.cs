@@ -605,6 +605,28 @@ namespace RepoHudPlus
             }
         }
 
+        /// <summary>
+        /// Centres the clone in the gap between two buttons, shrinking it first when it is wider than the gap.
+        /// Both scale axes are kept equal, so the label is not deformed.
+        /// </summary>
+        private static void CenterBetween(GameObject go, Transform left, Transform right)
+        {
+            if (!WorldBounds(left, out _, out float lx1, out float lb, out float lt)) return;
+            if (!WorldBounds(right, out float rx0, out _, out float rb2, out float rt2)) return;
+            if (!WorldBounds(go.transform, out float x0, out float x1, out float bb, out float bt)) return;
+            float gap = rx0 - lx1, bw = x1 - x0;
+            float scale = 1f;
+            // 0.96 leaves a small margin for the button's visual padding.
+            if (gap > 0 && bw > gap * 0.96f) { scale = gap * 0.96f / bw; go.transform.localScale *= scale; WorldBounds(go.transform, out x0, out x1, out bb, out bt); }
+            // The gap's centre lies between the left button's right edge and the right button's
+            // left edge. The clone's centre is moved there, and vertically to the average of the
+            // two buttons' centres.
+            float dx = (lx1 + rx0) / 2f - (x0 + x1) / 2f;
+            float dy = ((lb + lt) / 2f + (rb2 + rt2) / 2f) / 2f - (bb + bt) / 2f;
+            go.transform.position += new Vector3(dx, dy, 0f);
+            Plugin.Log.LogInfo("[ServerList] button centred: gap " + gap.ToString("F1") + ", button width " + bw.ToString("F1") + (scale < 1f ? " (shrunk to x" + scale.ToString("F2") + ")" : "") + ", moved " + dx.ToString("F1") + "," + dy.ToString("F1"));
+        }
+
         /// <summary>World-space bounds of a rect transform; false for any other transform.</summary>
         private static bool WorldBounds(Transform t, out float x0, out float x1, out float y0, out float y1)
         {

@@ -88,6 +88,7 @@ namespace RepoHudPlus
         internal static ConfigEntry<string> CosWorldType;
         internal static ConfigEntry<float> CosOffsetX;
         internal static ConfigEntry<float> CosOffsetY;
+        internal static ConfigEntry<float> CosScanInterval;
 
         internal static ManualLogSource Log;
 
@@ -317,6 +318,8 @@ namespace RepoHudPlus
                 new ConfigDescription("Fine-tune the token column: positive = right, negative = left (1080p units).", new AcceptableValueRange<float>(-600f, 600f)));
             CosOffsetY = B("Token Show", "OffsetY", -50f,
                 new ConfigDescription("Fine-tune the token column: positive = down, negative = up (1080p units).", new AcceptableValueRange<float>(-600f, 600f)));
+            CosScanInterval = B("Token Show", "ScanInterval", 0.25f,
+                new ConfigDescription("Seconds between two searches for cosmetic boxes.", new AcceptableValueRange<float>(0.05f, 5f)));
 
             // ===== Aparência =====
             FontName = B("General", "FontName", "",

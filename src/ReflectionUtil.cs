@@ -1,3 +1,4 @@
+global using R = RepoHudPlus.ReflectionUtil;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -17,6 +18,8 @@ internal static class ReflectionUtil
 
     private static readonly Dictionary<string, Type> typeCache = new();
     private static readonly Dictionary<(Type, string), MemberInfo> memberCache = new();
+
+    public static Type T(string name) => GetTypeByName(name);
 
     public static Type GetTypeByName(string name)
     {

@@ -1,0 +1,13 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using UnityEngine;
+
+namespace RepoHudPlus
+{
+    public partial class HudPlus : MonoBehaviour
+    {
+        // PLACEHOLDER: to be written
+        void BuildMoon() { }
+    }
+}
