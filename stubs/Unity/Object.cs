@@ -167,7 +167,12 @@ namespace UnityEngine
                     continue;
                 }
                 if (go.destroyed) continue;
-                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (!includeAssets)
+                {
+                    // Scene queries skip inactive objects (unless asked) and DontSave objects.
+                    if (!includeInactive && !go.activeInHierarchy) continue;
+                    if ((o.hideFlags & HideFlags.DontSave) == HideFlags.DontSave) continue;
+                }
                 res.Add(o);
             }
             return res;

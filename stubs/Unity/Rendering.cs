@@ -206,6 +206,7 @@ namespace UnityEngine
         private float scale = 1f;
         public RenderMode renderMode { get => mode; set => mode = value; }
         public int sortingOrder { get; set; }
+        public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
 

@@ -22,7 +22,7 @@ namespace UnityEngine.SceneManagement
         public GameObject[] GetRootGameObjects()
         {
             var l = new List<GameObject>();
-            foreach (var go in Object.FindObjectsOfType<GameObject>(true))
+            foreach (GameObject go in Registry.Find(typeof(GameObject), true, true))
                 if (go.transform.parent is null && go.sceneHandle == handle) l.Add(go);
             return l.ToArray();
         }
