@@ -669,10 +669,9 @@ namespace RepoHudPlus
 
     private void HideCartValue()
     {
-      // cvRight is cleared and the budget hidden before the null check, so both happen even when
-      // the cart readout was never built.
+      // cvRight is cleared before the null check, so the budget falls back to the map money's
+      // edge even when the cart readout was never built.
       cvRight = float.NaN;
-      HideBudget();
       if (cvText == null) return;
       Show(cvTitle.gameObject, false);
       Show(cvText.gameObject, false);
