@@ -32,4 +32,7 @@ public partial class PlayerAvatar : MonoBehaviour
     /// <summary>The local player.</summary>
     public static PlayerAvatar instance;
     public string playerName;
+
+    // The first avatar made is the local player's; the others are teammates.
+    void Awake() { if (instance == null) instance = this; }
 }
