@@ -26,7 +26,6 @@ namespace RepoHudPlus.Tests
         static Mon Monster(Vector3 at, int cur = 100, int max = 100, int atk = 25, bool withHealth = true)
         {
             var p = new GameObject("Enemy - Duck").AddComponent<EnemyParent>();
-            p.enemyName = "Duck";
             var en = new GameObject("Enable");
             en.transform.SetParent(p.transform, false);
             en.transform.position = at;
