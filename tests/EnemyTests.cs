@@ -124,7 +124,12 @@ namespace RepoHudPlus.Tests
             new Harmony("user.repo.hudplus.enemy").UnpatchAll("user.repo.hudplus.enemy");
             Host.Start();
             Host.Scene();
-            PhotonNetwork.IsMasterClient = false;
+            var room = new Photon.Realtime.Room("Run");
+            room.Players[1] = new Photon.Realtime.Player(1, "Me");
+            room.Players[2] = new Photon.Realtime.Player(2, "Host");
+            room.MasterClientId = 2;
+            PhotonNetwork.CurrentRoom = room;
+            PhotonNetwork.LocalPlayer = room.Players[1];
             try
             {
                 // The host's health is not sent: the client's copy stays at the start value.
@@ -154,7 +159,7 @@ namespace RepoHudPlus.Tests
                 Host.Frames(40);
                 Assert.Equal("100/100", hp.text);
             }
-            finally { PhotonNetwork.IsMasterClient = true; }
+            finally { PhotonNetwork.CurrentRoom = null; PhotonNetwork.LocalPlayer = null; }
         }
 
         [Fact]

@@ -94,12 +94,3 @@ public partial class SpectateCamera : MonoBehaviour
 
     void Awake() { instance = this; }
 }
-
-namespace Photon.Pun
-{
-    public static partial class PhotonNetwork
-    {
-        /// <summary>Whether this machine is the host; set by a test.</summary>
-        public static bool IsMasterClient = true;
-    }
-}
