@@ -22,6 +22,7 @@ namespace RepoHudPlus.Tests
             FrameRunner.Reset();
             // The game's assembly is loaded before the plug-in resolves its types by name.
             SemiFunc.Run = run;
+            Photon.Pun.PhotonNetwork.CurrentRoom = null;
             Paths.SetRoot(Path.Combine(Path.GetTempPath(), "hudplus-tests", Guid.NewGuid().ToString("N")));
             Directory.CreateDirectory(Paths.ConfigPath);
             if (cfg != null) File.WriteAllText(CfgPath, cfg);

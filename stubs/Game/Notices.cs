@@ -1,0 +1,86 @@
+// Stand-in for the game's types (and Photon's), not the game's code: the room and its players,
+// the kick, a player's death, the game's list of broken players and the shop's cart total, under
+// the names HUD Plus looks up for its notices, arena ranking and shop estimate. The start or a
+// test sets them.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Photon.Realtime;
+using UnityEngine;
+
+namespace Photon.Realtime
+{
+    public partial class Player
+    {
+        public Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
+
+        public int ActorNumber { get; }
+        /// <summary>Empty until the joining client has sent it.</summary>
+        public string NickName { get; set; }
+    }
+
+    public partial class Room
+    {
+        public Room(string name) { Name = name; }
+
+        public string Name { get; }
+        /// <summary>By actor number.</summary>
+        public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
+        public int PlayerCount => Players.Count;
+
+        /// <summary>Not Photon API: a player enters the room.</summary>
+        public Player Add(int actorNumber, string nickName) => Players[actorNumber] = new Player(actorNumber, nickName);
+    }
+}
+
+namespace Photon.Pun
+{
+    public static partial class PhotonNetwork
+    {
+        /// <summary>Null while not in a room.</summary>
+        public static Room CurrentRoom { get; set; }
+
+        /// <summary>The room's players in actor order; empty outside a room.</summary>
+        public static Player[] PlayerList => CurrentRoom == null ? new Player[0]
+            : CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray();
+    }
+}
+
+public partial class PlayerAvatar : MonoBehaviour
+{
+    /// <summary>Set when the player dies (in the arena: is eliminated).</summary>
+    public bool deadSet;
+
+    // The first avatar made in the world is the local player's (instance); later ones are remote.
+    void Awake() { if (instance == null) instance = this; }
+}
+
+/// <summary>The host's kick: the player is closed out of the room.</summary>
+public partial class NetworkManager : MonoBehaviour
+{
+    public static NetworkManager instance;
+
+    void Awake() { instance = this; }
+
+    // Kept out of line so that a patch on it is seen by every caller.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void KickPlayer(Player player)
+    {
+        Photon.Pun.PhotonNetwork.CurrentRoom?.Players.Remove(player.ActorNumber);
+    }
+}
+
+/// <summary>The game's list of broken players, shown while the local player is dead; its texts
+/// (a heading, then one line per player) are its children.</summary>
+public partial class SpectateList : MonoBehaviour
+{
+}
+
+public partial class ShopManager : MonoBehaviour
+{
+    public static ShopManager instance;
+    /// <summary>The cart's total, in thousands (5 is $5K).</summary>
+    public float totalCost;
+
+    void Awake() { instance = this; }
+}
