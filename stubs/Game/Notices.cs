@@ -10,49 +10,11 @@ using UnityEngine;
 
 namespace Photon.Realtime
 {
-    public partial class Player
-    {
-        public Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
-
-        public int ActorNumber { get; }
-        /// <summary>Empty until the joining client has sent it.</summary>
-        public string NickName { get; set; }
-    }
-
     public partial class Room
     {
-        public Room(string name) { Name = name; }
-
-        public string Name { get; }
-        /// <summary>By actor number.</summary>
-        public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
-        public int PlayerCount => Players.Count;
-
         /// <summary>Not Photon API: a player enters the room.</summary>
         public Player Add(int actorNumber, string nickName) => Players[actorNumber] = new Player(actorNumber, nickName);
     }
-}
-
-namespace Photon.Pun
-{
-    public static partial class PhotonNetwork
-    {
-        /// <summary>Null while not in a room.</summary>
-        public static Room CurrentRoom { get; set; }
-
-        /// <summary>The room's players in actor order; empty outside a room.</summary>
-        public static Player[] PlayerList => CurrentRoom == null ? new Player[0]
-            : CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray();
-    }
-}
-
-public partial class PlayerAvatar : MonoBehaviour
-{
-    /// <summary>Set when the player dies (in the arena: is eliminated).</summary>
-    public bool deadSet;
-
-    // The first avatar made in the world is the local player's (instance); later ones are remote.
-    void Awake() { if (instance == null) instance = this; }
 }
 
 /// <summary>The host's kick: the player is closed out of the room.</summary>
