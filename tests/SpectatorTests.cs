@@ -1,4 +1,3 @@
-using System.Linq;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
