@@ -32,4 +32,6 @@ public partial class PlayerAvatar : MonoBehaviour
     /// <summary>The local player.</summary>
     public static PlayerAvatar instance;
     public string playerName;
+
+    void Awake() { instance = this; }
 }
