@@ -4,29 +4,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-/// <summary>Anything that can be picked up.</summary>
-public partial class PhysGrabObject : MonoBehaviour
-{
-}
-
-/// <summary>The local player's grabber: what it holds, and what is under the crosshair.</summary>
-public partial class PhysGrabber : MonoBehaviour
-{
-    public static PhysGrabber instance;
-    public bool grabbed;
-    public PhysGrabObject grabbedPhysGrabObject;
-    public PhysGrabObject lookedAtPhysGrabObject;
-
-    void Awake() { instance = this; }
-
-    /// <summary>Picks the object up; null lets go.</summary>
-    public void Grab(PhysGrabObject o)
-    {
-        grabbedPhysGrabObject = o;
-        grabbed = o != null;
-    }
-}
-
 /// <summary>An item's battery, in percent.</summary>
 public partial class ItemBattery : MonoBehaviour
 {

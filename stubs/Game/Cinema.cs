@@ -6,15 +6,9 @@ using UnityEngine;
 
 public partial class PlayerAvatar : MonoBehaviour
 {
-    public PlayerHealth playerHealth;
     public PlayerTumble tumble;
     /// <summary>True while the tumble wings upgrade is working.</summary>
     public bool upgradeTumbleWingsVisualsActive;
-}
-
-public partial class PlayerHealth : MonoBehaviour
-{
-    public int health;
 }
 
 public partial class PlayerTumble : MonoBehaviour

@@ -49,28 +49,6 @@ public partial class HurtCollider : MonoBehaviour
     public int playerDamage = 10;
 }
 
-/// <summary>Anything that can be picked up.</summary>
-public partial class PhysGrabObject : MonoBehaviour
-{
-}
-
-/// <summary>The local player's grabber.</summary>
-public partial class PhysGrabber : MonoBehaviour
-{
-    public static PhysGrabber instance;
-    public bool grabbed;
-    public PhysGrabObject grabbedPhysGrabObject;
-
-    void Awake() { instance = this; }
-
-    /// <summary>Picks the object up; null lets go.</summary>
-    public void Grab(PhysGrabObject o)
-    {
-        grabbedPhysGrabObject = o;
-        grabbed = o != null;
-    }
-}
-
 /// <summary>A dead player's head, which can be carried.</summary>
 public partial class PlayerDeathHead : MonoBehaviour
 {
@@ -87,10 +65,3 @@ public partial class PlayerAvatar : MonoBehaviour
     public PlayerAvatarVisuals playerAvatarVisuals;
 }
 
-/// <summary>The camera of a dead player, watching the others.</summary>
-public partial class SpectateCamera : MonoBehaviour
-{
-    public static SpectateCamera instance;
-
-    void Awake() { instance = this; }
-}

@@ -74,12 +74,6 @@ public partial class MenuPageServerList : MonoBehaviour
     public void GetServerList() { listRequests++; }
 }
 
-public partial class PlayerAvatar
-{
-    /// <summary>The player is dead.</summary>
-    public bool deadSet;
-}
-
 public partial class RunManager : MonoBehaviour
 {
     public static RunManager instance;

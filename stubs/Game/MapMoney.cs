@@ -22,11 +22,6 @@ public partial class Map : MonoBehaviour
     void Awake() { Instance = this; }
 }
 
-/// <summary>Anything that can be picked up; a valuable is one.</summary>
-public partial class PhysGrabObject : MonoBehaviour
-{
-}
-
 public partial class ValuableObject : MonoBehaviour
 {
     public float dollarValueCurrent;
@@ -56,8 +51,5 @@ public partial class PhysGrabCart : MonoBehaviour
 /// <summary>The run's stats; runStats["currency"] is the team's money in thousands.</summary>
 public partial class StatsManager : MonoBehaviour
 {
-    public static StatsManager instance;
     public Dictionary<string, int> runStats = new Dictionary<string, int> { { "currency", 0 } };
-
-    void Awake() { instance = this; }
 }

@@ -14,25 +14,10 @@ namespace Photon.Pun
     }
 }
 
-/// <summary>The camera the local player looks through while dead.</summary>
-public partial class SpectateCamera : MonoBehaviour
-{
-    public enum State { Normal, Head }
-
-    public static SpectateCamera instance;
-    /// <summary>The player being watched.</summary>
-    public PlayerAvatar player;
-    public State currentState;
-
-    void Awake() { instance = this; }
-}
-
 public partial class PlayerAvatar : MonoBehaviour
 {
     /// <summary>The key of this player's rows in the stats tables.</summary>
     public string playerId;
-    public bool deadSet;
-    public PlayerHealth playerHealth;
     public float energyCurrent;
     public float energyStart;
     /// <summary>Flashlight battery, 0..100.</summary>
@@ -42,40 +27,8 @@ public partial class PlayerAvatar : MonoBehaviour
     public PlayerHealthGrab healthGrab;
 }
 
-public partial class PlayerHealth : MonoBehaviour
-{
-    public int health;
-    public int maxHealth;
-}
-
 public partial class PlayerHealthGrab : MonoBehaviour
 {
-}
-
-public partial class StaticGrabObject : MonoBehaviour
-{
-}
-
-public partial class PhysGrabObject : MonoBehaviour
-{
-}
-
-/// <summary>The local player's hand.</summary>
-public partial class PhysGrabber : MonoBehaviour
-{
-    public static PhysGrabber instance;
-    public bool grabbed;
-    public StaticGrabObject grabbedStaticGrabObject;
-    public PhysGrabObject grabbedPhysGrabObject;
-
-    void Awake() { instance = this; }
-
-    /// <summary>Takes hold of a fixed grab point (as a teammate's back); null lets go.</summary>
-    public void GrabStatic(StaticGrabObject target)
-    {
-        grabbedStaticGrabObject = target;
-        grabbed = target != null;
-    }
 }
 
 /// <summary>The run's stats: per upgrade, how many each player (by playerId) has bought.</summary>
