@@ -1,6 +1,7 @@
 // Test helpers: the host's part (what BepInEx and the game do), on a stand-in scene.
 using System;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -17,12 +18,17 @@ namespace RepoHudPlus.Tests
         /// before it loads (e.g. "[Deaf Mode]\nEnabled = true"). Then, as BepInEx does, a GameObject
         /// gets the Plugin.
         /// </summary>
-        public static Plugin Start(string cfg = null, string run = "Level")
+        public static Plugin Start(string cfg = null, string run = "Level", Action setup = null)
         {
             FrameRunner.Reset();
             // The game's assembly is loaded before the plug-in resolves its types by name.
             SemiFunc.Run = run;
             Photon.Pun.PhotonNetwork.CurrentRoom = null;
+            Photon.Pun.PhotonNetwork.LocalPlayer = null;
+            UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = null;
+            // The game's language is read at most every 2 s of game time, which starts over here.
+            typeof(Loc).GetField("gameLangAt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -99f);
+            setup?.Invoke();
             Paths.SetRoot(Path.Combine(Path.GetTempPath(), "hudplus-tests", Guid.NewGuid().ToString("N")));
             Directory.CreateDirectory(Paths.ConfigPath);
             if (cfg != null) File.WriteAllText(CfgPath, cfg);
