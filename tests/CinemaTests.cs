@@ -96,7 +96,6 @@ namespace RepoHudPlus.Tests
             var canvas = Host.Scene();
             var me = PlayerAvatar.instance;
             var theirs = Flashlight(new GameObject("Other").AddComponent<PlayerAvatar>());
-            PlayerAvatar.instance = me;
             var mine = Flashlight(me);
             Host.Frames(5);
 
@@ -386,7 +385,6 @@ namespace RepoHudPlus.Tests
             var me = PlayerAvatar.instance;
             var near = Teammate(new Vector3(2f, 0f, 0f));
             var far = Teammate(new Vector3(30f, 0f, 0f));
-            PlayerAvatar.instance = me;
             FrameRunner.RunSeconds(0.5f);
             far.health = 80;
             FrameRunner.RunSeconds(0.5f);

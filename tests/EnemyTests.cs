@@ -256,97 +256,73 @@ namespace RepoHudPlus.Tests
 
         // ---- deaf mode ----
 
-        // Death is the spectator camera watching (IsSpectating); the map is the map tool
-        // (LocalMapToolActive). Both belong to other parts: the test stands in for their answer.
-        static bool dead, mapOpen;
-        static bool IsSpectatingPrefix(ref bool __result) { __result = dead; return false; }
-        static bool MapToolPrefix(ref bool __result) { __result = mapOpen; return false; }
-
-        static Harmony PatchDeathAndMap()
-        {
-            dead = mapOpen = false;
-            var h = new Harmony("tests.enemy.deaf");
-            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
-            h.Patch(typeof(HudPlus).GetMethod("IsSpectating", flags), prefix: new HarmonyMethod(typeof(EnemyTests), nameof(IsSpectatingPrefix)));
-            h.Patch(typeof(HudPlus).GetMethod("LocalMapToolActive", flags), prefix: new HarmonyMethod(typeof(EnemyTests), nameof(MapToolPrefix)));
-            return h;
-        }
-
         [Fact]
         public void DeafHeartFollowsTheNearestMonsterAndBreaksOnDeath()
         {
-            var h = PatchDeathAndMap();
-            try
-            {
-                Host.Start(Deaf);
-                Host.Scene();
-                var m = Monster(new Vector3(20f, 0f, 0f));
-                Host.Frames(30);
-                Assert.Equal("HeartStage2", HeartPose());
-                // Bottom left: 40 in, 18 up from the bottom, 120 wide (the beat scales, not moves).
-                var rt = Host.Overlay<RectTransform>("DeafHeart");
-                Assert.Equal(40f + 60f, rt.anchoredPosition.x, 1);
-                Assert.Equal(-(1080f - 18f - 60f), rt.anchoredPosition.y, 1);
-                Assert.Equal(new Vector2(120f, 120f), rt.sizeDelta);
+            Host.Start(Deaf);
+            Host.Scene();
+            var m = Monster(new Vector3(20f, 0f, 0f));
+            Host.Frames(30);
+            Assert.Equal("HeartStage2", HeartPose());
+            // Bottom left: 40 in, 18 up from the bottom, 120 wide (the beat scales, not moves).
+            var rt = Host.Overlay<RectTransform>("DeafHeart");
+            Assert.Equal(40f + 60f, rt.anchoredPosition.x, 1);
+            Assert.Equal(-(1080f - 18f - 60f), rt.anchoredPosition.y, 1);
+            Assert.Equal(new Vector2(120f, 120f), rt.sizeDelta);
 
-                m.health.transform.position = new Vector3(0f, 0f, 5f);
-                Host.Frames(30);
-                Assert.Equal("HeartStage4", HeartPose());
+            m.health.transform.position = new Vector3(0f, 0f, 5f);
+            Host.Frames(30);
+            Assert.Equal("HeartStage4", HeartPose());
 
-                new GameObject("Spectate Camera").AddComponent<SpectateCamera>();
-                dead = true;
-                Host.Frames(30);
-                Assert.Equal("HeartBroken", HeartPose());
-                // It fades out after about two seconds.
-                Host.Frames(150);
-                Assert.False(Host.Overlay("DeafHeart").activeSelf);
-            }
-            finally { h.UnpatchAll("tests.enemy.deaf"); }
+            // Dead: the local player watches through the spectate camera.
+            PlayerAvatar.instance.deadSet = true;
+            new GameObject("Spectate Camera").AddComponent<SpectateCamera>();
+            Host.Frames(30);
+            Assert.Equal("HeartBroken", HeartPose());
+            // It fades out after about two seconds.
+            Host.Frames(150);
+            Assert.False(Host.Overlay("DeafHeart").activeSelf);
         }
 
         [Fact]
         public void HeartStageHoldsBeforeDroppingIgnoresUnspawnedMonstersShakesOnlyWhenAskedAndSlidesAwayForTheMap()
         {
-            var h = PatchDeathAndMap();
-            try
-            {
-                Host.Start(Deaf + "Shake = false\nSize = 200\nOffsetX = 10\nOffsetY = -20\n");
-                Host.Scene();
-                var m = Monster(new Vector3(3f, 0f, 0f));
-                Host.Frames(20);
-                Assert.Equal("HeartStage4", HeartPose());
-                // Size and offsets place it; no shake in stage 4 with Shake off.
-                var rt = Host.Overlay<RectTransform>("DeafHeart");
-                Assert.Equal(40f + 10f + 100f, rt.anchoredPosition.x, 1);
-                Assert.Equal(-(1080f - 18f - 200f - 20f + 100f), rt.anchoredPosition.y, 1);
-                Assert.Equal(0f, rt.localRotation.eulerAngles.z, 3);
-                Plugin.DeafShake.Value = true;
-                Host.Frames(5);
-                Assert.NotEqual(40f + 10f + 100f, rt.anchoredPosition.x);
+            Host.Start(Deaf + "Shake = false\nSize = 200\nOffsetX = 10\nOffsetY = -20\n");
+            Host.Scene();
+            var m = Monster(new Vector3(3f, 0f, 0f));
+            Host.Frames(20);
+            Assert.Equal("HeartStage4", HeartPose());
+            // Size and offsets place it; no shake in stage 4 with Shake off.
+            var rt = Host.Overlay<RectTransform>("DeafHeart");
+            Assert.Equal(40f + 10f + 100f, rt.anchoredPosition.x, 1);
+            Assert.Equal(-(1080f - 18f - 200f - 20f + 100f), rt.anchoredPosition.y, 1);
+            Assert.Equal(0f, rt.localRotation.eulerAngles.z, 3);
+            Plugin.DeafShake.Value = true;
+            Host.Frames(5);
+            Assert.NotEqual(40f + 10f + 100f, rt.anchoredPosition.x);
 
-                // Gone away (12 m: stage 3) it holds stage 4 for 1.5 s, then drops.
-                m.health.transform.position = new Vector3(12f, 0f, 0f);
-                Host.Frames(60);
-                Assert.Equal("HeartStage4", HeartPose());
-                Host.Frames(60);
-                Assert.Equal("HeartStage3", HeartPose());
-                // A monster that is not spawned does not count.
-                m.parent.Spawned = false;
-                Host.Frames(120);
-                Assert.Equal("HeartStage1", HeartPose());
+            // Gone away (12 m: stage 3) it holds stage 4 for 1.5 s, then drops.
+            m.health.transform.position = new Vector3(12f, 0f, 0f);
+            Host.Frames(60);
+            Assert.Equal("HeartStage4", HeartPose());
+            Host.Frames(60);
+            Assert.Equal("HeartStage3", HeartPose());
+            // A monster that is not spawned does not count.
+            m.parent.Spawned = false;
+            Host.Frames(120);
+            Assert.Equal("HeartStage1", HeartPose());
 
-                mapOpen = true;
-                Host.Frames(60);
-                Assert.False(Host.Overlay("DeafHeart").activeSelf);
-                mapOpen = false;
-                Host.Frames(60);
-                Assert.Equal("HeartStage1", HeartPose());
+            var map = new GameObject("Map Tool").AddComponent<MapToolController>();
+            map.Active = true;
+            Host.Frames(60);
+            Assert.False(Host.Overlay("DeafHeart").activeSelf);
+            map.Active = false;
+            Host.Frames(60);
+            Assert.Equal("HeartStage1", HeartPose());
 
-                Plugin.DeafEnabled.Value = false;
-                Host.Frames(5);
-                Assert.False(Host.Overlay("DeafHeart").activeSelf);
-            }
-            finally { h.UnpatchAll("tests.enemy.deaf"); }
+            Plugin.DeafEnabled.Value = false;
+            Host.Frames(5);
+            Assert.False(Host.Overlay("DeafHeart").activeSelf);
         }
 
         sealed class ColorNear : System.Collections.Generic.IEqualityComparer<Color>

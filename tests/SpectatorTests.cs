@@ -15,8 +15,7 @@ namespace RepoHudPlus.Tests
         {
             Host.Start(cfg);
             Host.Scene();
-            var me = Object.FindObjectOfType<PlayerAvatar>();
-            PlayerAvatar.instance = me;
+            var me = PlayerAvatar.instance;
             me.deadSet = dead;
             new GameObject("Stats").AddComponent<StatsManager>();
             return me;
