@@ -60,7 +60,7 @@ namespace RepoHudPlus
             if (now >= nextAmmoArena)
             {
                 nextAmmoArena = now + 1f;
-                ammoArena = RunIsArenaNow();
+                ammoArena = DetectArena();
             }
 
             // The counter sits beside the game's battery bar, so it only counts while that bar is up.
@@ -201,18 +201,6 @@ namespace RepoHudPlus
                         + (ammoBarImgs.Count > 0 ? " (" + PathOf(ammoBarImgs[0].transform) + ")" : ""));
                 }
             }
-        }
-
-        // SemiFunc.RunIsArena(); false when it is missing or fails.
-        static bool RunIsArenaNow()
-        {
-            try
-            {
-                var m = R.T("SemiFunc")?.GetMethod("RunIsArena",
-                    BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, Type.EmptyTypes, null);
-                return m != null && m.Invoke(null, null) is bool b && b;
-            }
-            catch { return false; }
         }
     }
 }

@@ -62,7 +62,7 @@ namespace RepoHudPlus
         void PlaceBars(float W, float H, float s)
         {
             float now = Time.unscaledTime, dt = Mathf.Min(Time.unscaledDeltaTime, 0.05f);
-            MeasureCounter(W, H, s, now);
+            MeasureCounter(W, H, s, now, dt);
             Color col = BarColor();
             trackH = trackW = 46f * s * Plugin.ExtractionUiScale.Value;
             float gap = 8f * s * Plugin.ExtractionUiScale.Value;
@@ -74,9 +74,18 @@ namespace RepoHudPlus
                 if (ep == null) continue;
                 int id = ep.GetInstanceID();
                 if (!extract.TryGetValue(id, out var st)) extract[id] = st = new ExtractState();
-                float haul = R.Float(ep, "haulCurrent", "haul", "currentHaul");
-                float goal = R.Float(ep, "haulGoal", "goal", "extractionHaulGoal");
-                ReadExtractState(ep, st);
+                float haul, goal;
+                try
+                {
+                    haul = R.Float(ep, "haulCurrent", "haul", "currentHaul");
+                    goal = R.Float(ep, "haulGoal", "goal", "extractionHaulGoal");
+                    ReadExtractState(ep, st);
+                }
+                catch (Exception e)
+                {
+                    if (moveLogs < 5) { moveLogs++; Plugin.Log.LogWarning("[Extraction] reading a point failed: " + e.Message); }
+                    continue;
+                }
                 // No goal yet: the point is not counting, so it gets no ring.
                 st.hidden = float.IsNaN(goal) || goal <= 0f;
                 if (st.hidden) continue;
@@ -97,7 +106,7 @@ namespace RepoHudPlus
         {
             sl.targetY = targetY;
             if (float.IsNaN(sl.y)) sl.y = targetY;
-            sl.y = Mathf.SmoothDamp(sl.y, targetY, ref sl.yVel, 0.15f, Mathf.Infinity, dt);
+            sl.y = Mathf.SmoothDamp(sl.y, sl.targetY, ref sl.yVel, 0.15f, Mathf.Infinity, dt);
             sl.slide = Mathf.SmoothDamp(sl.slide, 1f, ref sl.slideVel, SlideTime, Mathf.Infinity, dt);
             sl.group.alpha = sl.slide;
 
@@ -126,7 +135,7 @@ namespace RepoHudPlus
         // The counter text's glyph box (live*), and the anchor the rings follow (counter*): it
         // snaps to the first sighting in a level, then eases after the text; while the text is
         // not seen the last anchor stays; with no sighting yet the rings sit at the top left.
-        void MeasureCounter(float W, float H, float s, float now)
+        void MeasureCounter(float W, float H, float s, float now, float dt)
         {
             float l = float.MaxValue, r = float.MinValue, tp = float.MaxValue, bt = float.MinValue;
             foreach (var t in counterTexts)
@@ -139,10 +148,10 @@ namespace RepoHudPlus
             if (l <= r)
             {
                 liveLeft = l; liveTop = tp; liveBottom = bt; liveSeenAt = now;
-                float k = fresh ? 1f : 0.25f;
-                counterLeft = Mathf.Lerp(counterLeft, l, k);
-                counterTop = Mathf.Lerp(counterTop, tp, k);
-                counterBottom = Mathf.Lerp(counterBottom, bt, k);
+                float k = fresh ? 1f : 1f - Mathf.Exp(-15f * dt);
+                counterLeft = Mathf.Lerp(counterLeft, liveLeft, k);
+                counterTop = Mathf.Lerp(counterTop, liveTop, k);
+                counterBottom = Mathf.Lerp(counterBottom, liveBottom, k);
                 counterCx = Mathf.Lerp(counterCx, (l + r) / 2f, k);
             }
             else if (fresh)
