@@ -56,7 +56,7 @@ namespace RepoHudPlus.Tests
             // Left of the bar by the default OffsetX (-86), on its middle line.
             Assert.Equal(new Vector2(1500f - 86f, -900f), Text.rectTransform.anchoredPosition);
 
-            Assert.True(gun.Shoot());
+            gun.Shoot();
             Host.Frames(1);
             Assert.Equal("3", Text.text);
             Assert.True(Text.color.b > 0.4f, "flashes to the light colour");

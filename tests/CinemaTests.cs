@@ -65,12 +65,14 @@ namespace RepoHudPlus.Tests
         // ---- cinematic mode ----
 
         [Fact]
-        public void F1HidesTheHudCanvasesAndF1AgainBringsThemBack()
+        public void F1HidesTheHudCanvasesAndTheOwnFlashlightF2LeavesItLitAndF2AgainBringsAllBack()
         {
             Host.Start();
             var canvas = Host.Scene();
             var other = new GameObject("Menu HUD", typeof(RectTransform)).AddComponent<Canvas>();
             var world = new GameObject("World Labels", typeof(RectTransform)).AddComponent<Canvas>();
+            var theirs = Flashlight(new GameObject("Other").AddComponent<PlayerAvatar>());
+            var mine = Flashlight(PlayerAvatar.instance);
             Host.Frames(5);
 
             Press(KeyCode.F1);
@@ -78,32 +80,13 @@ namespace RepoHudPlus.Tests
             Assert.Equal(0f, canvas.GetComponent<CanvasGroup>().alpha);
             Assert.False(other.enabled);
             Assert.True(world.enabled);
+            Assert.False(mine.enabled);
+            Assert.True(mine.GetComponentInParent<FlashlightController>().hideFlashlight);
+            Assert.True(theirs.enabled);
             // Hidden it stays, whatever turns the canvas back on.
             canvas.enabled = true;
             Host.Frames(1);
             Assert.False(canvas.enabled);
-
-            Press(KeyCode.F1);
-            Assert.True(canvas.enabled && other.enabled);
-            Assert.Null(canvas.GetComponent<CanvasGroup>());
-            Assert.True(Host.Overlay("RepoHudPlusRoot").activeInHierarchy);
-        }
-
-        [Fact]
-        public void F1PutsOutTheOwnFlashlightF2LeavesItLitAndOthersAreNotTouched()
-        {
-            Host.Start();
-            var canvas = Host.Scene();
-            var me = PlayerAvatar.instance;
-            var theirs = Flashlight(new GameObject("Other").AddComponent<PlayerAvatar>());
-            var mine = Flashlight(me);
-            Host.Frames(5);
-
-            Press(KeyCode.F1);
-            Assert.False(canvas.enabled);
-            Assert.False(mine.enabled);
-            Assert.True(mine.GetComponentInParent<FlashlightController>().hideFlashlight);
-            Assert.True(theirs.enabled);
 
             // F2 from F1 switches mode: the HUD stays hidden, the flashlight comes back.
             Press(KeyCode.F2);
@@ -113,7 +96,9 @@ namespace RepoHudPlus.Tests
             Assert.True(mine.enabled);
 
             Press(KeyCode.F2);
-            Assert.True(canvas.enabled && mine.enabled && theirs.enabled);
+            Assert.True(canvas.enabled && other.enabled && mine.enabled && theirs.enabled);
+            Assert.Null(canvas.GetComponent<CanvasGroup>());
+            Assert.True(Host.Overlay("RepoHudPlusRoot").activeInHierarchy);
         }
 
         [Fact]
@@ -252,34 +237,9 @@ namespace RepoHudPlus.Tests
         }
 
         [Fact]
-        public void AStunGrenadeAt2MFlashesWhiteAndFadesAndOneAt50MDoesNot()
+        public void StunFlashStrengthFollowsDistanceFacingArmingTheIntensityAndTheLevelStart()
         {
             Host.Start("[Screen Effects]\nStunFlashIntensity = 0.8\nStunFlashDuration = 2\n");
-            Host.Scene();
-            Body();
-            FrameRunner.RunSeconds(4.5f);
-
-            Grenade(new Vector3(0f, 0f, 50f));
-            FrameRunner.RunSeconds(1f);
-            Assert.Equal(0f, Alpha("StunFlash"));
-
-            Grenade(new Vector3(0f, 0f, 2f));
-            FrameRunner.RunSeconds(0.7f);
-            var flash = Host.Overlay<Image>("StunFlash");
-            Assert.True(flash.gameObject.activeInHierarchy);
-            Assert.Equal(new Color(1f, 1f, 1f, 0.8f), flash.color);
-            // The effect layer covers the rest of the HUD while it flashes.
-            Assert.Equal(flash.transform.parent.parent.childCount - 1, flash.transform.parent.GetSiblingIndex());
-            FrameRunner.RunSeconds(1.3f);
-            Assert.InRange(Alpha("StunFlash"), 0.05f, 0.5f);
-            FrameRunner.RunSeconds(1.2f);
-            Assert.Equal(0f, Alpha("StunFlash"));
-        }
-
-        [Fact]
-        public void StunFlashStrengthFollowsDistanceFacingArmingAndTheLevelStart()
-        {
-            Host.Start();
             Host.Scene();
             Body();
             // In the first 4 s of a level nothing flashes.
@@ -288,17 +248,28 @@ namespace RepoHudPlus.Tests
             Assert.Equal(0f, Alpha("StunFlash"));
             FrameRunner.RunSeconds(3.5f);
 
-            // 10 m ahead: half strength.
+            // 50 m away: too far.
+            Grenade(new Vector3(0f, 0f, 50f));
+            FrameRunner.RunSeconds(1f);
+            Assert.Equal(0f, Alpha("StunFlash"));
+
+            // 10 m ahead: half strength times the intensity, white over the rest of the HUD,
+            // then it fades over the duration.
             Grenade(new Vector3(0f, 0f, 10f));
             FrameRunner.RunSeconds(0.7f);
-            Assert.Equal(0.5f, Alpha("StunFlash"), 2);
-            FrameRunner.RunSeconds(6f);
+            var flash = Host.Overlay<Image>("StunFlash");
+            Assert.Equal(new Color(1f, 1f, 1f, 0.4f), flash.color);
+            Assert.Equal(flash.transform.parent.parent.childCount - 1, flash.transform.parent.GetSiblingIndex());
+            FrameRunner.RunSeconds(1.3f);
+            Assert.InRange(Alpha("StunFlash"), 0.02f, 0.2f);
+            FrameRunner.RunSeconds(1.2f);
+            Assert.Equal(0f, Alpha("StunFlash"));
 
             // 2 m behind: full strength times 0.55.
             Grenade(new Vector3(0f, 0f, -2f));
             FrameRunner.RunSeconds(0.7f);
-            Assert.Equal(0.55f, Alpha("StunFlash"), 2);
-            FrameRunner.RunSeconds(6f);
+            Assert.Equal(0.55f * 0.8f, Alpha("StunFlash"), 2);
+            FrameRunner.RunSeconds(3f);
 
             // Never armed but blown up close by: it counts; at 10 m it does not.
             Grenade(new Vector3(0f, 0f, 10f), armed: false);
@@ -310,8 +281,8 @@ namespace RepoHudPlus.Tests
             FrameRunner.RunSeconds(0.3f);
             Object.Destroy(Object.FindObjectOfType<ItemGrenade>().gameObject);
             FrameRunner.RunSeconds(0.3f);
-            Assert.Equal(1f, Alpha("StunFlash"), 2);
-            FrameRunner.RunSeconds(6f);
+            Assert.Equal(0.8f, Alpha("StunFlash"), 2);
+            FrameRunner.RunSeconds(3f);
 
             // Other grenades and the switch turned off: no flash.
             Grenade(new Vector3(0f, 0f, 2f), name: "Item Grenade Explosive");
@@ -358,6 +329,11 @@ namespace RepoHudPlus.Tests
             new Sound().Play(me.transform.position);
             FrameRunner.RunSeconds(1f);
             Assert.Equal(0f, Alpha("WingsVignette"));
+            // The switch turns it off.
+            Plugin.WingsVignetteEnabled.Value = false;
+            me.upgradeTumbleWingsVisualsActive = true;
+            FrameRunner.RunSeconds(1f);
+            Assert.Equal(0f, Alpha("WingsVignette"));
         }
 
         [Fact]
@@ -392,6 +368,12 @@ namespace RepoHudPlus.Tests
             near.health = 80;
             FrameRunner.RunSeconds(0.3f);
             Assert.True(Alpha("HealVignette") > 0.1f);
+            // The switch turns it off.
+            Plugin.HealVignetteEnabled.Value = false;
+            FrameRunner.RunSeconds(1f);
+            near.health = 95;
+            FrameRunner.RunSeconds(0.3f);
+            Assert.Equal(0f, Alpha("HealVignette"));
         }
 
         static PlayerHealth Teammate(Vector3 at)

@@ -25,7 +25,7 @@ namespace RepoHudPlus.Tests
         // grab and an attack collider.
         static Mon Monster(Vector3 at, int cur = 100, int max = 100, int atk = 25, bool withHealth = true)
         {
-            var p = new GameObject("Enemy - Duck").AddComponent<EnemyParent>();
+            var p = new GameObject("Enemy - Beast").AddComponent<EnemyParent>();
             var en = new GameObject("Enable");
             en.transform.SetParent(p.transform, false);
             en.transform.position = at;
@@ -67,6 +67,8 @@ namespace RepoHudPlus.Tests
             var t = Host.Overlay<TextMeshProUGUI>(name);
             return t != null && t.gameObject.activeInHierarchy ? t : null;
         }
+
+        static bool ViewShown() { var v = Host.Overlay("EnemyView"); return v != null && v.activeInHierarchy; }
 
         static string HeartPose() => Host.Overlay("DeafHeart").activeInHierarchy ? Host.Overlay<Image>("Heart").sprite.name : null;
 
@@ -120,7 +122,8 @@ namespace RepoHudPlus.Tests
         [Fact]
         public void OnAClientTheHitsCountedByTheHooksLowerTheHealthOnceAndClearWhenTheMonsterRevives()
         {
-            // Each HudPlus hooks the hurt methods once; drop the hooks of earlier tests' ones.
+            // Each HudPlus instance installs its hurt hooks once, so tests that start the plug-in
+            // many times stack them (the game makes one instance): drop earlier tests' hooks.
             new Harmony("user.repo.hudplus.enemy").UnpatchAll("user.repo.hudplus.enemy");
             Host.Start();
             Host.Scene();
@@ -170,10 +173,10 @@ namespace RepoHudPlus.Tests
             var grab = Grabber();
             grab.Grab(new GameObject("Crate").AddComponent<PhysGrabObject>());
             Host.Frames(20);
-            Assert.Null(Host.Overlay("EnemyView"));
+            Assert.False(ViewShown());
             grab.Grab(Monster(Vector3.zero, withHealth: false).body);
             Host.Frames(20);
-            Assert.Null(Host.Overlay("EnemyView"));
+            Assert.False(ViewShown());
 
             var m = Monster(Vector3.zero);
             grab.Grab(m.body);

@@ -41,7 +41,7 @@ namespace RepoHudPlus.Tests
         public void EachPointGetsItsRingBesideTheCounterAndTurnsGreenAtTheGoal()
         {
             Host.Start();
-            var counter = Counter(Host.Scene());
+            Counter(Host.Scene());
             Point(1000f, 4000f);
             var b = Point(1000f, 2000f);
             Host.Frames(90);
@@ -50,11 +50,12 @@ namespace RepoHudPlus.Tests
             Assert.Equal("50%", Pct("Bar1"));
             Assert.Equal(0.5f, Fill("Bar1").fillAmount, 3);
             Near(Orange, Fill("Bar0").color);
-            // Left of the counter's text, at its height.
-            var c = new Vector3[4]; var t = new Vector3[4];
-            ((RectTransform)Host.Overlay("Bar0").transform).GetWorldCorners(c);
-            counter.rectTransform.GetWorldCorners(t);
-            Assert.True(c[2].x < t[0].x + 10f + 1f && c[1].y > t[0].y);
+            // The ring ends at the counter's glyph left edge (x 400) less the gap (8 * UiScale 1.5)
+            // plus OffsetX 10; the next ring sits one row (46 * 1.5 + 12) lower.
+            var r0 = (RectTransform)Host.Overlay("Bar0").transform;
+            var r1 = (RectTransform)Host.Overlay("Bar1").transform;
+            Assert.Equal(400f - 12f + 10f, r0.anchoredPosition.x + r0.sizeDelta.x, 1);
+            Assert.Equal(r0.anchoredPosition.y - 81f, r1.anchoredPosition.y, 1);
 
             b.haulCurrent = 2500f;
             Host.Frames(90);

@@ -180,9 +180,9 @@ namespace RepoHudPlus.Tests
         }
 
         /// <summary>The server list: BACK and CREATE NEW on its bottom row.</summary>
-        static MenuPageServerList ServerList(bool active = true)
+        static T ServerList<T>(bool active = true) where T : MenuPageServerList
         {
-            var page = Page<MenuPageServerList>("Menu Page Server List", active);
+            var page = Page<T>("Menu Page Server List", active);
             Button(page, "BACK", new Vector2(-600f, -450f));
             Button(page, "CREATE NEW", new Vector2(600f, -450f));
             return page;
@@ -195,7 +195,7 @@ namespace RepoHudPlus.Tests
         {
             Host.Start(run: "MainMenu");
             Host.Scene();
-            var page = ServerList();
+            var page = ServerList<RefreshingServerList>();
             int created = 0;
             page.transform.Find("CREATE NEW").GetComponent<MenuButton>().onClick.AddPersistentListener(() => created++);
             Host.Frames(10);
@@ -208,9 +208,9 @@ namespace RepoHudPlus.Tests
             Assert.Equal(back.center.y, box.center.y, 1);
             Assert.True(box.xMin > back.xMax && box.xMax < create.xMin);
 
-            Assert.Equal(1, page.listRequests);
+            page.listRequests = 0;
             refresh.onClick.Invoke();
-            Assert.Equal(2, page.listRequests);
+            Assert.Equal(1, page.listRequests);
             Assert.Equal(0, created);
         }
 
@@ -219,7 +219,7 @@ namespace RepoHudPlus.Tests
         {
             Host.Start(run: "MainMenu");
             Host.Scene();
-            var page = ServerList();
+            var page = ServerList<RefreshingServerList>();
             Host.Frames(10);
             Refresh(page).onClick.Invoke();
             Refresh(page).onClick.Invoke();
@@ -236,15 +236,31 @@ namespace RepoHudPlus.Tests
             Host.Start(run: "MainMenu");
             Host.Scene();
             var mm = new GameObject("Menu Manager").AddComponent<MenuManager>();
-            mm.pages[MenuPageIndex.ServerList] = ServerList(active: false);
-            var first = (MenuPageServerList)mm.PageOpen(MenuPageIndex.ServerList);
+            mm.pages[MenuPageIndex.ServerList] = ServerList<RefreshingServerList>(active: false);
+            var first = (RefreshingServerList)mm.PageOpen(MenuPageIndex.ServerList);
             Host.Frames(10);
             Refresh(first).onClick.Invoke();
             Host.Frames(40);
-            var second = (MenuPageServerList)mm.currentMenuPage;
+            var second = (RefreshingServerList)mm.currentMenuPage;
             Assert.True(first == null);
             Assert.Equal(1, second.listRequests);
             Assert.Single(second.GetComponentsInChildren<MenuButton>(), b => b.name == "RepoHudPlusRefresh");
+        }
+
+        [Fact]
+        public void WithoutARefreshMethodOrAMenuManagerRefreshLeavesAndRejoinsTheLobby()
+        {
+            Host.Start(run: "MainMenu");
+            Host.Scene();
+            var page = ServerList<MenuPageServerList>();
+            PhotonNetwork.NetworkClientState = ClientState.JoinedLobby;
+            Host.Frames(10);
+            Refresh(page).onClick.Invoke();
+            Host.Frames(1);
+            Assert.False(PhotonNetwork.InLobby);
+            FrameRunner.RunSeconds(1f);
+            Assert.True(PhotonNetwork.InLobby);
+            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, l => l.Contains("[ServerList] JoinLobby called"));
         }
 
         static MenuPageEsc OpenPause(MenuManager mm)
@@ -381,7 +397,7 @@ namespace RepoHudPlus.Tests
 
             // Hover only shows while a modifier tints the caption.
             var mark = lobby.GetComponents<Component>().First(c => c.GetType().Name == "LbHoverMark");
-            mark.GetType().GetField("over").SetValue(mark, true);
+            ((UnityEngine.EventSystems.IPointerEnterHandler)mark).OnPointerEnter(null);
             var text = lobby.GetComponentInChildren<TMP_Text>();
             Color plain = text.color;
             Host.Frames(2);
@@ -389,6 +405,9 @@ namespace RepoHudPlus.Tests
             FrameRunner.Hold(KeyCode.LeftShift, true);
             Host.Frames(2);
             Assert.Equal(Color.Lerp(new Color(1f, 0.22f, 0.18f), Color.white, 0.25f), text.color);
+            ((UnityEngine.EventSystems.IPointerExitHandler)mark).OnPointerExit(null);
+            Host.Frames(2);
+            Assert.Equal(new Color(1f, 0.22f, 0.18f), text.color);
 
             (rm, lobby) = PauseInLevel(host: "Bruno");
             Assert.Null(lobby);

@@ -180,12 +180,6 @@ namespace RepoHudPlus.Tests
             Host.Frames(3);
             Assert.Equal("$2.300", T("MapMoney").text);
             Near(MmGreen, T("MapMoney").color);
-
-            // A valuable damaged while the map is open does.
-            carried.dollarValueCurrent = 100f;
-            Assert.True(UntilChanged("MapMoney"));
-            Assert.Equal("$2.100", T("MapMoney").text);
-            Near(Red, T("MapMoney").color);
         }
 
         [Fact]

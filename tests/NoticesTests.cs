@@ -26,9 +26,11 @@ namespace RepoHudPlus.Tests
         static Room OpenRoom(string name, params string[] players)
         {
             var room = PhotonNetwork.CurrentRoom = new Room(name);
-            for (int i = 0; i < players.Length; i++) room.Add(i + 1, players[i]);
+            for (int i = 0; i < players.Length; i++) Enter(room, i + 1, players[i]);
             return room;
         }
+
+        static Player Enter(Room room, int actorNumber, string nickName) => room.Players[actorNumber] = new Player(actorNumber, nickName);
 
         static PlayerAvatar Avatar(string name)
         {
@@ -72,11 +74,11 @@ namespace RepoHudPlus.Tests
             Host.Start();
             Host.Scene();
             var room = OpenRoom("Fun run [LATE JOIN]", "Ana", "Bob");
-            room.Add(9, "Kim");
+            Enter(room, 9, "Kim");
             new GameObject("Network Manager").AddComponent<NetworkManager>();
             Host.Frames(30);
 
-            var eve = room.Add(3, "");
+            var eve = Enter(room, 3, "");
             Host.Frames(30);
             Assert.Null(Host.Overlay("Notice1"));   // the name has not arrived yet
             eve.NickName = "Eve";
@@ -98,7 +100,7 @@ namespace RepoHudPlus.Tests
             Host.Frames(30);
             room = OpenRoom("Plain room", "Ana", "Bob");
             Host.Frames(30);
-            room.Add(4, "Zed");
+            Enter(room, 4, "Zed");
             Host.Frames(30);
             for (int i = 1; i <= 5; i++) Assert.NotEqual("Zed joined the room", Notice(i));
             Assert.Equal("Bob left the room", Notice(1));

@@ -49,7 +49,10 @@ namespace RepoHudPlus.Tests
             item.itemName = "Grenade";
             item.icon = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
             go.AddComponent<ItemAttributes>().item = item;
-            go.AddComponent<ItemEquippable>().Equip(owner, slot);
+            var eq = go.AddComponent<ItemEquippable>();
+            eq.isEquipped = true;
+            eq.inventorySpotIndex = slot;
+            eq.ownerPlayerId = owner.photonView.ViewID;
             return item.icon;
         }
 
@@ -73,9 +76,9 @@ namespace RepoHudPlus.Tests
         }
 
         [Fact]
-        public void WatchingShowsThePlayersVitalsUpgradesAndItems_SwitchingShowsTheOthers_HoldingATeammateShowsTheirHealthAtTheTop()
+        public void WatchingShowsThePlayersVitalsUpgradesAndItems_SwitchingShowsTheOthers()
         {
-            var me = Start(dead: true);
+            Start(dead: true);
             var bo = Mate("Bo", 75, 100);
             var cy = Mate("Cy", 90, 120);
             Upg("playerUpgradeHealth", bo, 2);
@@ -106,27 +109,7 @@ namespace RepoHudPlus.Tests
             Host.Frames(60);
             Assert.False(Host.Overlay("InvSlot2").transform.Find("Icon").gameObject.activeInHierarchy);
             Assert.Equal("2", Host.Overlay("InvSlot2").transform.Find("Num").GetComponent<TextMeshProUGUI>().GetParsedText());
-
-            // Alive again, holding Bo's back.
-            Object.Destroy(cam.gameObject);
-            me.deadSet = false;
-            bo.playerHealth.health = 40;
-            var hand = me.gameObject.AddComponent<PhysGrabber>();
-            hand.GrabStatic(bo.healthGrab.GetComponent<StaticGrabObject>());
-            Host.Frames(90);
-            Assert.Equal("40/100", Text("HpText"));
-            AssertColor(Yellow, Host.Overlay<TextMeshProUGUI>("HpText").color);
-            var hpText = Host.Overlay<TextMeshProUGUI>("HpText");
-            float s = 1.25f; // HealthScale at 1080p
-            Assert.Equal(960f - (84f * s + hpText.preferredWidth) / 2f, group.anchoredPosition.x, 1);
-            Assert.Equal(-18f, group.anchoredPosition.y, 1);
-            Assert.False(Shown("EnText"));
-            Assert.False(Shown("UpgText"));
-            Assert.False(Shown("InvSlot1"));
         }
-
-        static bool Spectating() => (bool)typeof(HudPlus).GetField("lastSpectating",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Object.FindObjectOfType<HudPlus>());
 
         [Fact]
         public void SpectatingNeedsTheLocalPlayerDeadAndTheCameraRunning_AndHeadModeHidesTheVitals()
@@ -136,18 +119,15 @@ namespace RepoHudPlus.Tests
             var cam = Watch(bo);
             Host.Frames(30);
             Assert.False(Shown("HpWrap")); // alive: the camera alone is not spectating
-            Assert.False(Spectating());
 
             me.deadSet = true;
             cam.enabled = false;
             Host.Frames(30);
             Assert.False(Shown("HpWrap")); // dead but the camera is off
-            Assert.False(Spectating());
 
             cam.enabled = true;
             Host.Frames(30);
             Assert.True(Shown("HpWrap"));
-            Assert.True(Spectating()); // kept for the parts that only read it
 
             cam.currentState = SpectateCamera.State.Head;
             Host.Frames(90);
@@ -234,8 +214,18 @@ namespace RepoHudPlus.Tests
 
             hand.GrabStatic(bo.healthGrab.GetComponent<StaticGrabObject>());
             Host.Frames(60);
-            Assert.Equal("40/100", Text("HpText"));
             Assert.True(Shown("HpWrap"));
+            // Their health alone, yellow at 40%, centred at the top.
+            var hpText = Host.Overlay<TextMeshProUGUI>("HpText");
+            Assert.Equal("40/100", Text("HpText"));
+            AssertColor(Yellow, hpText.color);
+            var group = Host.Overlay<RectTransform>("HpGroup");
+            float s = 1.25f; // HealthScale at 1080p
+            Assert.Equal(960f - (84f * s + hpText.preferredWidth) / 2f, group.anchoredPosition.x, 1);
+            Assert.Equal(-18f, group.anchoredPosition.y, 1);
+            Assert.False(Shown("EnText"));
+            Assert.False(Shown("UpgText"));
+            Assert.False(Shown("InvSlot1"));
 
             hand.GrabStatic(null); // let go
             Host.Frames(90);

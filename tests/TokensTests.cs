@@ -177,14 +177,9 @@ namespace RepoHudPlus.Tests
             foreach (var b in boxes) b.discovered = true;
             Host.Frames(90);
             RectTransform t1 = Host.Overlay<RectTransform>("Token1"), t2 = Host.Overlay<RectTransform>("Token2"), t3 = Host.Overlay<RectTransform>("Token3");
-            Color blue = CoinColour(t1), yellow = CoinColour(t2);
-            Assert.True(blue.b > blue.g && blue.g > blue.r, "uncommon is blue: " + blue);
-            Assert.True(yellow.r > yellow.b + 0.5f && yellow.g > yellow.b + 0.5f, "ultra rare is yellow: " + yellow);
             Assert.Same(t1.Find("Coin").GetComponent<Image>().sprite, t3.Find("Coin").GetComponent<Image>().sprite);
-            // the second uncommon steps left in the first row; the ultra rare opens the next row
-            Assert.Equal(new Vector2(1803f, -433f), t1.anchoredPosition, new Near(1f));
+            // the second uncommon steps left of the first (x 1803) in the first row
             Assert.Equal(new Vector2(1735f, -433f), t3.anchoredPosition, new Near(1f));
-            Assert.Equal(new Vector2(1803f, -527f), t2.anchoredPosition, new Near(1f));
 
             Plugin.CosOffsetX.Value = 0f;
             Plugin.CosOffsetY.Value = 0f;

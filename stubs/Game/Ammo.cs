@@ -27,12 +27,11 @@ public partial class ItemGun : MonoBehaviour
 
 /// <summary>
 /// The HUD's yellow battery bar, a row of segments: shown while the local player holds an item
-/// with a battery or, holding nothing, looks at one; the lit segments are its charge.
+/// with a battery or, holding nothing, looks at one.
 /// </summary>
 public partial class BatteryUI : MonoBehaviour
 {
     public Image[] bars = new Image[6];
-    static readonly Color Lit = new Color(1f, 0.85f, 0.1f), Dark = new Color(0.3f, 0.26f, 0.08f);
 
     void Awake()
     {
@@ -53,11 +52,6 @@ public partial class BatteryUI : MonoBehaviour
         var g = PhysGrabber.instance;
         PhysGrabObject o = g == null ? null : g.grabbed ? g.grabbedPhysGrabObject : g.lookedAtPhysGrabObject;
         var bat = o != null ? o.GetComponentInParent<ItemBattery>() : null;
-        int lit = bat != null ? Mathf.CeilToInt(bat.batteryLife / 100f * bars.Length - 0.001f) : 0;
-        for (int i = 0; i < bars.Length; i++)
-        {
-            bars[i].gameObject.SetActive(bat != null);
-            bars[i].color = i < lit ? Lit : Dark;
-        }
+        foreach (var bar in bars) bar.gameObject.SetActive(bat != null);
     }
 }

@@ -18,18 +18,13 @@ public partial class PlayerTumble : MonoBehaviour
     public Sound tumbleLaunchSound = new Sound();
 }
 
-/// <summary>A game sound; Play counts the plays.</summary>
+/// <summary>A game sound; the plug-in hooks Play to see the tumble launch.</summary>
 public partial class Sound
 {
-    public int timesPlayed;
-    public Vector3 lastPosition;
-
     // Never inlined, as a real Play is not: a caller must reach the method itself.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Play(Vector3 position)
     {
-        timesPlayed++;
-        lastPosition = position;
     }
 }
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's own types (not the game's code): monsters and their health, what the
 // local player holds, dead players' heads and the spectator camera, under the names HUD Plus
 // looks up by reflection for the enemy health view, the head name and deaf mode.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>The root of a monster; only a spawned monster is in the level.</summary>
@@ -26,7 +27,6 @@ public partial class EnemyHealth : MonoBehaviour
     public int health = 100;
     public int healthCurrent;
     public bool dead;
-    public bool hurtEffect;
 
     void Awake() { healthCurrent = health; }
 
@@ -39,8 +39,12 @@ public partial class EnemyHealth : MonoBehaviour
         HurtRPC(_damage, _hurtDirection);
     }
 
-    /// <summary>Every machine's part of a hit: the hurt effect, not the health.</summary>
-    public void HurtRPC(int _damage, Vector3 _hurtDirection) { hurtEffect = true; }
+    /// <summary>Every machine's part of a hit (its effects), not the health. Never inlined, as a
+    /// real one is not: the plug-in hooks it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HurtRPC(int _damage, Vector3 _hurtDirection)
+    {
+    }
 }
 
 /// <summary>A monster's attack collider: the damage it does to a player per hit.</summary>

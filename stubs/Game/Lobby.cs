@@ -63,8 +63,13 @@ public partial class MenuPageLobby : MonoBehaviour
 {
 }
 
-/// <summary>The list of rooms to join; it asks for the rooms when it opens and on GetServerList.</summary>
+/// <summary>The list of rooms to join, found by this type; it has no method to ask for the rooms again.</summary>
 public partial class MenuPageServerList : MonoBehaviour
+{
+}
+
+/// <summary>A server list that asks for the rooms when it opens and on GetServerList.</summary>
+public class RefreshingServerList : MenuPageServerList
 {
     /// <summary>How many times this page asked for the list of rooms.</summary>
     public int listRequests;

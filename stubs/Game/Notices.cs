@@ -1,21 +1,9 @@
-// Stand-in for the game's types (and Photon's), not the game's code: the room and its players,
-// the kick, a player's death, the game's list of broken players and the shop's cart total, under
-// the names HUD Plus looks up for its notices, arena ranking and shop estimate. The start or a
-// test sets them.
-using System.Collections.Generic;
-using System.Linq;
+// Stand-in for the game's types, not the game's code: the kick, the game's list of broken
+// players and the shop's cart total, under the names HUD Plus looks up for its notices, arena
+// ranking and shop estimate. The start or a test sets them.
 using System.Runtime.CompilerServices;
 using Photon.Realtime;
 using UnityEngine;
-
-namespace Photon.Realtime
-{
-    public partial class Room
-    {
-        /// <summary>Not Photon API: a player enters the room.</summary>
-        public Player Add(int actorNumber, string nickName) => Players[actorNumber] = new Player(actorNumber, nickName);
-    }
-}
 
 /// <summary>The host's kick: the player is closed out of the room.</summary>
 public partial class NetworkManager : MonoBehaviour

@@ -55,13 +55,6 @@ public partial class ItemEquippable : MonoBehaviour
     public bool isEquipped;
     public int inventorySpotIndex = -1;
     public int ownerPlayerId;
-
-    public void Equip(PlayerAvatar owner, int spot)
-    {
-        isEquipped = true;
-        inventorySpotIndex = spot;
-        ownerPlayerId = owner.photonView.ViewID;
-    }
 }
 
 public partial class ItemAttributes : MonoBehaviour
