@@ -17,6 +17,8 @@ namespace RepoHudPlus
             UpdateBars(W, H, s);
             UpdateMapMoney(W, H, s);
             UpdateAmmo(W, H, s);
+            // While the local player is dead, the top of the game's list of broken players.
+            specBlockTop = PlayerDown(R.Get(R.T("PlayerAvatar"), "instance")) && FindBrokenList(W, H) ? blkTop : -1f;
             UpdateSpectator(W, H, s);
             UpdateDeafHeart(W, H, s);
             UpdateEnemyView(W, H, s);

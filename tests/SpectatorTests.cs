@@ -194,6 +194,49 @@ namespace RepoHudPlus.Tests
         }
 
         [Fact]
+        public void WhileDeadTheUpgradesAndTheBrokenHeartStayAboveTheGamesListOfBrokenPlayers()
+        {
+            Start(dead: true, "[Deaf Mode]\nEnabled = true\n");
+            var bo = Mate("Bo", 75, 100);
+            foreach (var f in typeof(StatsManager).GetFields())
+                if (f.Name.StartsWith("playerUpgrade")) Upg(f.Name, bo, 1);
+            Watch(bo);
+            // The list's heading: its glyphs fill a box whose top is 700 down from the top.
+            var canvas = Object.FindObjectOfType<HUDCanvas>().transform.parent;
+            var list = new GameObject("Spectate List", typeof(RectTransform));
+            list.transform.SetParent(canvas, false);
+            list.AddComponent<SpectateList>();
+            var head = new GameObject("Broken", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            head.transform.SetParent(canvas, false);
+            var rt = head.rectTransform;
+            rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0f, 1f);
+            rt.anchoredPosition = new Vector2(100f, -700f);
+            rt.sizeDelta = new Vector2(400f, 43f);
+            head.fontSize = 36f;
+            head.text = "BROKEN";
+            head.transform.SetParent(list.transform, true);
+            Host.Frames(45);
+
+            float Lowest()
+            {
+                float low = 0f;
+                foreach (var n in new[] { "UpgText", "UpgText2", "UpgText3" })
+                    if (Shown(n))
+                    {
+                        var c = Host.Overlay<RectTransform>(n);
+                        low = Mathf.Max(low, -c.anchoredPosition.y + c.sizeDelta.y);
+                    }
+                return low;
+            }
+            Assert.InRange(Lowest(), 400f, 700f);
+            Assert.InRange(-Host.Overlay<RectTransform>("DeafHeart").anchoredPosition.y + 60f, 600f, 700f);
+
+            Object.Destroy(list);
+            Host.Frames(60);
+            Assert.True(Lowest() > 750f);
+        }
+
+        [Fact]
         public void HealViewShowsOnlyATeammatesBackHeldByTheLocalHand()
         {
             var me = Start(dead: false);
