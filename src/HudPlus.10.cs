@@ -163,6 +163,7 @@ namespace RepoHudPlus
                     Place(u.iconRt, 8f * s, 8f * s, sq - 16f * s, sqH - 16f * s);
                     Place(u.numRt, 0f, 0f, sq, sqH);
                     u.num.fontSize = 64f * s;
+                    u.lastName = null;
                     u.panel.color = new Color(0.10f, 0.10f, CvWhiteTime, 0.8f);
                 }
                 // A slot that is filled but has no sprite shows the item name as text. An empty

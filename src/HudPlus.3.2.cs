@@ -386,7 +386,7 @@ namespace RepoHudPlus
                 if (pageType == null) { nextSrvScan = Time.unscaledTime + 1f; return; }
                 Component page = Object.FindObjectOfType(pageType) as Component;
                 if (page == null || !page.gameObject.activeInHierarchy)
-                { srvBtn = null; srvBtnText = null; nextSrvScan = Time.unscaledTime + HpArtFadeTime; return; }
+                { if (srvBtn != null) Object.Destroy(srvBtn); srvBtn = null; srvBtnText = null; nextSrvScan = Time.unscaledTime + HpArtFadeTime; return; }
                 // Turning the option off destroys the clone at once; turning it back on builds a
                 // new one on the next scan.
                 if (!Plugin.RefreshButtonEnabled.Value) { if (srvBtn != null) Object.Destroy(srvBtn); srvBtn = null; return; }
@@ -544,7 +544,7 @@ namespace RepoHudPlus
                     if (!typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(f.FieldType) || c is Button) continue;
                     // Only events whose field name mentions click, press or select are rewired, so
                     // hover or deselect events on the clone keep their copied behaviour.
-                    if (f.GetValue(c) is UnityEngine.Events.UnityEvent ev && (f.Name.IndexOf("click", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("press", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("select", StringComparison.OrdinalIgnoreCase) >= 0))
+                    if (f.GetValue(c) is UnityEngine.Events.UnityEvent ev && (f.Name.IndexOf("click", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("press", StringComparison.OrdinalIgnoreCase) >= 0 || (f.Name.IndexOf("select", StringComparison.OrdinalIgnoreCase) >= 0 && f.Name.IndexOf("deselect", StringComparison.OrdinalIgnoreCase) < 0)))
                     { Silence(ev); ev.AddListener(act); count++; }
                 }
             }

@@ -429,9 +429,9 @@ namespace RepoHudPlus
                 Type pt = R.T("MenuPageServerList");
                 if (pt == null) { nextSrvScan = Time.unscaledTime + 1f; return; }
                 Component page = FindObjectOfType(pt) as Component;
-                // References are dropped while the page is not shown, so the next visit builds the
+                // The copy is destroyed while the page is not shown, so the next visit builds the
                 // button again.
-                if (page == null || !page.gameObject.activeInHierarchy) { srvBtn = null; srvBtnText = null; nextSrvScan = Time.unscaledTime + 0.15f; return; }
+                if (page == null || !page.gameObject.activeInHierarchy) { if (srvBtn != null) Destroy(srvBtn); srvBtn = null; srvBtnText = null; nextSrvScan = Time.unscaledTime + 0.15f; return; }
                 if (!Plugin.RefreshButtonEnabled.Value)
                 {
                     // Turning the option off destroys the copy, and turning it on builds a fresh
@@ -536,13 +536,14 @@ namespace RepoHudPlus
                 {
                     // Only plain UnityEvent fields are taken: a generic UnityEvent<T> fails the
                     // "as UnityEvent" cast and is left alone. The field name must also contain
-                    // click, press or select, in any case.
+                    // click, press or select (but not deselect), in any case.
                     if (!typeof(UnityEventBase).IsAssignableFrom(f.FieldType)) continue;
                     if (c is Button) continue;
                     UnityEvent ev = f.GetValue(c) as UnityEvent;
                     if (ev != null && (f.Name.IndexOf("click", StringComparison.OrdinalIgnoreCase) >= 0
                         || f.Name.IndexOf("press", StringComparison.OrdinalIgnoreCase) >= 0
-                        || f.Name.IndexOf("select", StringComparison.OrdinalIgnoreCase) >= 0))
+                        || (f.Name.IndexOf("select", StringComparison.OrdinalIgnoreCase) >= 0
+                            && f.Name.IndexOf("deselect", StringComparison.OrdinalIgnoreCase) < 0)))
                     { Silence(ev); ev.AddListener(act); wired++; }
                 }
             }

@@ -176,6 +176,7 @@ namespace RepoHudPlus
                     Place(u.iconRt, 8f * s, 8f * s, sizeSPx - 16f * s, panSPx - 16f * s);
                     Place(u.numRt, 0f, 0f, sizeSPx, panSPx);
                     u.num.fontSize = 64f * s;
+                    u.lastName = null;
                     u.panel.color = new Color(0.10f, 0.10f, 0.12f, TokShatterTime);
                 }
                 bool fill2 = invFilled[i];
