@@ -26,7 +26,8 @@ namespace RepoHudPlus {
             if (tokRows.Count == 0) return;
             bool cos = Plugin.CosEnabled.Value && !inShop && !MapIsOpen();
             float dia = 54 * s;
-            // MakeCoin fills TokDiam of its sprite, so a rect of dia / TokDiam shows a coin dia across.
+            // MakeCoin fills TokDiam of its sprite, so a rect of dia / TokDiam shows a coin dia
+            // across.
             float tScale = dia / TokDiam;
             // mid is the spacing between tokens in a row and midStep the spacing between rows. At
             // s = 1: dia 54, mid 68, midStep 94.
