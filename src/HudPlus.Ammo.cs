@@ -22,8 +22,8 @@ namespace RepoHudPlus
             {
                 // The flag is set first, so missing types are looked up only once.
                 gunTypesSearched = true;
-                gunType = R.T("ItemGun");
-                batteryType = R.T("ItemBattery");
+                gunType = ReflectionUtil.GetTypeByName("ItemGun");
+                batteryType = ReflectionUtil.GetTypeByName("ItemBattery");
                 Plugin.Log.LogInfo("[Ammo] ItemGun " + (gunType != null ? "found" : "NOT found")
                     + ", ItemBattery " + (batteryType != null ? "found" : "NOT found"));
             }
@@ -112,15 +112,15 @@ namespace RepoHudPlus
         /// </summary>
         Component AimedGun()
         {
-            object grab = R.Get(R.T("PhysGrabber"), "instance");
+            object grab = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PhysGrabber"), "instance");
             if (!heldApiLogged)
             {
                 heldApiLogged = true;
-                Plugin.Log.LogInfo("[Ammo] PhysGrabber.instance " + (R.Alive(grab) ? "found" : "NOT found (yet)"));
+                Plugin.Log.LogInfo("[Ammo] PhysGrabber.instance " + (ReflectionUtil.Alive(grab) ? "found" : "NOT found (yet)"));
             }
-            if (!R.Alive(grab)) return null;
-            bool held = R.Get(grab, "grabbed") is bool b && b;
-            Component obj = R.Get(grab, held ? "grabbedPhysGrabObject" : "lookedAtPhysGrabObject") as Component;
+            if (!ReflectionUtil.Alive(grab)) return null;
+            bool held = ReflectionUtil.Get(grab, "grabbed") is bool b && b;
+            Component obj = ReflectionUtil.Get(grab, held ? "grabbedPhysGrabObject" : "lookedAtPhysGrabObject") as Component;
             if (obj == null) return null;
             foreach (var g in gunItems)
                 if (g != null && obj.transform.IsChildOf(g.transform)) return g;
@@ -134,8 +134,8 @@ namespace RepoHudPlus
         int ReadBullets(Component gun)
         {
             Component bat = batteryType != null ? gun.GetComponent(batteryType) : null;
-            float life = R.Float(bat, "batteryLife");
-            float drain = R.Float(gun, "batteryDrain");
+            float life = ReflectionUtil.Float(bat, "batteryLife");
+            float drain = ReflectionUtil.Float(gun, "batteryDrain");
             if (float.IsNaN(life) || float.IsNaN(drain) || drain <= 0f)
             {
                 if (ammoLogs < 10) { ammoLogs++; Plugin.Log.LogWarning("[Ammo] no battery reading on " + gun.name); }

@@ -129,7 +129,7 @@ public partial class HudPlus : MonoBehaviour
     /// hide flag and lights; dumps the class's members once.</summary>
     void FindCinemaFlashlights()
     {
-        Type FC = R.T("FlashlightController");
+        Type FC = ReflectionUtil.GetTypeByName("FlashlightController");
         if (FC == null)
         {
             if (!flashMissingLogged) { flashMissingLogged = true; Plugin.Log.LogInfo("[Cinematic] the game's FlashlightController type was not found: the flashlight is left alone"); }
@@ -138,11 +138,11 @@ public partial class HudPlus : MonoBehaviour
         if (!flashDumped)
         {
             flashDumped = true;
-            R.Dump("FlashlightController", "hide", "light", "active", "state", "toggle", "player");
+            ReflectionUtil.Dump("FlashlightController", "hide", "light", "active", "state", "toggle", "player");
         }
 
         // The local player, to skip other players' flashlights.
-        object lp = R.Get(R.T("PlayerAvatar"), "instance");
+        object lp = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PlayerAvatar"), "instance");
 
         foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(FC))
         {
@@ -153,10 +153,10 @@ public partial class HudPlus : MonoBehaviour
             // overwritten with the hidden state set later.
             if (cinemaFlash.ContainsKey(id)) continue;
 
-            object owner = R.Get(o, "PlayerAvatar", "playerAvatar");
+            object owner = ReflectionUtil.Get(o, "PlayerAvatar", "playerAvatar");
             // If either the owner or the local player can't be resolved, the flashlight is still
             // taken as the player's own.
-            if (R.Alive(owner) && R.Alive(lp) && !owner.Equals(lp)) continue;   // someone else's flashlight
+            if (ReflectionUtil.Alive(owner) && ReflectionUtil.Alive(lp) && !owner.Equals(lp)) continue;   // someone else's flashlight
 
             FlashEntry fe = new FlashEntry { comp = c };
 
@@ -248,8 +248,8 @@ public partial class HudPlus : MonoBehaviour
         {
             // Re-resolved here rather than reused from the previous key, so a changed config value
             // really re-resolves, instead of silently reusing whatever the previous key resolved to.
-            cinemaKbType = R.T("UnityEngine.InputSystem.Keyboard");
-            Type keyType = R.T("UnityEngine.InputSystem.Key");
+            cinemaKbType = ReflectionUtil.GetTypeByName("UnityEngine.InputSystem.Keyboard");
+            Type keyType = ReflectionUtil.GetTypeByName("UnityEngine.InputSystem.Key");
             if (cinemaKbType != null && keyType != null && keyType.IsEnum)
                 ks.newKey = Enum.Parse(keyType, key, true);   // e.g. "F9"
         }
@@ -269,7 +269,7 @@ public partial class HudPlus : MonoBehaviour
         {
             try
             {
-                Type input = R.T("UnityEngine.Input");
+                Type input = ReflectionUtil.GetTypeByName("UnityEngine.Input");
                 MethodInfo gd = input != null ? input.GetMethod("GetKeyDown", new[] { typeof(KeyCode) }) : null;
                 if (gd == null) ks.legacyBroken = true;
                 else

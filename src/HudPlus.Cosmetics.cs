@@ -26,7 +26,7 @@ namespace RepoHudPlus
                 var cb = kv.Value;
                 // A destroyed box ends its token, which becomes an extraction rather than a break
                 // if the box was recently in extraction.
-                if (!R.Alive(cb.obj)) { if (cb.tok != null) EndToken(cb.tok); (dead ?? (dead = new List<int>())).Add(kv.Key); continue; }
+                if (!ReflectionUtil.Alive(cb.obj)) { if (cb.tok != null) EndToken(cb.tok); (dead ?? (dead = new List<int>())).Add(kv.Key); continue; }
                 if (!cb.found || cb.tok == null) continue;
                 ReadBoxHealth(cb.obj, out float hp, out float maxHp, out string src);
                 if (!float.IsNaN(hp))
@@ -41,7 +41,7 @@ namespace RepoHudPlus
                     cb.lastHp = hp;
                     cb.tok.maxHp = Mathf.Max(1f, maxHp);
                     SetTokenHp(cb.tok, hp);
-                    object ie = R.Get(cb.obj, "inExtraction");
+                    object ie = ReflectionUtil.Get(cb.obj, "inExtraction");
                     bool inE = (ie is bool bb) && bb;
                     if (inE) cb.tok.inExtLast = Time.unscaledTime;
                     else if (cb.tok.inExtraction && cb.tok.phase == 0) cb.tok.crossStart = Time.unscaledTime;
@@ -59,7 +59,7 @@ namespace RepoHudPlus
             {
                 var all = UnityEngine.Object.FindObjectsByType(cosType, FindObjectsInactive.Exclude, FindObjectsSortMode.None);
                 if (all.Length != cosLastCount) { cosLastCount = all.Length; Plugin.Log.LogInfo("[Cosmetics] boxes in the level: " + all.Length); }
-                Type paType = R.T("PlayerAvatar");
+                Type paType = ReflectionUtil.GetTypeByName("PlayerAvatar");
                 var pas = paType != null ? UnityEngine.Object.FindObjectsByType(paType, FindObjectsInactive.Exclude, FindObjectsSortMode.None) : new UnityEngine.Object[0];
                 // Within 1 unit, compared squared to avoid a square root.
                 float near2 = 1f * 1f;
@@ -94,7 +94,7 @@ namespace RepoHudPlus
                     if (!float.IsNaN(bhp)) cb.maxSeen = Mathf.Max(cb.maxSeen, bhp);
                     if (float.IsNaN(bmax) || bmax <= 0f) bmax = cb.maxSeen;
                     cb.found = true;
-                    int rar = ParseRarity(R.Get(o, "rarity", "cosmeticRarity", "tier", "rarityType"));
+                    int rar = ParseRarity(ReflectionUtil.Get(o, "rarity", "cosmeticRarity", "tier", "rarityType"));
                     cb.tok = AddToken(rar, bhp, bmax);
                     Plugin.Log.LogInfo("[Cosmetics] box " + id + " found (" + (flagged ? "scanned via " + flagField : "near a player, the game exposes no scan flag") + "), rarity=" + rar + " hp=" + bhp + "/" + bmax);
                 }
@@ -102,7 +102,7 @@ namespace RepoHudPlus
                 // Boxes missing from this scan, whether inactive or destroyed, end their token and
                 // are dropped.
                 foreach (var kv in cosBoxes)
-                    if (!present.Contains(kv.Key) || !R.Alive(kv.Value.obj))
+                    if (!present.Contains(kv.Key) || !ReflectionUtil.Alive(kv.Value.obj))
                     {
                         if (kv.Value.tok != null) EndToken(kv.Value.tok);
                         (gone ?? (gone = new List<int>())).Add(kv.Key);

@@ -35,8 +35,8 @@ namespace RepoHudPlus
             InstallSuicideHooks();
             try
             {
-                Type ptS = R.T("Photon.Pun.PhotonNetwork") ?? R.T("PhotonNetwork");
-                object roomS = ptS != null ? R.Get(ptS, "CurrentRoom") : null;
+                Type ptS = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
+                object roomS = ptS != null ? ReflectionUtil.Get(ptS, "CurrentRoom") : null;
                 // Leaving the room drops the count and all recorded states. The lobby flag is
                 // cleared, so the next lobby menu resets again.
                 if (roomS == null) { runDeaths = 0; deadSeen.Clear(); deathsLobbyMenuLast = false; return; }
@@ -58,11 +58,11 @@ namespace RepoHudPlus
                 deathsLobbyMenuLast = menuS;
                 deathsArenaLast = arenaS;
 
-                Type avatarsT = R.T("PlayerAvatar");
+                Type avatarsT = ReflectionUtil.GetTypeByName("PlayerAvatar");
                 if (avatarsT == null) return;
 
                 HashSet<int> seen = new HashSet<int>();
-                object myAvatarS = R.Get(avatarsT, "instance");
+                object myAvatarS = ReflectionUtil.Get(avatarsT, "instance");
                 // FindObjectsOfType lists every avatar in the scene, not just this client's
                 // (instance is the local one): left it, a remote player dying would cost
                 // this player a point.
@@ -70,18 +70,18 @@ namespace RepoHudPlus
                 {
                     // Without a live local avatar nothing is recorded, so the pruning below
                     // empties deadSeen.
-                    if (o == null || !R.Alive(myAvatarS)) continue;
+                    if (o == null || !ReflectionUtil.Alive(myAvatarS)) continue;
                     if (!ReferenceEquals(o, myAvatarS) && !o.Equals(myAvatarS)) continue;
                     int id = o.GetInstanceID();
                     seen.Add(id);
 
                     bool dead;
                     // deadSet (or isDead) first; playerHealth is the fallback.
-                    object ds = R.Get(o, "deadSet", "isDead");
+                    object ds = ReflectionUtil.Get(o, "deadSet", "isDead");
                     if (ds is bool b) dead = b;
                     else
                     {
-                        float cur = R.Float(R.Get(o, "playerHealth"), "health");
+                        float cur = ReflectionUtil.Float(ReflectionUtil.Get(o, "playerHealth"), "health");
                         // A NaN health means unknown and is read as alive.
                         dead = !float.IsNaN(cur) && cur <= 0f;
                     }
@@ -111,7 +111,7 @@ namespace RepoHudPlus
                         {
                             runDeaths++;
                             Plugin.Log.LogInfo("[MenuInfo] death " + runDeaths + ": "
-                                + (R.Get(o, "playerName") ?? "?") + why);
+                                + (ReflectionUtil.Get(o, "playerName") ?? "?") + why);
                         }
                     }
                     deadSeen[id] = dead;
@@ -149,8 +149,8 @@ namespace RepoHudPlus
                 Component page = null;
                 if (Plugin.MenuInfoEnabled.Value)
                 {
-                    object mmS = R.Get(R.T("MenuManager"), "instance");
-                    if (R.Alive(mmS)) page = R.Get(mmS, "currentMenuPage") as Component;
+                    object mmS = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("MenuManager"), "instance");
+                    if (ReflectionUtil.Alive(mmS)) page = ReflectionUtil.Get(mmS, "currentMenuPage") as Component;
                 }
                 if (page == null)
                 {
@@ -194,16 +194,16 @@ namespace RepoHudPlus
                 }
                 if (!pauseish) { HideMenuInfo(); return; }
 
-                Type pt = R.T("Photon.Pun.PhotonNetwork") ?? R.T("PhotonNetwork");
-                object room = pt != null ? R.Get(pt, "CurrentRoom") : null;
+                Type pt = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
+                object room = pt != null ? ReflectionUtil.Get(pt, "CurrentRoom") : null;
                 if (room == null) { MenuWhy("no Photon room (single player?)"); HideMenuInfo(); return; }
 
-                string rname = (R.Get(room, "Name") ?? "").ToString().Trim();
+                string rname = (ReflectionUtil.Get(room, "Name") ?? "").ToString().Trim();
                 // players = -1 means not yet known. max stays 6 unless MaxPlayers is 1..99.
                 int players = -1, max = 6;
-                object pc = R.Get(room, "PlayerCount");
+                object pc = ReflectionUtil.Get(room, "PlayerCount");
                 if (pc != null) { try { players = Convert.ToInt32(pc); } catch { } }
-                object mp = R.Get(room, "MaxPlayers");
+                object mp = ReflectionUtil.Get(room, "MaxPlayers");
                 if (mp != null)
                 {
                     try { int m = Convert.ToInt32(mp); if (m > 0 && m < 100) max = m; } catch { }
@@ -211,7 +211,7 @@ namespace RepoHudPlus
                 // PlayerList length is the fallback when PlayerCount is missing or won't convert.
                 if (players < 0)
                 {
-                    Array pl = R.Get(pt, "PlayerList") as Array;
+                    Array pl = ReflectionUtil.Get(pt, "PlayerList") as Array;
                     if (pl != null) players = pl.Length;
                 }
                 // Nothing is shown without a player count.
@@ -219,10 +219,10 @@ namespace RepoHudPlus
 
                 // The server name stored with the room, else one found for the room.
                 string custom = null;
-                System.Collections.IDictionary cprops = R.Get(room, "CustomProperties") as System.Collections.IDictionary;
+                System.Collections.IDictionary cprops = ReflectionUtil.Get(room, "CustomProperties") as System.Collections.IDictionary;
                 if (cprops != null)
                 {
-                    string key = R.Get(R.T("DataDirector"), "SERVER_NAME_PROP_KEY") as string;
+                    string key = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("DataDirector"), "SERVER_NAME_PROP_KEY") as string;
                     if (string.IsNullOrEmpty(key)) key = "server_name";
                     if (cprops.Contains(key) && cprops[key] != null)
                         custom = cprops[key].ToString().Trim();

@@ -23,9 +23,9 @@ namespace RepoHudPlus
             heartDist = float.MaxValue;
             try
             {
-                Component player = R.Get(R.T("PlayerAvatar"), "instance") as Component;
+                Component player = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PlayerAvatar"), "instance") as Component;
                 if (player == null) return;
-                System.Type enemyType = R.T("Enemy");
+                System.Type enemyType = ReflectionUtil.GetTypeByName("Enemy");
                 if (enemyType == null)
                 {
                     if (!enemyTypeMissingLogged) { enemyTypeMissingLogged = true; Plugin.Log.LogWarning("[Deaf Mode] the game's 'Enemy' type was not found: the heart stays calm"); }
@@ -37,12 +37,12 @@ namespace RepoHudPlus
                 {
                     Component c = o as Component;
                     if (c == null || !c.gameObject.activeInHierarchy) continue;
-                    object parent = R.Get(o, "EnemyParent");
+                    object parent = ReflectionUtil.Get(o, "EnemyParent");
                     // A monster is skipped only when Spawned reads exactly false. A missing or
                     // non-bool value still counts.
-                    if (R.Alive(parent)) { object sp = R.Get(parent, "Spawned"); if (sp is bool && !(bool)sp) continue; }
+                    if (ReflectionUtil.Alive(parent)) { object sp = ReflectionUtil.Get(parent, "Spawned"); if (sp is bool && !(bool)sp) continue; }
                     Vector3 p = c.transform.position;
-                    Transform tr = R.Get(o, "CenterTransform") as Transform;
+                    Transform tr = ReflectionUtil.Get(o, "CenterTransform") as Transform;
                     if (tr != null) p = tr.position;
                     n++;
                     float d = Vector3.Distance(me, p);
@@ -85,7 +85,7 @@ namespace RepoHudPlus
             EnsureHeartUi();
             // Capped at 0.05 s so that a frame hitch does not jump the animations.
             float dt = Mathf.Min(Time.unscaledDeltaTime, 0.05f);
-            object cam = R.Get(R.T("SpectateCamera"), "instance");
+            object cam = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("SpectateCamera"), "instance");
             bool spec = cam != null && IsSpectating(cam);
             if (spec && !heartDead)
             {
@@ -204,7 +204,7 @@ namespace RepoHudPlus
                 int id = kv.Key;
                 if (c == null) { enTickDel.Add(id); continue; }
                 bool gone = !c.gameObject.activeInHierarchy
-                    || (R.Get(c, "dead") is bool dead && dead);
+                    || (ReflectionUtil.Get(c, "dead") is bool dead && dead);
                 if (gone) { enGone.Add(id); continue; }
                 // Remove is true only when an earlier tick marked this id as gone.
                 if (enGone.Remove(id))
@@ -223,14 +223,14 @@ namespace RepoHudPlus
         static bool IsHostNow()
         {
             // The namespaced type is tried first, then the bare name.
-            object a = R.Get(R.T("Photon.Pun.PhotonNetwork") ?? R.T("PhotonNetwork"), "IsMasterClient");
+            object a = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork"), "IsMasterClient");
             return !(a is bool) || (bool)a;   // not connected: you are the host of your own game
         }
 
         void InstallEnemyHooks()
         {
             if (enHooked) return;
-            System.Type eh = R.T("EnemyHealth");
+            System.Type eh = ReflectionUtil.GetTypeByName("EnemyHealth");
             if (eh == null) return;   // retried later, once the type exists
             // Set before patching, so a failed patch is not retried and no method gets patched
             // twice; set after the type check, so a missing type is retried.
@@ -308,13 +308,13 @@ namespace RepoHudPlus
 
         string EnemyNameOf(Component en)
         {
-            System.Type parentType = R.T("EnemyParent");
+            System.Type parentType = ReflectionUtil.GetTypeByName("EnemyParent");
             // The monster's own parents are searched first, then everything under its root.
             object parent = parentType == null ? null
                 : (en.GetComponentInParent(parentType, true)
                    ?? en.transform.root.GetComponentInChildren(parentType, true));
-            if (!enNameDumped) { enNameDumped = true; R.Dump("EnemyParent", "name"); }
-            string name = (R.Get(parent, "enemyName") ?? "").ToString();
+            if (!enNameDumped) { enNameDumped = true; ReflectionUtil.Dump("EnemyParent", "name"); }
+            string name = (ReflectionUtil.Get(parent, "enemyName") ?? "").ToString();
             if (string.IsNullOrWhiteSpace(name))
                 name = en.transform.root.name.Replace("(Clone)", "").Replace("Enemy - ", "").Trim();
             return name.ToUpperInvariant();
@@ -322,10 +322,10 @@ namespace RepoHudPlus
 
         float ReadEnemyAttack(Component en)
         {
-            System.Type hcType = R.T("HurtCollider");
+            System.Type hcType = ReflectionUtil.GetTypeByName("HurtCollider");
             if (hcType == null) return 0f;
-            if (!atkDumped) { atkDumped = true; R.Dump("HurtCollider", "damage", "player"); }
-            Component parent = R.Get(en, "EnemyParent") as Component;
+            if (!atkDumped) { atkDumped = true; ReflectionUtil.Dump("HurtCollider", "damage", "player"); }
+            Component parent = ReflectionUtil.Get(en, "EnemyParent") as Component;
             Transform search = parent != null ? parent.transform
                 : en.transform.parent != null ? en.transform.parent : en.transform;
             float best = 0f;
@@ -335,7 +335,7 @@ namespace RepoHudPlus
             {
                 if (hc == null) continue;
                 count++;
-                float d = R.Float(hc, "playerDamage", "damagePlayer", "playerHitDamage", "damage");
+                float d = ReflectionUtil.Float(hc, "playerDamage", "damagePlayer", "playerHitDamage", "damage");
                 // The highest value over all attack colliders is kept. NaN reads are skipped, and
                 // 0 means none was found.
                 if (!float.IsNaN(d) && d > best) { best = d; bestPath = PathOf(hc.transform); }
@@ -357,32 +357,32 @@ namespace RepoHudPlus
             if (lastSpectating)
             {
                 // Follow what the spectated player is holding.
-                object cam = R.Get(R.T("SpectateCamera"), "instance");
-                player = R.Alive(cam) ? R.Get(cam, "player") : null;
-                if (!R.Alive(player)) { enSig = null; return null; }
-                attacker = R.Get(player, "physGrabber");
+                object cam = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("SpectateCamera"), "instance");
+                player = ReflectionUtil.Alive(cam) ? ReflectionUtil.Get(cam, "player") : null;
+                if (!ReflectionUtil.Alive(player)) { enSig = null; return null; }
+                attacker = ReflectionUtil.Get(player, "physGrabber");
                 enSpec = true;
             }
             else
             {
-                attacker = R.Get(R.T("PhysGrabber"), "instance");
+                attacker = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PhysGrabber"), "instance");
             }
-            if (!R.Alive(attacker)) { enSig = null; return null; }
+            if (!ReflectionUtil.Alive(attacker)) { enSig = null; return null; }
 
-            Component obj = R.Get(attacker, "grabbedPhysGrabObject") as Component;
-            bool grabbed = R.Get(attacker, "grabbed") is bool && (bool)R.Get(attacker, "grabbed");
+            Component obj = ReflectionUtil.Get(attacker, "grabbedPhysGrabObject") as Component;
+            bool grabbed = ReflectionUtil.Get(attacker, "grabbed") is bool && (bool)ReflectionUtil.Get(attacker, "grabbed");
             if (enSpec)
             {
                 // "grabbed" belongs to the local player, which the spectator is not.
                 if (obj == null) { enSig = null; return null; }
                 // If the list cannot be read, the local "grabbed" value stays.
-                if (R.Get(obj, "playerGrabbing") is System.Collections.IEnumerable grabbers)
+                if (ReflectionUtil.Get(obj, "playerGrabbing") is System.Collections.IEnumerable grabbers)
                 {
                     grabbed = false;
                     foreach (object grabber in grabbers)
                     {
                         Component gc = grabber as Component;
-                        object ga = grabber != null ? R.Get(grabber, "playerAvatar") : null;
+                        object ga = grabber != null ? ReflectionUtil.Get(grabber, "playerAvatar") : null;
                         // Matches by reference or instance id, either on the grabber itself or on
                         // its playerAvatar.
                         if (grabber != player && ga != player
@@ -396,21 +396,21 @@ namespace RepoHudPlus
             }
             if (!grabbed) { enSig = null; return null; }
 
-            System.Type enemyType = R.T("Enemy");
+            System.Type enemyType = ReflectionUtil.GetTypeByName("Enemy");
             if (obj == null || enemyType == null) return null;
             // Three routes lead from the held object to the monster: a parent component, an
             // EnemyRigidbody on the object, or an enemyRigidbody field.
             Component en = obj.GetComponentInParent(enemyType, true);
             if (en == null)
             {
-                System.Type rbType = R.T("EnemyRigidbody");
+                System.Type rbType = ReflectionUtil.GetTypeByName("EnemyRigidbody");
                 Component rb = rbType != null ? obj.GetComponent(rbType) : null;
-                if (rb != null) en = R.Get(rb, "enemy") as Component;
+                if (rb != null) en = ReflectionUtil.Get(rb, "enemy") as Component;
             }
             if (en == null)
             {
-                object rbField = R.Get(obj, "enemyRigidbody");
-                if (rbField != null) en = R.Get(rbField, "enemy") as Component;
+                object rbField = ReflectionUtil.Get(obj, "enemyRigidbody");
+                if (rbField != null) en = ReflectionUtil.Get(rbField, "enemy") as Component;
             }
             if (en == null)
             {
@@ -429,9 +429,9 @@ namespace RepoHudPlus
 
         object FindEnemyHealth(Component en)
         {
-            object h = R.Get(en, "Health");
-            if (R.Alive(h)) return h;
-            System.Type ehType = R.T("EnemyHealth");
+            object h = ReflectionUtil.Get(en, "Health");
+            if (ReflectionUtil.Alive(h)) return h;
+            System.Type ehType = ReflectionUtil.GetTypeByName("EnemyHealth");
             if (ehType == null) return null;
             return en.GetComponentInChildren(ehType, true)
                 ?? en.GetComponentInParent(ehType, true)
@@ -447,7 +447,7 @@ namespace RepoHudPlus
             enNameStr = enSpec ? EnemyNameOf(en) : null;
 
             object hp = FindEnemyHealth(en);
-            if (!R.Alive(hp))
+            if (!ReflectionUtil.Alive(hp))
             {
                 if (enLogs < 6) { enLogs++; Plugin.Log.LogInfo("[EnemyView] no health component on " + PathOf(en.transform)); }
                 return;
@@ -456,11 +456,11 @@ namespace RepoHudPlus
             if (!enInfoDone)
             {
                 enInfoDone = true;
-                R.Dump("EnemyHealth", "health", "hp", "dead", "hurt", "max");
+                ReflectionUtil.Dump("EnemyHealth", "health", "hp", "dead", "hurt", "max");
             }
 
-            float cur = R.Float(hp, "healthCurrent", "currentHealth", "healthCur", "hpCurrent", "current");
-            float max = R.Float(hp, "health", "maxHealth", "healthMax", "healthStart", "startHealth", "startingHealth");
+            float cur = ReflectionUtil.Float(hp, "healthCurrent", "currentHealth", "healthCur", "hpCurrent", "current");
+            float max = ReflectionUtil.Float(hp, "health", "maxHealth", "healthMax", "healthStart", "startHealth", "startingHealth");
             // If no current value is found, the value read as the maximum stands in for the
             // current health and the maximum counts as unknown.
             if (float.IsNaN(cur)) { cur = max; max = float.NaN; }

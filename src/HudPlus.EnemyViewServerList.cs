@@ -154,11 +154,11 @@ namespace RepoHudPlus
         {
             hnHave = false;
             // The game's own grabber — yours and nobody else's.
-            object grab = R.Get(R.T("PhysGrabber"), "instance");
+            object grab = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PhysGrabber"), "instance");
             // Anything but a true bool counts as not holding.
-            if (!R.Alive(grab) || !(R.Get(grab, "grabbed") is bool b && b)) return;
-            Component held = R.Get(grab, "grabbedPhysGrabObject") as Component;
-            Type dh = R.T("PlayerDeathHead");
+            if (!ReflectionUtil.Alive(grab) || !(ReflectionUtil.Get(grab, "grabbed") is bool b && b)) return;
+            Component held = ReflectionUtil.Get(grab, "grabbedPhysGrabObject") as Component;
+            Type dh = ReflectionUtil.GetTypeByName("PlayerDeathHead");
             if (held == null || dh == null) return;
             // The head component may sit on the grabbed object or on one of its parents.
             Component h = held.GetComponentInParent(dh, true) ?? held.GetComponent(dh);
@@ -167,13 +167,13 @@ namespace RepoHudPlus
             if (!hnDumped)
             {
                 hnDumped = true;
-                R.Dump("PlayerDeathHead", "avatar", "player", "color", "mesh", "render");
-                R.Dump("PlayerAvatarVisuals", "color");
+                ReflectionUtil.Dump("PlayerDeathHead", "avatar", "player", "color", "mesh", "render");
+                ReflectionUtil.Dump("PlayerAvatarVisuals", "color");
             }
-            object av = R.Get(h, "playerAvatar", "avatar", "player");
-            if (!R.Alive(av)) return;
+            object av = ReflectionUtil.Get(h, "playerAvatar", "avatar", "player");
+            if (!ReflectionUtil.Alive(av)) return;
             // A missing or blank name shows nothing.
-            string name = (R.Get(av, "playerName") ?? "").ToString().Trim();
+            string name = (ReflectionUtil.Get(av, "playerName") ?? "").ToString().Trim();
             if (name.Length == 0) return;
             // The colour is read again only when the head or the name changes, not on every scan.
             int id = h.GetInstanceID();
@@ -195,9 +195,9 @@ namespace RepoHudPlus
         private static Color ReadHeadColor(Component head, object av, out string src)
         {
             src = "none, white";
-            object vis = R.Get(av, "playerAvatarVisuals");
-            object col = R.Alive(vis) ? R.Get(vis, "color", "playerColor", "avatarColor", "bodyColor") : null;
-            if (col == null) col = R.Get(av, "playerColor", "avatarColor", "color");
+            object vis = ReflectionUtil.Get(av, "playerAvatarVisuals");
+            object col = ReflectionUtil.Alive(vis) ? ReflectionUtil.Get(vis, "color", "playerColor", "avatarColor", "bodyColor") : null;
+            if (col == null) col = ReflectionUtil.Get(av, "playerColor", "avatarColor", "color");
             // Near-transparent or near-black colours, with channels summing to 0.05 or less, are
             // treated as unset.
             if (col is Color pc && pc.a > 0.01f && pc.r + pc.g + pc.b > 0.05f)
@@ -305,14 +305,14 @@ namespace RepoHudPlus
             }
             // This is checked on every call, so a player destroyed between scans yields null at
             // once.
-            if (!R.Alive(healTarget)) return null;
+            if (!ReflectionUtil.Alive(healTarget)) return null;
             return healTarget;
         }
 
         private object FindHealGrab()
         {
-            object grab = R.Get(R.T("PhysGrabber"), "instance");
-            if (!R.Alive(grab) || !(R.Get(grab, "grabbed") is bool b && b))
+            object grab = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PhysGrabber"), "instance");
+            if (!ReflectionUtil.Alive(grab) || !(ReflectionUtil.Get(grab, "grabbed") is bool b && b))
             {
                 // Clearing the signature makes the next grab log again.
                 healSig = null;
@@ -321,20 +321,20 @@ namespace RepoHudPlus
             if (!healInfoDone)
             {
                 healInfoDone = true;
-                R.Dump("PlayerHealthGrab", "grab", "heal", "player", "static", "phys");
+                ReflectionUtil.Dump("PlayerHealthGrab", "grab", "heal", "player", "static", "phys");
             }
-            Component stat = R.Get(grab, "grabbedStaticGrabObject") as Component;
-            Component phys = R.Get(grab, "grabbedPhysGrabObject") as Component;
+            Component stat = ReflectionUtil.Get(grab, "grabbedStaticGrabObject") as Component;
+            Component phys = ReflectionUtil.Get(grab, "grabbedPhysGrabObject") as Component;
             if (stat == null && phys == null) return null;
-            Type pt = R.T("PlayerAvatar");
+            Type pt = ReflectionUtil.GetTypeByName("PlayerAvatar");
             if (pt == null) return null;
-            object me = R.Get(pt, "instance");
+            object me = ReflectionUtil.Get(pt, "instance");
             foreach (UnityEngine.Object o in FindObjectsOfType(pt))
             {
                 if (o == null) continue;
                 // The own avatar is skipped only when its instance is known.
-                if (R.Alive(me) && o.Equals(me)) continue;   // not your own back
-                Component hg = R.Get(o, "healthGrab") as Component;
+                if (ReflectionUtil.Alive(me) && o.Equals(me)) continue;   // not your own back
+                Component hg = ReflectionUtil.Get(o, "healthGrab") as Component;
                 Component pc = o as Component;
                 if (hg == null || pc == null) continue;
                 foreach (Component c in new[] { stat, phys })
@@ -351,7 +351,7 @@ namespace RepoHudPlus
                     if (sig != healSig)
                     {
                         healSig = sig;
-                        Plugin.Log.LogInfo("[HealView] holding the back of " + (R.Get(o, "playerName") ?? "?")
+                        Plugin.Log.LogInfo("[HealView] holding the back of " + (ReflectionUtil.Get(o, "playerName") ?? "?")
                             + " (" + PathOf(c.transform) + ")");
                     }
                     return o;
@@ -426,7 +426,7 @@ namespace RepoHudPlus
             nextSrvScan = Time.unscaledTime + (srvBtn != null ? 0.4f : 0.03f);
             try
             {
-                Type pt = R.T("MenuPageServerList");
+                Type pt = ReflectionUtil.GetTypeByName("MenuPageServerList");
                 if (pt == null) { nextSrvScan = Time.unscaledTime + 1f; return; }
                 Component page = FindObjectOfType(pt) as Component;
                 // The copy is destroyed while the page is not shown, so the next visit builds the
@@ -452,7 +452,7 @@ namespace RepoHudPlus
                 List<Transform> found = new List<Transform>();
                 // The copy carries the name set below and is excluded here, so it never counts as
                 // one of the page's buttons. Only active objects are searched.
-                Type mt = R.T("MenuButton");
+                Type mt = ReflectionUtil.GetTypeByName("MenuButton");
                 if (mt != null)
                     foreach (Component c in page.GetComponentsInChildren(mt, false))
                         if (c != null && c.gameObject.name != "RepoHudPlusRefresh") found.Add(c.transform);

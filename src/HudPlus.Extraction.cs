@@ -16,7 +16,7 @@ namespace RepoHudPlus
             counterPreferred = false;
             try
             {
-                var goalType = R.T("GoalUI");
+                var goalType = ReflectionUtil.GetTypeByName("GoalUI");
                 if (goalType != null)
                 {
                     foreach (var o in FindObjectsOfType(goalType))
@@ -77,8 +77,8 @@ namespace RepoHudPlus
                 float haul, goal;
                 try
                 {
-                    haul = R.Float(ep, "haulCurrent", "haul", "currentHaul");
-                    goal = R.Float(ep, "haulGoal", "goal", "extractionHaulGoal");
+                    haul = ReflectionUtil.Float(ep, "haulCurrent", "haul", "currentHaul");
+                    goal = ReflectionUtil.Float(ep, "haulGoal", "goal", "extractionHaulGoal");
                     ReadExtractState(ep, st);
                 }
                 catch (Exception e)
@@ -168,7 +168,7 @@ namespace RepoHudPlus
         // The point's state, logged when it changes.
         static void ReadExtractState(UnityEngine.Object ep, ExtractState st)
         {
-            st.stateObj = R.Get(ep, "currentState", "state");
+            st.stateObj = ReflectionUtil.Get(ep, "currentState", "state");
             st.lastState = st.stateObj != null ? st.stateObj.ToString() : "";
             if (st.lastState == st.loggedState) return;
             st.loggedState = st.lastState;

@@ -18,7 +18,7 @@ namespace RepoHudPlus
             UpdateMapMoney(W, H, s);
             UpdateAmmo(W, H, s);
             // While the local player is dead, the top of the game's list of broken players.
-            specBlockTop = PlayerDown(R.Get(R.T("PlayerAvatar"), "instance")) && FindBrokenList(W, H) ? blkTop : -1f;
+            specBlockTop = PlayerDown(ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PlayerAvatar"), "instance")) && FindBrokenList(W, H) ? blkTop : -1f;
             UpdateSpectator(W, H, s);
             UpdateDeafHeart(W, H, s);
             UpdateEnemyView(W, H, s);

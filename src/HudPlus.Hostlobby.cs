@@ -42,13 +42,13 @@ public partial class HudPlus : MonoBehaviour
         nextHostScan = Time.unscaledTime + (lastSpectating ? 0.25f : 0.5f);
         if (!Plugin.HostEnabled.Value) { RemoveHostTags(); return; }
 
-        var pn = R.T("Photon.Pun.PhotonNetwork") ?? R.T("PhotonNetwork");
-        var room = pn != null ? R.Get(pn, "CurrentRoom") : null;
+        var pn = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
+        var room = pn != null ? ReflectionUtil.Get(pn, "CurrentRoom") : null;
         /// One player is not a room: with fewer than two players there is
         /// no host to tag.
         int online = 0;
         // A count that fails to convert stays 0 and is treated as no room.
-        if (room != null) try { online = Convert.ToInt32(R.Get(room, "PlayerCount")); } catch { }
+        if (room != null) try { online = Convert.ToInt32(ReflectionUtil.Get(room, "PlayerCount")); } catch { }
         if (room == null || online < 2) { RemoveHostTags(); return; }
         var host = FindHostName();
         if (host != lastHostName)
@@ -367,10 +367,10 @@ public partial class HudPlus : MonoBehaviour
         string found = null;
         foreach (var typeName in new[] { "DataDirector", "SteamManager", "NetworkConnect", "GameManager", "NetworkManager", "MenuPageLobby", "MenuPageServerList" })
         {
-            var type = R.T(typeName);
+            var type = ReflectionUtil.GetTypeByName(typeName);
             if (type == null) continue;
-            var inst = R.Get(type, "instance", "Instance");
-            if (!R.Alive(inst)) continue;
+            var inst = ReflectionUtil.Get(type, "instance", "Instance");
+            if (!ReflectionUtil.Alive(inst)) continue;
             foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
             {
                 if (f.FieldType != typeof(string)) continue;
@@ -391,7 +391,7 @@ public partial class HudPlus : MonoBehaviour
             lobbyNameLogged = true;
             Plugin.Log.LogInfo($"[Lobby] room name candidates: {(candidates.Count == 0 ? "(none)" : string.Join(" | ", candidates))} -> {found ?? "none"}");
             foreach (var dumpType in new[] { "DataDirector", "SteamManager", "NetworkConnect" })
-                R.Dump(dumpType, "name", "server", "room", "lobby");
+                ReflectionUtil.Dump(dumpType, "name", "server", "room", "lobby");
         }
         if (found != null) lobbyNameCache = found;
         return found;
@@ -436,7 +436,7 @@ public partial class HudPlus : MonoBehaviour
         fontSource = hostText != null ? hostText : title;
         var a = title != null ? title : hostText;
         if (a == null || a.canvas == null) return null;
-        var page = R.T("MenuPageLobby");
+        var page = ReflectionUtil.GetTypeByName("MenuPageLobby");
         if (page != null)
         {
             // The lookup also checks the text's own object before its parents.
@@ -459,19 +459,19 @@ public partial class HudPlus : MonoBehaviour
         try
         {
             string name = null; int players = -1; int max = 6;
-            var pn = R.T("Photon.Pun.PhotonNetwork") ?? R.T("PhotonNetwork");
-            var room = pn != null ? R.Get(pn, "CurrentRoom") : null;
+            var pn = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
+            var room = pn != null ? ReflectionUtil.Get(pn, "CurrentRoom") : null;
             if (room != null)
             {
-                name = (R.Get(room, "Name") ?? "").ToString().Trim();
-                var n = R.Get(room, "PlayerCount");
+                name = (ReflectionUtil.Get(room, "Name") ?? "").ToString().Trim();
+                var n = ReflectionUtil.Get(room, "PlayerCount");
                 if (n != null) { try { players = Convert.ToInt32(n); } catch { } }
-                var m = R.Get(room, "MaxPlayers");
+                var m = ReflectionUtil.Get(room, "MaxPlayers");
                 // Only 1 to 99 is accepted. Zero or anything else keeps the default of 6.
                 if (m != null) { try { int mx = Convert.ToInt32(m); if (mx > 0 && mx < 100) max = mx; } catch { } }
                 if (!lobbyPropsLogged)
                 {
-                    if (R.Get(room, "CustomProperties") is IDictionary cpP)
+                    if (ReflectionUtil.Get(room, "CustomProperties") is IDictionary cpP)
                     {
                         lobbyPropsLogged = true;
                         var parts = new List<string>();
@@ -481,15 +481,15 @@ public partial class HudPlus : MonoBehaviour
                 }
             }
             // Fallback when the room count is unreadable: the length of the player list.
-            if (players < 0 && pn != null && R.Get(pn, "PlayerList") is Array list) players = list.Length;
+            if (players < 0 && pn != null && ReflectionUtil.Get(pn, "PlayerList") is Array list) players = list.Length;
             // With no count at all, nothing is shown.
             if (players < 0) { HideLobbyInfo(); return; }
             /// The room's own name: the server-name room property, else a
             /// name the game's managers hold. A room id is not shown.
             string roomName = null;
-            if (room != null && R.Get(room, "CustomProperties") is IDictionary cp)
+            if (room != null && ReflectionUtil.Get(room, "CustomProperties") is IDictionary cp)
             {
-                string key = R.Get(R.T("DataDirector"), "SERVER_NAME_PROP_KEY") as string;
+                string key = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("DataDirector"), "SERVER_NAME_PROP_KEY") as string;
                 // "server_name" is used when the game's key constant cannot be read.
                 if (string.IsNullOrEmpty(key)) key = "server_name";
                 if (cp.Contains(key) && cp[key] != null) roomName = cp[key].ToString().Trim();

@@ -192,7 +192,7 @@ namespace RepoHudPlus
         bool DetectLevel()
         {
             // Without a live PlayerAvatar instance it is never a level, whatever RunIsLevel says.
-            if (!R.Alive(R.Get(R.T("PlayerAvatar"), new[] { "instance" }))) return false;
+            if (!ReflectionUtil.Alive(ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PlayerAvatar"), new[] { "instance" }))) return false;
             try
             {
                 if (!runIsLevelSearched)
@@ -200,7 +200,7 @@ namespace RepoHudPlus
                     // The flag is set before the lookup, so a missing or throwing lookup is
                     // attempted only once.
                     runIsLevelSearched = true;
-                    var sf = R.T("SemiFunc");
+                    var sf = ReflectionUtil.GetTypeByName("SemiFunc");
                     runIsLevel = sf?.GetMethod("RunIsLevel",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, Type.EmptyTypes, null);
                     Plugin.Log.LogInfo("[Level] SemiFunc.RunIsLevel " + (runIsLevel != null ? "found" : "NOT found (falling back to the extraction counter)"));
@@ -219,11 +219,11 @@ namespace RepoHudPlus
         {
             try
             {
-                var lgType = R.T("LevelGenerator");
-                var lg = lgType != null ? R.Get(lgType, "Instance", "instance") : null;
+                var lgType = ReflectionUtil.GetTypeByName("LevelGenerator");
+                var lg = lgType != null ? ReflectionUtil.Get(lgType, "Instance", "instance") : null;
                 // Only a live generator with a bool Generated value decides. Anything else counts
                 // as ready.
-                if (R.Alive(lg) && R.Get(lg, "Generated") is bool gen)
+                if (ReflectionUtil.Alive(lg) && ReflectionUtil.Get(lg, "Generated") is bool gen)
                 {
                     if (!levelGenLogged) { levelGenLogged = true; Plugin.Log.LogInfo("[Level] LevelGenerator.Generated found (now " + gen + ")"); }
                     return gen;
@@ -241,7 +241,7 @@ namespace RepoHudPlus
                 if (!runIsShopSearched)
                 {
                     runIsShopSearched = true;
-                    var sf = R.T("SemiFunc");
+                    var sf = ReflectionUtil.GetTypeByName("SemiFunc");
                     runIsShop = sf?.GetMethod("RunIsShop",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, Type.EmptyTypes, null);
                 }
@@ -309,7 +309,7 @@ namespace RepoHudPlus
 
             ScanSpectatedInventory();
 
-            var epType = R.T("ExtractionPoint");
+            var epType = ReflectionUtil.GetTypeByName("ExtractionPoint");
             if (epType != null)
             {
                 extractionPoints = FindObjectsOfType(epType);
@@ -327,16 +327,16 @@ namespace RepoHudPlus
             }
 
             // Runs once per session, as soon as the game's PlayerAvatar type resolves.
-            if (!dumped && R.T("PlayerAvatar") != null)
+            if (!dumped && ReflectionUtil.GetTypeByName("PlayerAvatar") != null)
             {
                 dumped = true;
-                R.Dump("PlayerAvatar", "energy", "stamina", "sprint", "battery", "dead", "disabled", "health", "state", "spectat");
-                R.Dump("PlayerHealth", "energy", "stamina", "sprint", "battery", "dead", "disabled", "health", "state", "spectat");
-                R.Dump("SpectateCamera", "energy", "stamina", "sprint", "battery", "dead", "disabled", "health", "state", "spectat");
-                R.Dump("MenuManager", "menu", "page", "current");
+                ReflectionUtil.Dump("PlayerAvatar", "energy", "stamina", "sprint", "battery", "dead", "disabled", "health", "state", "spectat");
+                ReflectionUtil.Dump("PlayerHealth", "energy", "stamina", "sprint", "battery", "dead", "disabled", "health", "state", "spectat");
+                ReflectionUtil.Dump("SpectateCamera", "energy", "stamina", "sprint", "battery", "dead", "disabled", "health", "state", "spectat");
+                ReflectionUtil.Dump("MenuManager", "menu", "page", "current");
                 try
                 {
-                    var asm = R.T("PlayerAvatar")?.Assembly;
+                    var asm = ReflectionUtil.GetTypeByName("PlayerAvatar")?.Assembly;
                     if (asm != null)
                     {
                         var hits = new List<string>();
@@ -347,17 +347,17 @@ namespace RepoHudPlus
                     }
                 }
                 catch (Exception e) { Plugin.Log.LogWarning("[Dump] gun types failed: " + e.Message); }
-                R.Dump("ItemGun", "bullet", "ammo", "battery", "shoot", "fire", "number", "cooldown", "reload", "charge");
-                R.Dump("ItemBattery", "bullet", "ammo", "battery", "shoot", "fire", "number", "cooldown", "reload", "charge");
-                R.Dump("ItemEquippable", "equip", "owner", "slot", "spot", "player");
-                R.Dump("PhysGrabber", "grab", "instance", "local", "avatar");
-                R.Dump("ItemAttributes", "icon", "item", "name");
-                R.Dump("Item", "icon", "name", "sprite");
-                R.Dump("PlayerAvatar", "photon", "grabber", "view");
-                R.Dump("PhysGrabObject", "grab", "player");
-                R.Dump("Map", "active", "instance");
-                R.Dump("MapToolController", "active", "instance");
-                R.Dump("ItemGun", "state", "reload");
+                ReflectionUtil.Dump("ItemGun", "bullet", "ammo", "battery", "shoot", "fire", "number", "cooldown", "reload", "charge");
+                ReflectionUtil.Dump("ItemBattery", "bullet", "ammo", "battery", "shoot", "fire", "number", "cooldown", "reload", "charge");
+                ReflectionUtil.Dump("ItemEquippable", "equip", "owner", "slot", "spot", "player");
+                ReflectionUtil.Dump("PhysGrabber", "grab", "instance", "local", "avatar");
+                ReflectionUtil.Dump("ItemAttributes", "icon", "item", "name");
+                ReflectionUtil.Dump("Item", "icon", "name", "sprite");
+                ReflectionUtil.Dump("PlayerAvatar", "photon", "grabber", "view");
+                ReflectionUtil.Dump("PhysGrabObject", "grab", "player");
+                ReflectionUtil.Dump("Map", "active", "instance");
+                ReflectionUtil.Dump("MapToolController", "active", "instance");
+                ReflectionUtil.Dump("ItemGun", "state", "reload");
             }
 
             // Fallback own-canvas is live; if a real HUD canvas turned up since, attach to it.
@@ -487,7 +487,7 @@ namespace RepoHudPlus
             string[] seekNames = HudTypeNames;
             for (int i = 0; i < seekNames.Length; i++)
             {
-                var type = R.T(seekNames[i]);
+                var type = ReflectionUtil.GetTypeByName(seekNames[i]);
                 if (type == null || !typeof(Component).IsAssignableFrom(type)) continue; // not a component type
                 var obj = FindObjectOfType(type) as Component;
                 if (obj == null) continue;

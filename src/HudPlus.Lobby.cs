@@ -70,7 +70,7 @@ namespace RepoHudPlus
                 // Once the button exists, the scan runs every 0.3 s to show or hide it. While
                 // searching, it runs every 0.05 s so the button appears soon after the page opens.
                 nextLbScan = now + (lbBtn != null ? 0.3f : 0.05f);
-                Type menuPageEsc = R.T("MenuPageEsc");
+                Type menuPageEsc = ReflectionUtil.GetTypeByName("MenuPageEsc");
                 if (menuPageEsc == null)
                 {
                     // The menu type is not loaded yet, so the next try is in one second.
@@ -103,7 +103,7 @@ namespace RepoHudPlus
                 }
                 if (!LobbyAllowed()) return;
 
-                Type menuButtonType = R.T("MenuButton");
+                Type menuButtonType = ReflectionUtil.GetTypeByName("MenuButton");
                 List<Transform> buttons = new List<Transform>();
                 if (menuButtonType != null)
                 {
@@ -354,8 +354,8 @@ namespace RepoHudPlus
                     lbBusy = false;
                     return;
                 }
-                Type rmT = R.T("RunManager");
-                object rm = R.Get(rmT, "instance");
+                Type rmT = ReflectionUtil.GetTypeByName("RunManager");
+                object rm = ReflectionUtil.Get(rmT, "instance");
                 if (rm == null)
                 {
                     Plugin.Log.LogWarning("[Lobby] RunManager.instance was not found");
@@ -398,7 +398,7 @@ namespace RepoHudPlus
             {
                 foreach (string tn in new[] { "RunManager", "StatsManager" })
                 {
-                    Type t = R.T(tn);
+                    Type t = ReflectionUtil.GetTypeByName(tn);
                     if (t == null) continue;
                     List<string> hits = new List<string>();
                     foreach (MethodInfo md in t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))
@@ -460,8 +460,8 @@ namespace RepoHudPlus
             // ResetProgress is always tried; the stats and save methods below are tried even if it
             // fails.
             did |= InvokeBy(rmT, rm, "ResetProgress");
-            Type smT = R.T("StatsManager");
-            object sm = R.Get(smT, "instance");
+            Type smT = ReflectionUtil.GetTypeByName("StatsManager");
+            object sm = ReflectionUtil.Get(smT, "instance");
             if (smT != null && sm != null)
             {
                 // Only the first method in each list that succeeds is called.
@@ -500,12 +500,12 @@ namespace RepoHudPlus
         {
             try
             {
-                Type t = R.T("MenuPageEsc");
+                Type t = ReflectionUtil.GetTypeByName("MenuPageEsc");
                 UnityEngine.Object pg = t != null ? FindObjectOfType(t) : null;
                 // The page's own continue handler is preferred. PageCloseAll is the fallback when
                 // the page or that method is not there.
                 if (pg != null && InvokeBy(t, pg, "ButtonEventContinue")) return;
-                object mmOb = R.Get(R.T("MenuManager"), "instance");
+                object mmOb = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("MenuManager"), "instance");
                 if (mmOb != null) InvokeBy(mmOb.GetType(), mmOb, "PageCloseAll");
             }
             catch (Exception ex)
@@ -674,7 +674,7 @@ namespace RepoHudPlus
             if (suicideHooked) return;
             // The game assembly is found through PlayerAvatar. Until that type loads, this returns
             // before setting the flag, so a later call can try again.
-            Assembly ga = R.T("PlayerAvatar")?.Assembly;
+            Assembly ga = ReflectionUtil.GetTypeByName("PlayerAvatar")?.Assembly;
             if (ga == null) return;
             suicideHooked = true;
             try

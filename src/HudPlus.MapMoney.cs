@@ -29,12 +29,12 @@ namespace RepoHudPlus
             bool anyType = false;
             foreach (string[] probe in MapProbes)
             {
-                Type t = R.T(probe[0]);
+                Type t = ReflectionUtil.GetTypeByName(probe[0]);
                 if (t == null) continue;
                 anyType = true;
-                object tool = R.Get(t, probe[1]);
-                if (!R.Alive(tool)) continue;
-                if (R.Get(tool, probe[2]) is bool active)
+                object tool = ReflectionUtil.Get(t, probe[1]);
+                if (!ReflectionUtil.Alive(tool)) continue;
+                if (ReflectionUtil.Get(tool, probe[2]) is bool active)
                 {
                     if (!mapProbeLogged) { mapProbeLogged = true; Plugin.Log.LogInfo("[Map] map tool state from " + string.Join(".", probe)); }
                     return active;
@@ -53,9 +53,9 @@ namespace RepoHudPlus
         bool MapIsOpen()
         {
             if (LocalMapToolActive()) return true;
-            Type mapType = R.T("Map");
-            object map = mapType != null ? R.Get(mapType, "Instance", "instance") : null;
-            return R.Alive(map) && R.Get(map, "Active") is bool active && active;
+            Type mapType = ReflectionUtil.GetTypeByName("Map");
+            object map = mapType != null ? ReflectionUtil.Get(mapType, "Instance", "instance") : null;
+            return ReflectionUtil.Alive(map) && ReflectionUtil.Get(map, "Active") is bool active && active;
         }
 
         // The map-money row, bottom left while the map is open: the money still lying in the
@@ -152,7 +152,7 @@ namespace RepoHudPlus
         /// </summary>
         double ReadMapMoney()
         {
-            Type valuableType = R.T("ValuableObject");
+            Type valuableType = ReflectionUtil.GetTypeByName("ValuableObject");
             if (valuableType == null)
             {
                 if (!mmLogged) { mmLogged = true; Plugin.Log.LogInfo("[MapMoney] ValuableObject type not found"); }
@@ -164,10 +164,10 @@ namespace RepoHudPlus
             foreach (UnityEngine.Object found in FindObjectsByType(valuableType, FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             {
                 var valuable = found as Component;
-                if (!R.Alive(valuable)) continue;
+                if (!ReflectionUtil.Alive(valuable)) continue;
                 int id = valuable.GetInstanceID();
                 if (mmCartIds.Contains(id)) continue;
-                float value = R.Float(valuable, "dollarValueCurrent", "dollarValueOverride", "dollarValueOriginal");
+                float value = ReflectionUtil.Float(valuable, "dollarValueCurrent", "dollarValueOverride", "dollarValueOriginal");
                 // A value that cannot be read keeps the last one seen, so the valuable does not
                 // count as lost for that read.
                 if (!float.IsNaN(value)) mmSeen[id] = Math.Max(0d, value);
@@ -196,26 +196,26 @@ namespace RepoHudPlus
         void CartValuables(Type valuableType, HashSet<int> ids)
         {
             ids.Clear();
-            Type cartType = R.T("PhysGrabCart");
+            Type cartType = ReflectionUtil.GetTypeByName("PhysGrabCart");
             if (cartType == null) return;
             foreach (UnityEngine.Object found in FindObjectsByType(cartType, FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             {
                 var cart = found as Component;
                 if (cart == null) continue;
-                foreach (object holder in new[] { cart, R.Get(cart, "physGrabInCart", "inCart", "cartInCart") })
+                foreach (object holder in new[] { cart, ReflectionUtil.Get(cart, "physGrabInCart", "inCart", "cartInCart") })
                 {
-                    if (!R.Alive(holder)) continue;
+                    if (!ReflectionUtil.Alive(holder)) continue;
                     IEnumerable items = null;
                     foreach (string listName in new[] { "itemsInCart", "physGrabObjectsInCart", "inCartObjects", "items", "objectsInCart" })
-                        if ((items = R.Get(holder, listName) as IEnumerable) != null) break;
+                        if ((items = ReflectionUtil.Get(holder, listName) as IEnumerable) != null) break;
                     if (items == null) continue;
                     foreach (object entry in items)
                     {
                         var item = entry as Component;
-                        if (item == null) item = R.Get(entry, "physGrabObject", "item", "obj") as Component;
-                        if (!R.Alive(item)) continue;
+                        if (item == null) item = ReflectionUtil.Get(entry, "physGrabObject", "item", "obj") as Component;
+                        if (!ReflectionUtil.Alive(item)) continue;
                         Component valuable = item.GetComponent(valuableType) ?? item.GetComponentInParent(valuableType);
-                        if (R.Alive(valuable)) ids.Add(valuable.GetInstanceID());
+                        if (ReflectionUtil.Alive(valuable)) ids.Add(valuable.GetInstanceID());
                     }
                     break;
                 }

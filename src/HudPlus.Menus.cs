@@ -23,14 +23,14 @@ namespace RepoHudPlus
             yield return new WaitForSecondsRealtime(1.5f);
             try
             {
-                Type pt = R.T("MenuPageServerList");
+                Type pt = ReflectionUtil.GetTypeByName("MenuPageServerList");
                 Component page = pt != null ? FindObjectOfType(pt) as Component : null;
                 if (page == null)
                 {
                     Plugin.Log.LogInfo("[ServerList] after the refresh (" + PhotonState() + "): the page is closed");
                     yield break;
                 }
-                Type mt = R.T("MenuButton");
+                Type mt = ReflectionUtil.GetTypeByName("MenuButton");
                 List<string> rows = new List<string>();
                 foreach (TMP_Text t in page.GetComponentsInChildren<TMP_Text>(false))
                 {
@@ -58,8 +58,8 @@ namespace RepoHudPlus
         {
             try
             {
-                object mm = R.Get(R.T("MenuManager"), "instance");
-                if (!R.Alive(mm)) return false;
+                object mm = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("MenuManager"), "instance");
+                if (!ReflectionUtil.Alive(mm)) return false;
                 Type mmT = mm.GetType();
                 if (!menuMethodsLogged)
                 {
@@ -78,7 +78,7 @@ namespace RepoHudPlus
                 args[0] = Enum.Parse(ps[0].ParameterType, "ServerList");
                 object opened = open.Invoke(mm, args);
                 // A method that returns the page returns null when it opened none.
-                if (open.ReturnType != typeof(void) && !R.Alive(opened)) return false;
+                if (open.ReturnType != typeof(void) && !ReflectionUtil.Alive(opened)) return false;
                 Plugin.Log.LogInfo("[ServerList] page reopened with " + mmT.Name + ".PageOpen(ServerList)");
                 StartCoroutine(LogServerListLater());
                 return true;
@@ -95,10 +95,10 @@ namespace RepoHudPlus
         {
             try
             {
-                Type t = R.T("Photon.Pun.PhotonNetwork") ?? R.T("PhotonNetwork");
+                Type t = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
                 if (t == null) return "no Photon";
-                return "state " + (R.Get(t, "NetworkClientState") ?? "?") + ", ready " + (R.Get(t, "IsConnectedAndReady") ?? "?")
-                    + ", in lobby " + (R.Get(t, "InLobby") ?? "?") + ", rooms " + (R.Get(t, "CountOfRooms") ?? "?");
+                return "state " + (ReflectionUtil.Get(t, "NetworkClientState") ?? "?") + ", ready " + (ReflectionUtil.Get(t, "IsConnectedAndReady") ?? "?")
+                    + ", in lobby " + (ReflectionUtil.Get(t, "InLobby") ?? "?") + ", rooms " + (ReflectionUtil.Get(t, "CountOfRooms") ?? "?");
             }
             catch (Exception ex)
             {
@@ -185,7 +185,7 @@ namespace RepoHudPlus
             {
                 try
                 {
-                    MethodInfo getKey = R.T("UnityEngine.Input")?.GetMethod("GetKey", new[] { typeof(KeyCode) });
+                    MethodInfo getKey = ReflectionUtil.GetTypeByName("UnityEngine.Input")?.GetMethod("GetKey", new[] { typeof(KeyCode) });
                     if (getKey != null)
                     {
                         if (getKey.Invoke(null, new object[] { left }) is bool l && l) return true;
@@ -199,7 +199,7 @@ namespace RepoHudPlus
             }
             try
             {
-                Type keyboardType = R.T("UnityEngine.InputSystem.Keyboard");
+                Type keyboardType = ReflectionUtil.GetTypeByName("UnityEngine.InputSystem.Keyboard");
                 object keyboard = keyboardType?.GetProperty("current")?.GetValue(null, null);
                 if (keyboard != null)
                 {

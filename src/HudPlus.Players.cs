@@ -41,7 +41,7 @@ namespace RepoHudPlus
             if (!arena) return;
             try
             {
-                Type avT = R.T("PlayerAvatar");
+                Type avT = ReflectionUtil.GetTypeByName("PlayerAvatar");
                 UnityEngine.Object[] avs = avT != null ? FindObjectsOfType(avT) : new UnityEngine.Object[0];
                 if (avs.Length == 0)
                 {
@@ -50,7 +50,7 @@ namespace RepoHudPlus
                 }
                 foreach (UnityEngine.Object o in avs)
                 {
-                    string nm = (R.Get(o, "playerName") as string ?? "").Trim();
+                    string nm = (ReflectionUtil.Get(o, "playerName") as string ?? "").Trim();
                     if (nm.Length > 0) arenaNames[o.GetInstanceID()] = nm;
                     if (!PlayerDown(o)) arenaAliveSeen.Add(o.GetInstanceID());
                 }
@@ -153,7 +153,7 @@ namespace RepoHudPlus
                 {
                     // Set before the lookup, so a missing method is searched for only once.
                     runIsArenaSearched = true;
-                    runIsArena = R.T("SemiFunc")?.GetMethod("RunIsArena",
+                    runIsArena = ReflectionUtil.GetTypeByName("SemiFunc")?.GetMethod("RunIsArena",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, Type.EmptyTypes, null);
                     Plugin.Log.LogInfo("[Rank] SemiFunc.RunIsArena " + (runIsArena != null ? "found" : "NOT found (no arena ranking)"));
                 }
@@ -166,8 +166,8 @@ namespace RepoHudPlus
         // deadSet (or isDead) first; a health of 0 or less when neither exists. Null is not down.
         static bool PlayerDown(object av)
         {
-            if (R.Get(av, "deadSet", "isDead") is bool b) return b;
-            float hp = R.Float(R.Get(av, "playerHealth"), "health");
+            if (ReflectionUtil.Get(av, "deadSet", "isDead") is bool b) return b;
+            float hp = ReflectionUtil.Float(ReflectionUtil.Get(av, "playerHealth"), "health");
             return !float.IsNaN(hp) && hp <= 0f;
         }
 
@@ -199,16 +199,16 @@ namespace RepoHudPlus
             InstallKickHook();
             try
             {
-                Type pn = R.T("Photon.Pun.PhotonNetwork") ?? R.T("PhotonNetwork");
-                object room = pn != null ? R.Get(pn, "CurrentRoom") : null;
+                Type pn = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
+                object room = pn != null ? ReflectionUtil.Get(pn, "CurrentRoom") : null;
                 // Out of a room nobody is remembered: the next room's players are taken as found.
                 if (room == null) { actorNames.Clear(); joinPending.Clear(); return; }
                 var now = new Dictionary<int, string>();
-                if (R.Get(pn, "PlayerList") is Array list)
+                if (ReflectionUtil.Get(pn, "PlayerList") is Array list)
                     foreach (object p in list)
                     {
-                        object an = R.Get(p, "ActorNumber");
-                        if (an != null) now[Convert.ToInt32(an)] = (R.Get(p, "NickName") ?? "").ToString().Trim();
+                        object an = ReflectionUtil.Get(p, "ActorNumber");
+                        if (an != null) now[Convert.ToInt32(an)] = (ReflectionUtil.Get(p, "NickName") ?? "").ToString().Trim();
                     }
                 if (now.Count == 0) return;
 
@@ -257,8 +257,8 @@ namespace RepoHudPlus
         // The room's own name, or a name kept in its properties (the one the server list shows).
         static bool LateJoinRoom(object room)
         {
-            if (LateJoinRe.IsMatch((R.Get(room, "Name") ?? "").ToString())) return true;
-            if (R.Get(room, "CustomProperties") is IDictionary props)
+            if (LateJoinRe.IsMatch((ReflectionUtil.Get(room, "Name") ?? "").ToString())) return true;
+            if (ReflectionUtil.Get(room, "CustomProperties") is IDictionary props)
                 foreach (object v in props.Values)
                     if (v is string sv && LateJoinRe.IsMatch(sv)) return true;
             return false;
@@ -299,7 +299,7 @@ namespace RepoHudPlus
             }
             float lineH = 40f * s, w = 900f * s;
             float x0 = 24f * s, bottom = 0.62f * H;
-            if (notices.Count > 0 && PlayerDown(R.Get(R.T("PlayerAvatar"), "instance")) && FindBrokenList(W, H))
+            if (notices.Count > 0 && PlayerDown(ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PlayerAvatar"), "instance")) && FindBrokenList(W, H))
             {
                 x0 = blkLeft;
                 bottom = blkTop - 6f * s;
@@ -329,7 +329,7 @@ namespace RepoHudPlus
             {
                 nextBlk = Time.unscaledTime + 0.5f;
                 blkHead = null;
-                Type lt = R.T("SpectateList");
+                Type lt = ReflectionUtil.GetTypeByName("SpectateList");
                 var list = lt != null ? FindObjectOfType(lt) as Component : null;
                 if (list != null)
                 {
@@ -347,7 +347,7 @@ namespace RepoHudPlus
         void InstallKickHook()
         {
             if (kickHooked) return;
-            Assembly ga = R.T("PlayerAvatar")?.Assembly;
+            Assembly ga = ReflectionUtil.GetTypeByName("PlayerAvatar")?.Assembly;
             if (ga == null) return;
             kickHooked = true;
             try
@@ -389,8 +389,8 @@ namespace RepoHudPlus
                     if (a == null) continue;
                     if (a is int n) { if (actor < 0) actor = n; continue; }
                     if (a is string str) { if (name == null) name = str.Trim(); continue; }
-                    if (actor < 0 && R.Get(a, "ActorNumber") is int an) actor = an;
-                    if (name == null) name = (R.Get(a, "NickName", "playerName") as string)?.Trim();
+                    if (actor < 0 && ReflectionUtil.Get(a, "ActorNumber") is int an) actor = an;
+                    if (name == null) name = (ReflectionUtil.Get(a, "NickName", "playerName") as string)?.Trim();
                 }
                 if (actor < 0 && string.IsNullOrEmpty(name)) return;
                 lastKickActor = actor;

@@ -9,7 +9,7 @@ namespace RepoHudPlus {
         // --- launch sound: every Sound.Play* is watched for the local player's launch sound ---
         private void InstallLaunchHook() {
             if (fxSoundHooked) return;
-            Type soundType = R.T("Sound");
+            Type soundType = ReflectionUtil.GetTypeByName("Sound");
             // The flag is set only after the type is found, so a failed lookup is retried.
             if (soundType == null) return;   // not loaded yet; retry next pass
             fxSoundHooked = true;
@@ -50,14 +50,14 @@ namespace RepoHudPlus {
             // retried on every call.
             if (now < nextFxTumble && fxLocalTumble != null) return;
             nextFxTumble = now + 1f;
-            Type tumbleType = R.T("PlayerTumble");
+            Type tumbleType = ReflectionUtil.GetTypeByName("PlayerTumble");
             var comp = pa as Component;
             object tumble = null;
             if (tumbleType != null && comp != null) tumble = comp.GetComponentInChildren(tumbleType, true);
-            if (tumble == null) tumble = R.Get(pa, "tumble", "playerTumble");
+            if (tumble == null) tumble = ReflectionUtil.Get(pa, "tumble", "playerTumble");
             fxLocalTumble = tumble;
             // With no tumble, the sound is cleared and the prefix ignores every play.
-            fxLaunchSound = tumble != null ? R.Get(tumble, "tumbleLaunchSound") : null;
+            fxLaunchSound = tumble != null ? ReflectionUtil.Get(tumble, "tumbleLaunchSound") : null;
         }
 
         // --- screen effects: edge vignettes, healing + stun flashes ---
@@ -115,8 +115,8 @@ namespace RepoHudPlus {
 
         // --- the local player's wing/stun state, found by field name ---
         private static object LocalPlayer() {
-            object pa = R.Get(R.T("PlayerAvatar"), "instance");
-            return R.Alive(pa) ? pa : null;
+            object pa = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PlayerAvatar"), "instance");
+            return ReflectionUtil.Alive(pa) ? pa : null;
         }
         private static bool NameHas(string n, params string[] k) {
             // This is a case-insensitive substring match; any one key is enough.
@@ -156,9 +156,9 @@ namespace RepoHudPlus {
             // The order matters: FxFieldOwnerFor takes the first object whose type fits. Entries
             // may be null.
             yield return pa;
-            yield return R.Get(pa, "tumble", "playerTumble");
-            yield return R.Get(R.T("PlayerController"), "instance");
-            yield return R.Get(R.T("PlayerTumble"), "instance");
+            yield return ReflectionUtil.Get(pa, "tumble", "playerTumble");
+            yield return ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PlayerController"), "instance");
+            yield return ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PlayerTumble"), "instance");
         }
         private object FxFieldOwnerFor(FieldInfo f, object pa) {
             foreach (object obj in PlayerFxObjects(pa))
@@ -189,7 +189,7 @@ namespace RepoHudPlus {
         }
         // heal detector: another player's HP went UP while you held them or stood next to them
         private void ScanHealGiven(object pa, float now) {
-            Type paT = R.T("PlayerAvatar");
+            Type paT = ReflectionUtil.GetTypeByName("PlayerAvatar");
             if (paT == null) return;
             var me = pa as Component;
             var target = HealGrabPlayer() as Component;
@@ -197,8 +197,8 @@ namespace RepoHudPlus {
                      FindObjectsInactive.Exclude, FindObjectsSortMode.None)) {
                 var av = o as Component;
                 if (av == null || av == me) continue;
-                object hp = R.Get(av, "playerHealth");
-                float cur = R.Float(hp, "health");
+                object hp = ReflectionUtil.Get(av, "playerHealth");
+                float cur = ReflectionUtil.Float(hp, "health");
                 // An unreadable health is skipped and keeps the last stored value.
                 if (float.IsNaN(cur)) continue;
                 int id = av.GetInstanceID();
@@ -220,11 +220,11 @@ namespace RepoHudPlus {
         private void LogFxFieldsOnce(object pa) {
             if (fxDumped) return;
             fxDumped = true;
-            R.Dump("PlayerTumble", "wing", "tumbl", "stun", "launch");
-            R.Dump("PlayerAvatar", "launch");
-            R.Dump("PlayerAvatar", "wing", "stun");
-            R.Dump("PlayerController", "wing", "stun");
-            R.Dump("ItemGrenade", "stun", "active", "explo", "timer");
+            ReflectionUtil.Dump("PlayerTumble", "wing", "tumbl", "stun", "launch");
+            ReflectionUtil.Dump("PlayerAvatar", "launch");
+            ReflectionUtil.Dump("PlayerAvatar", "wing", "stun");
+            ReflectionUtil.Dump("PlayerController", "wing", "stun");
+            ReflectionUtil.Dump("ItemGrenade", "stun", "active", "explo", "timer");
         }
     }
 }

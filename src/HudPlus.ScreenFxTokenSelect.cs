@@ -24,7 +24,7 @@ namespace RepoHudPlus
         /// </summary>
         private void ScanStunGrenades(float now, float s)
         {
-            Type grenadeType = R.T("ItemGrenade");
+            Type grenadeType = ReflectionUtil.GetTypeByName("ItemGrenade");
             if (grenadeType == null)
             {
                 return;
@@ -56,8 +56,8 @@ namespace RepoHudPlus
                 fxGrenObj[id] = comp.gameObject;
                 // Scans run 0.1 s apart, so a timer that moved by more than 0.001 between two
                 // scans counts as a running fuse even when isActive reads false.
-                float timer = R.Float(comp, new[] { "grenadeTimer" });
-                bool armed = R.Get(comp, new[] { "isActive" }) is bool active && active;
+                float timer = ReflectionUtil.Float(comp, new[] { "grenadeTimer" });
+                bool armed = ReflectionUtil.Get(comp, new[] { "isActive" }) is bool active && active;
                 if (!float.IsNaN(timer) && fxGrenTimer.TryGetValue(id, out float lastTimer) && Mathf.Abs(timer - lastTimer) > 0.001f)
                 {
                     armed = true;
@@ -216,12 +216,12 @@ namespace RepoHudPlus
                 {
                     // Fields are rediscovered only when the player object changes, and only once
                     // that object is alive.
-                    if (fxFieldsOwner != player && R.Alive(player))
+                    if (fxFieldsOwner != player && ReflectionUtil.Alive(player))
                     {
                         LogFxFieldsOnce(player);
                         FindPlayerFxFields(player);
                     }
-                    float hp = R.Float(R.Get(player, new[] { "playerHealth" }), new[] { "health" });
+                    float hp = ReflectionUtil.Float(ReflectionUtil.Get(player, new[] { "playerHealth" }), new[] { "health" });
                     // fxPrevHp is NaN after any reset, so the first reading sets a baseline
                     // without firing damage or heal.
                     if (!float.IsNaN(hp))
@@ -272,7 +272,7 @@ namespace RepoHudPlus
                     // it.
                     if (Plugin.WingsVignetteEnabled.Value)
                     {
-                        if (R.Get(player, new[] { "upgradeTumbleWingsVisualsActive" }) is bool visualsActive && visualsActive)
+                        if (ReflectionUtil.Get(player, new[] { "upgradeTumbleWingsVisualsActive" }) is bool visualsActive && visualsActive)
                         {
                             wingsOn = true;
                             wingsWhy = "upgradeTumbleWingsVisualsActive";
@@ -303,8 +303,8 @@ namespace RepoHudPlus
                         }
                         if (wingsOn)
                         {
-                            object tumble = R.Get(player, new[] { "tumble", "playerTumble" });
-                            if (tumble != null && R.Get(tumble, new[] { "isTumbling", "tumbling" }) is bool tumbling && !tumbling)
+                            object tumble = ReflectionUtil.Get(player, new[] { "tumble", "playerTumble" });
+                            if (tumble != null && ReflectionUtil.Get(tumble, new[] { "isTumbling", "tumbling" }) is bool tumbling && !tumbling)
                             {
                                 wingsOn = false;
                             }
@@ -315,7 +315,7 @@ namespace RepoHudPlus
                         if (!wingsOn && now - fxLaunchAt < 4f)
                         {
                             bool launchActive = true;
-                            if (fxLocalTumble != null && R.Get(fxLocalTumble, new[] { "isTumbling" }) is bool localTumbling && !localTumbling)
+                            if (fxLocalTumble != null && ReflectionUtil.Get(fxLocalTumble, new[] { "isTumbling" }) is bool localTumbling && !localTumbling)
                             {
                                 launchActive = !(now - fxLaunchAt > 0.6f);
                             }
@@ -329,8 +329,8 @@ namespace RepoHudPlus
                         {
                             fxLogs++;
                             Plugin.Log.LogInfo("[ScreenFx] tumble wings " + (wingsOn ? "on (" + wingsWhy + ")" : "off")
-                                + " | timer=" + R.Float(player, new[] { "upgradeTumbleWingsVisualsTimer" }).ToString()
-                                + " pink=" + R.Get(player, new[] { "upgradeTumbleWingsVisualsPink" })?.ToString());
+                                + " | timer=" + ReflectionUtil.Float(player, new[] { "upgradeTumbleWingsVisualsTimer" }).ToString()
+                                + " pink=" + ReflectionUtil.Get(player, new[] { "upgradeTumbleWingsVisualsPink" })?.ToString());
                         }
                     }
                     // This is stored even when wings are disabled, which leaves it false so the
@@ -536,7 +536,7 @@ namespace RepoHudPlus
             {
                 try
                 {
-                    MethodInfo getKey = R.T("UnityEngine.Input")?.GetMethod("GetKey", new[] { typeof(KeyCode) });
+                    MethodInfo getKey = ReflectionUtil.GetTypeByName("UnityEngine.Input")?.GetMethod("GetKey", new[] { typeof(KeyCode) });
                     if (getKey != null)
                     {
                         if (getKey.Invoke(null, new object[] { KeyCode.LeftAlt }) is bool left && left)
@@ -556,7 +556,7 @@ namespace RepoHudPlus
             }
             try
             {
-                Type keyboardType = R.T("UnityEngine.InputSystem.Keyboard");
+                Type keyboardType = ReflectionUtil.GetTypeByName("UnityEngine.InputSystem.Keyboard");
                 object keyboard = keyboardType?.GetProperty("current")?.GetValue(null, null);
                 if (keyboard != null)
                 {
@@ -582,7 +582,7 @@ namespace RepoHudPlus
             {
                 try
                 {
-                    PropertyInfo scrollProp = R.T("UnityEngine.Input")?.GetProperty("mouseScrollDelta");
+                    PropertyInfo scrollProp = ReflectionUtil.GetTypeByName("UnityEngine.Input")?.GetProperty("mouseScrollDelta");
                     if (scrollProp != null && scrollProp.GetValue(null, null) is Vector2 scroll && Mathf.Abs(scroll.y) > 0.01f)
                     {
                         // Any scroll beyond the dead zone counts as a single step, whatever its
@@ -597,7 +597,7 @@ namespace RepoHudPlus
             }
             try
             {
-                Type mouseType = R.T("UnityEngine.InputSystem.Mouse");
+                Type mouseType = ReflectionUtil.GetTypeByName("UnityEngine.InputSystem.Mouse");
                 object mouse = mouseType?.GetProperty("current")?.GetValue(null, null);
                 object scrollCtl = mouse != null ? mouseType.GetProperty("scroll")?.GetValue(mouse, null) : null;
                 object yCtl = scrollCtl?.GetType().GetProperty("y")?.GetValue(scrollCtl, null);
@@ -628,7 +628,7 @@ namespace RepoHudPlus
             try
             {
                 InstallTokenHooks();
-                Type tokenType = R.T("CosmeticTokenUIElement");
+                Type tokenType = ReflectionUtil.GetTypeByName("CosmeticTokenUIElement");
                 // An open menu also resets the Alt hold, so a hold begun in a menu cannot toggle
                 // selection afterwards.
                 if (tokenType == null || IsMenuOpen())
@@ -660,7 +660,7 @@ namespace RepoHudPlus
                 Transform canvasTf = hudCanvas != null ? hudCanvas.transform : null;
                 Func<Component, float> yOf = c =>
                 {
-                    Transform t = R.Get(c, new[] { "jumpTransform" }) as Transform ?? c.transform;
+                    Transform t = ReflectionUtil.Get(c, new[] { "jumpTransform" }) as Transform ?? c.transform;
                     if (canvasTf == null)
                     {
                         return t.position.y;
@@ -758,7 +758,7 @@ namespace RepoHudPlus
                     return;
                 }
 
-                Transform jump = R.Get(tokSel, new[] { "jumpTransform" }) as Transform ?? ((Component)tokSel).transform;
+                Transform jump = ReflectionUtil.Get(tokSel, new[] { "jumpTransform" }) as Transform ?? ((Component)tokSel).transform;
                 RectTransform graphic = jump.Find("Graphic") as RectTransform ?? jump as RectTransform;
                 if (graphic == null || root == null)
                 {
@@ -829,7 +829,7 @@ namespace RepoHudPlus
                 float shakeY = (Mathf.PerlinNoise(0.7f, noiseT) - 0.5f) * 2f * size * 0.07f * hit;
                 tokArrow.anchoredPosition = new Vector2(arrowX - root.rect.xMin + shakeX, (topL.y + bottomL.y) / 2f - root.rect.yMax + shakeY);
                 tokPulse += Time.unscaledDeltaTime;
-                tokArrowImg.color = Color.Lerp(RarityColor(R.Get(tokSel, new[] { "rarity" })?.ToString()), Color.white, 0.45f * hit);
+                tokArrowImg.color = Color.Lerp(RarityColor(ReflectionUtil.Get(tokSel, new[] { "rarity" })?.ToString()), Color.white, 0.45f * hit);
 
                 // Logs only the first three placements.
                 if (tokRectLogs++ < 3)

@@ -17,8 +17,8 @@ namespace RepoHudPlus
         {
             // "Big screen" = MenuManager has an open page, OR the cursor has been freed (Esc and other screens
             // like the shop do this without setting MenuManager, and Esc can flip Locked<->None a few times first).
-            object mgr = R.Get(R.T("MenuManager"), "instance");
-            bool page = R.Alive(mgr) && R.Alive(R.Get(mgr, "currentMenuPage"));
+            object mgr = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("MenuManager"), "instance");
+            bool page = ReflectionUtil.Alive(mgr) && ReflectionUtil.Alive(ReflectionUtil.Get(mgr, "currentMenuPage"));
             if (Cursor.lockState == CursorLockMode.Locked) seenLocked = true;
             bool free = seenLocked && Cursor.lockState != CursorLockMode.Locked;
             bool open = page || free;
@@ -41,7 +41,7 @@ namespace RepoHudPlus
                 // Null results are cached too, so a missing method costs one lookup. After that
                 // the m != null test returns false.
                 if (!semiCache.TryGetValue(method, out m))
-                    semiCache[method] = m = R.T("SemiFunc")?.GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                    semiCache[method] = m = ReflectionUtil.GetTypeByName("SemiFunc")?.GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 // A non-bool return, or an exception from the game method, also gives false.
                 return m != null && m.Invoke(null, null) is bool b && b;
             }
@@ -237,8 +237,8 @@ namespace RepoHudPlus
             if (!shopTypesSearched)
             {
                 shopTypesSearched = true;
-                shopMgrType = R.T("ShopManager");
-                itemAttrType = R.T("ItemAttributes");
+                shopMgrType = ReflectionUtil.GetTypeByName("ShopManager");
+                itemAttrType = ReflectionUtil.GetTypeByName("ItemAttributes");
                 Plugin.Log.LogInfo("[Shop] ShopManager " + (shopMgrType != null ? "found" : "NOT found")
                     + ", ItemAttributes " + (itemAttrType != null ? "found" : "NOT found"));
                 // Lists of ItemAttributes anywhere on the manager; their names tell which ones mean "cart".
@@ -250,12 +250,12 @@ namespace RepoHudPlus
                             found.Add(f);
                 shopListFields = found.ToArray();
                 Plugin.Log.LogInfo("[Shop] ShopManager item lists: " + string.Join(", ", found.ConvertAll(f => f.Name)));
-                R.Dump("ShopManager", "cost", "total", "shopping", "cart", "list", "money", "currency");
+                ReflectionUtil.Dump("ShopManager", "cost", "total", "shopping", "cart", "list", "money", "currency");
             }
-            var sm = shopMgrType != null ? R.Get(shopMgrType, "instance", "Instance") : null;
+            var sm = shopMgrType != null ? ReflectionUtil.Get(shopMgrType, "instance", "Instance") : null;
             // Null means no cart list is known. An empty list means cart lists exist but hold
             // nothing.
-            if (!R.Alive(sm) || shopListFields == null) return null;
+            if (!ReflectionUtil.Alive(sm) || shopListFields == null) return null;
             var res = new List<Component>();
             bool anyMatch = false;
             var sig = new System.Text.StringBuilder();
@@ -293,26 +293,26 @@ namespace RepoHudPlus
                 if (!shopDumped)
                 {
                     shopDumped = true;      // one dump, at the first shop visit this session
-                    R.Dump("ShopManager", "cost", "total", "cart", "money", "currency", "amount");
-                    R.Dump("PhysGrabCart", "total", "haul", "value", "cost", "item");
+                    ReflectionUtil.Dump("ShopManager", "cost", "total", "cart", "money", "currency", "amount");
+                    ReflectionUtil.Dump("PhysGrabCart", "total", "haul", "value", "cost", "item");
                 }
-                var sm = R.Get(R.T("ShopManager"), "instance", "Instance");
-                if (R.Alive(sm))
+                var sm = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("ShopManager"), "instance", "Instance");
+                if (ReflectionUtil.Alive(sm))
                     foreach (var f in new[] { "totalCost", "cartTotal", "totalCartCost", "cartCost", "totalPrice", "cost" })
                     {
-                        float v = R.Float(sm, f);
+                        float v = ReflectionUtil.Float(sm, f);
                         // A ShopManager value of zero still counts as found and stops the cart
                         // fallback, while cart fields must be positive.
                         if (!float.IsNaN(v)) { outv.Add(v); outv.Add(v * 1000.0); src = "ShopManager." + f; break; }
                     }
                 if (outv.Count == 0)
                 {
-                    var cartType = R.T("PhysGrabCart");
+                    var cartType = ReflectionUtil.GetTypeByName("PhysGrabCart");
                     if (cartType != null)
                         foreach (var o in FindObjectsByType(cartType, FindObjectsInactive.Exclude, FindObjectsSortMode.None))
                             foreach (var f in new[] { "itemsCost", "totalCost", "cartTotal", "haulCurrent", "currentHaul", "totalValue", "cost" })
                             {
-                                float v = R.Float(o, f);
+                                float v = ReflectionUtil.Float(o, f);
                                 if (!float.IsNaN(v) && v > 0f) { outv.Add(v); outv.Add(v * 1000.0); src = "PhysGrabCart." + f; break; }
                             }
                 }
@@ -521,12 +521,12 @@ namespace RepoHudPlus
         {
             try
             {
-                var pn = R.T("Photon.Pun.PhotonNetwork") ?? R.T("PhotonNetwork");
+                var pn = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
                 if (pn == null) return null;
-                var master = R.Get(pn, "MasterClient");
-                string nick = master != null ? (R.Get(master, "NickName") ?? "").ToString() : "";
-                if (nick.Length == 0 && R.Get(pn, "IsMasterClient") is bool b && b)
-                    nick = (R.Get(pn, "NickName") ?? "").ToString();
+                var master = ReflectionUtil.Get(pn, "MasterClient");
+                string nick = master != null ? (ReflectionUtil.Get(master, "NickName") ?? "").ToString() : "";
+                if (nick.Length == 0 && ReflectionUtil.Get(pn, "IsMasterClient") is bool b && b)
+                    nick = (ReflectionUtil.Get(pn, "NickName") ?? "").ToString();
                 // Empty when no name is found. Null means PhotonNetwork is missing or the read
                 // threw.
                 return nick.Trim();
@@ -540,11 +540,11 @@ namespace RepoHudPlus
             var outlist = new List<string>();
             try
             {
-                var pn = R.T("Photon.Pun.PhotonNetwork") ?? R.T("PhotonNetwork");
-                if (pn != null && R.Get(pn, "PlayerList") is Array arr)
+                var pn = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
+                if (pn != null && ReflectionUtil.Get(pn, "PlayerList") is Array arr)
                     foreach (var pl in arr)
                     {
-                        string n = (R.Get(pl, "NickName") ?? "").ToString().Trim();
+                        string n = (ReflectionUtil.Get(pl, "NickName") ?? "").ToString().Trim();
                         if (n.Length > 0 && !outlist.Contains(n)) outlist.Add(n);
                     }
             }

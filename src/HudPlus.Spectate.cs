@@ -23,9 +23,9 @@ namespace RepoHudPlus
             try
             {
                 Behaviour cb = cam as Behaviour;
-                object me = R.Get(R.T("PlayerAvatar"), "instance");
-                spec = cb != null && cb.isActiveAndEnabled && R.Alive(me)
-                    && R.Get(me, "deadSet", "isDead") is bool dead && dead;
+                object me = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PlayerAvatar"), "instance");
+                spec = cb != null && cb.isActiveAndEnabled && ReflectionUtil.Alive(me)
+                    && ReflectionUtil.Get(me, "deadSet", "isDead") is bool dead && dead;
             }
             catch (Exception e)
             {
@@ -60,7 +60,7 @@ namespace RepoHudPlus
                 if (!upgSearched)
                 {
                     upgSearched = true;
-                    statsType = R.T("StatsManager");
+                    statsType = ReflectionUtil.GetTypeByName("StatsManager");
                     List<FieldInfo> list = new List<FieldInfo>();
                     if (statsType != null)
                         foreach (FieldInfo fi in statsType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
@@ -71,9 +71,9 @@ namespace RepoHudPlus
                     Plugin.Log.LogInfo("[Upgrades] " + upgFields.Length + " upgrade tables"
                         + (statsType != null ? " on " + statsType.Name : " (StatsManager not found)"));
                 }
-                object stats = R.Get(statsType, "instance");
-                string id = R.Get(player, "playerId")?.ToString();
-                if (R.Alive(stats) && !string.IsNullOrEmpty(id) && upgFields.Length > 0)
+                object stats = ReflectionUtil.Get(statsType, "instance");
+                string id = ReflectionUtil.Get(player, "playerId")?.ToString();
+                if (ReflectionUtil.Alive(stats) && !string.IsNullOrEmpty(id) && upgFields.Length > 0)
                 {
                     StringBuilder sb = new StringBuilder(Loc.Upgrades());
                     int lines = 0;
@@ -98,7 +98,7 @@ namespace RepoHudPlus
             if (upgCache != upgLast)
             {
                 upgLast = upgCache;
-                Plugin.Log.LogInfo("[Upgrades] " + (R.Get(player, "playerName") ?? "?") + ": "
+                Plugin.Log.LogInfo("[Upgrades] " + (ReflectionUtil.Get(player, "playerName") ?? "?") + ": "
                     + (upgCache != null ? upgCache.Replace("\n", " | ") : "none"));
             }
             return upgCache;

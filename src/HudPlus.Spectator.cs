@@ -11,14 +11,14 @@ namespace RepoHudPlus
     {
         private void UpdateSpectator(float W, float H, float s)
         {
-            object camObj = R.Get(R.T("SpectateCamera"), "instance");
+            object camObj = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("SpectateCamera"), "instance");
             object target = null;
 
             bool spectating = camObj != null && IsSpectating(camObj);
             if (spectating)
             {
-                target = R.Get(camObj, "player");
-                if (!R.Alive(target)) target = null;
+                target = ReflectionUtil.Get(camObj, "player");
+                if (!ReflectionUtil.Alive(target)) target = null;
             }
 
             bool tracking = target != null;
@@ -34,11 +34,11 @@ namespace RepoHudPlus
 
             // Head mode: the spectate camera's state name contains "Head".
             bool headMode = false;
-            if (spectating && R.Alive(camObj))
+            if (spectating && ReflectionUtil.Alive(camObj))
             {
                 // A missing state reads as "", which leaves head mode off; the log line fires only
                 // when the state changes.
-                string st = (R.Get(camObj, "currentState") ?? "").ToString();
+                string st = (ReflectionUtil.Get(camObj, "currentState") ?? "").ToString();
                 headMode = st.IndexOf("Head", StringComparison.OrdinalIgnoreCase) >= 0;
                 if (st != lastSpecState)
                 {
@@ -51,18 +51,18 @@ namespace RepoHudPlus
             float curEnergy = float.NaN, maxEnergy = float.NaN, battery = float.NaN;
             if (tracking)
             {
-                object hp = R.Get(target, "playerHealth");
-                curHealth = R.Float(hp, "health");
-                maxHealth = R.Float(hp, "maxHealth");
-                curEnergy = R.Float(target, "energyCurrent", "EnergyCurrent", "energy", "stamina");
-                maxEnergy = R.Float(target, "energyStart", "EnergyStart", "maxEnergy", "maxStamina");
-                battery = R.Float(target, "batteryPercent", "flashlightBattery");
+                object hp = ReflectionUtil.Get(target, "playerHealth");
+                curHealth = ReflectionUtil.Float(hp, "health");
+                maxHealth = ReflectionUtil.Float(hp, "maxHealth");
+                curEnergy = ReflectionUtil.Float(target, "energyCurrent", "EnergyCurrent", "energy", "stamina");
+                maxEnergy = ReflectionUtil.Float(target, "energyStart", "EnergyStart", "maxEnergy", "maxStamina");
+                battery = ReflectionUtil.Float(target, "batteryPercent", "flashlightBattery");
             }
             else if (healing)
             {
-                object hp = R.Get(healSpec, "playerHealth");
-                curHealth = R.Float(hp, "health");
-                maxHealth = R.Float(hp, "maxHealth");
+                object hp = ReflectionUtil.Get(healSpec, "playerHealth");
+                curHealth = ReflectionUtil.Float(hp, "health");
+                maxHealth = ReflectionUtil.Float(hp, "maxHealth");
             }
             else ResetHpState();
 
@@ -244,7 +244,7 @@ namespace RepoHudPlus
                 int tid = tobj != null ? tobj.GetInstanceID() : 0;
                 // A changed instance ID or a destroyed stored object means a different player or a
                 // reloaded level. The slots are cleared and a rescan is flagged.
-                if (tid != invPlayerId || !R.Alive(invPlayerObj)) // new player/run
+                if (tid != invPlayerId || !ReflectionUtil.Alive(invPlayerObj)) // new player/run
                 {
                     invPlayerId = tid;
                     invPlayerObj = target;
@@ -270,7 +270,7 @@ namespace RepoHudPlus
 
         private static void AddCands(List<HeadField> list, string label, object owner, string only)
         {
-            if (!R.Alive(owner)) return;
+            if (!ReflectionUtil.Alive(owner)) return;
             // The walk goes up the base types and stops at the first UnityEngine type, so engine
             // component fields are never scanned. DeclaredOnly keeps inherited fields from being
             // listed twice.
@@ -306,22 +306,22 @@ namespace RepoHudPlus
             headMaxSrc = null;
             string only = "";
 
-            object avatar = R.Get(R.T("PlayerAvatar"), "instance");
+            object avatar = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PlayerAvatar"), "instance");
             object head = null;
-            if (R.Alive(avatar))
+            if (ReflectionUtil.Alive(avatar))
             {
-                head = R.Get(avatar, "playerDeathHead");
-                if (!R.Alive(head))
+                head = ReflectionUtil.Get(avatar, "playerDeathHead");
+                if (!ReflectionUtil.Alive(head))
                 {
-                    Type ht = R.T("PlayerDeathHead");
+                    Type ht = ReflectionUtil.GetTypeByName("PlayerDeathHead");
                     if (ht != null)
                         foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(ht))
                         {
-                            object pa = R.Get(o, "playerAvatar");
+                            object pa = ReflectionUtil.Get(o, "playerAvatar");
                             // The first head found is kept as a fallback. A head whose
                             // playerAvatar equals the local avatar replaces it, and if several
                             // match, the last one wins.
-                            if (head == null || (R.Alive(pa) && pa.Equals(avatar))) head = o;
+                            if (head == null || (ReflectionUtil.Alive(pa) && pa.Equals(avatar))) head = o;
                         }
                 }
             }
@@ -387,7 +387,7 @@ namespace RepoHudPlus
             max = float.NaN;
             // Discovery reruns when there is no source or its owner was destroyed, at most once
             // per second.
-            if (headSrc == null || !R.Alive(headSrc.owner))
+            if (headSrc == null || !ReflectionUtil.Alive(headSrc.owner))
             {
                 if (Time.unscaledTime < nextHeadDiscover) return float.NaN;
                 nextHeadDiscover = Time.unscaledTime + 1f;
@@ -716,17 +716,17 @@ namespace RepoHudPlus
 
         private static void AddIds(List<int> ids, object avatar)
         {
-            if (!R.Alive(avatar)) return;
-            object pv = R.Get(avatar, "photonView");
-            if (R.Alive(pv))
+            if (!ReflectionUtil.Alive(avatar)) return;
+            object pv = ReflectionUtil.Get(avatar, "photonView");
+            if (ReflectionUtil.Alive(pv))
             {
-                ids.Add(ToInt(R.Get(pv, "ViewID"), int.MinValue));
-                ids.Add(ToInt(R.Get(pv, "OwnerActorNr"), int.MinValue));
-                ids.Add(ToInt(R.Get(R.Get(pv, "Owner"), "ActorNumber"), int.MinValue));
+                ids.Add(ToInt(ReflectionUtil.Get(pv, "ViewID"), int.MinValue));
+                ids.Add(ToInt(ReflectionUtil.Get(pv, "OwnerActorNr"), int.MinValue));
+                ids.Add(ToInt(ReflectionUtil.Get(ReflectionUtil.Get(pv, "Owner"), "ActorNumber"), int.MinValue));
             }
-            object pg = R.Get(avatar, "physGrabber");
-            object gv = R.Alive(pg) ? R.Get(pg, "photonView") : null;
-            if (R.Alive(gv)) ids.Add(ToInt(R.Get(gv, "ViewID"), int.MinValue));
+            object pg = ReflectionUtil.Get(avatar, "physGrabber");
+            object gv = ReflectionUtil.Alive(pg) ? ReflectionUtil.Get(pg, "photonView") : null;
+            if (ReflectionUtil.Alive(gv)) ids.Add(ToInt(ReflectionUtil.Get(gv, "ViewID"), int.MinValue));
             // int.MinValue marks any id that could not be read; such entries are dropped here,
             // while duplicates are kept.
             ids.RemoveAll(v => v == int.MinValue);

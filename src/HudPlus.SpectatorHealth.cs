@@ -37,29 +37,29 @@ namespace RepoHudPlus
         void ItemLook(Component eq, out Sprite sprite, out string name)
         {
             sprite = null; name = null;
-            var attrType = R.T("ItemAttributes");
+            var attrType = ReflectionUtil.GetTypeByName("ItemAttributes");
             Component attrs = null;
             if (attrType != null)
                 attrs = eq.GetComponent(attrType) ?? eq.GetComponentInParent(attrType)
                         ?? eq.GetComponentInChildren(attrType);
-            var item = attrs != null ? R.Get(attrs, "item") : null;
+            var item = attrs != null ? ReflectionUtil.Get(attrs, "item") : null;
             sprite = FirstSprite(attrs) ?? FirstSprite(item);
-            name = (R.Get(item, "itemName") ?? R.Get(attrs, "itemName"))?.ToString();
+            name = (ReflectionUtil.Get(item, "itemName") ?? ReflectionUtil.Get(attrs, "itemName"))?.ToString();
             if (string.IsNullOrEmpty(name))
                 name = eq.gameObject.name.Replace("(Clone)", "").Replace("Item ", "").Trim();
         }
 
         void ScanSpectatedInventory()
         {
-            if (!invScanWanted || !R.Alive(invPlayerObj)) return;
+            if (!invScanWanted || !ReflectionUtil.Alive(invPlayerObj)) return;
             try
             {
-                var castType = R.T("ItemEquippable");
+                var castType = ReflectionUtil.GetTypeByName("ItemEquippable");
                 if (castType == null) return;
                 var ids = new List<int>();
                 AddIds(ids, invPlayerObj);
                 var myIds = new HashSet<int>();
-                var paType = R.T("PlayerAvatar");
+                var paType = ReflectionUtil.GetTypeByName("PlayerAvatar");
                 if (paType != null)
                     foreach (var pa in FindObjectsOfType(paType))
                     {
@@ -81,10 +81,10 @@ namespace RepoHudPlus
                     var eq = o as Component;
                     if (eq == null) continue;
                     bool equipped = false;
-                    if (R.Get(eq, "isEquipped") is bool b) equipped = b;
+                    if (ReflectionUtil.Get(eq, "isEquipped") is bool b) equipped = b;
                     if (!equipped) continue;
-                    int slot = ToInt(R.Get(eq, "inventorySpotIndex"), -1);
-                    int owner = ToInt(R.Get(eq, "ownerPlayerId"), int.MinValue);
+                    int slot = ToInt(ReflectionUtil.Get(eq, "inventorySpotIndex"), -1);
+                    int owner = ToInt(ReflectionUtil.Get(eq, "ownerPlayerId"), int.MinValue);
                     // Mine = owner id matches; as a fallback, the equip's own
                     // latestOwner avatar being the spectated player.
                     string how = null;
@@ -93,9 +93,9 @@ namespace RepoHudPlus
                     if (ids.Contains(owner)) how = "ownerPlayerId";
                     else if (!myIds.Contains(owner))
                     {
-                        var lo = R.Get(eq, "latestOwner");
-                        var la = R.Alive(lo) ? R.Get(lo, "playerAvatar") : null;
-                        if (R.Alive(la) && la.Equals(invPlayerObj)) how = "latestOwner";
+                        var lo = ReflectionUtil.Get(eq, "latestOwner");
+                        var la = ReflectionUtil.Alive(lo) ? ReflectionUtil.Get(lo, "playerAvatar") : null;
+                        if (ReflectionUtil.Alive(la) && la.Equals(invPlayerObj)) how = "latestOwner";
                     }
                     if (verbose)
                         log.Add(eq.gameObject.name + " slot=" + slot + " owner=" + owner
@@ -109,7 +109,7 @@ namespace RepoHudPlus
                 if (verbose)
                 {
                     invLogs++;
-                    Plugin.Log.LogInfo("[SpecInv] watching " + R.Get(invPlayerObj, "playerName")
+                    Plugin.Log.LogInfo("[SpecInv] watching " + ReflectionUtil.Get(invPlayerObj, "playerName")
                         + " ids=[" + string.Join(",", ids) + "] equipped items: "
                         + (log.Count > 0 ? string.Join(" | ", log) : "none"));
                 }
@@ -542,7 +542,7 @@ namespace RepoHudPlus
             try
             {
                 string forced = Plugin.CosWorldType.Value;
-                var asm = R.T("PlayerAvatar")?.Assembly;
+                var asm = ReflectionUtil.GetTypeByName("PlayerAvatar")?.Assembly;
                 // When the game assembly is not loaded yet, the searched flag is cleared so a
                 // later call retries. Any other failure leaves it set and the search is not
                 // repeated.
@@ -582,7 +582,7 @@ namespace RepoHudPlus
                 {
                     Plugin.Log.LogInfo("[Cosmetics] using type " + cosType.Name
                         + " (set Token Show/WorldType to change)");
-                    R.Dump(cosType.Name, "rarity", "health", "hp", "durab", "found", "open", "state", "tier", "max");
+                    ReflectionUtil.Dump(cosType.Name, "rarity", "health", "hp", "durab", "found", "open", "state", "tier", "max");
                 }
                 else Plugin.Log.LogWarning("[Cosmetics] no cosmetic box type found: set Token Show/WorldType from the list above .");
             }
@@ -593,7 +593,7 @@ namespace RepoHudPlus
         static float FirstNumber(object obj, string[] names)
         {
             // Names are tried in order, and the first one that yields a number is returned.
-            foreach (var n in names) { float v = R.Float(obj, n); if (!float.IsNaN(v)) return v; }
+            foreach (var n in names) { float v = ReflectionUtil.Float(obj, n); if (!float.IsNaN(v)) return v; }
             return float.NaN;
         }
 
@@ -617,12 +617,12 @@ namespace RepoHudPlus
         void ReadBoxHealth(object o, out float hp, out float mx, out string src)
         {
             hp = float.NaN; mx = float.NaN; src = "none";
-            object ch = R.Get(o, "health");
+            object ch = ReflectionUtil.Get(o, "health");
             // A plain numeric health field is used directly. Any other non-null value is treated
             // as a health object and searched by name lists.
             if (ch is float || ch is int || ch is double)
             {
-                hp = R.Float(o, "health");
+                hp = ReflectionUtil.Float(o, "health");
                 src = "health";
             }
             else if (ch != null)
@@ -633,7 +633,7 @@ namespace RepoHudPlus
                     cosHealthDumped = true;
                     Plugin.Log.LogInfo("[Cosmetics] health object type " + ch.GetType().Name
                         + " | values: " + DescribeValues(ch));
-                    R.Dump(ch.GetType().Name, "health", "max", "hp", "current", "amount",
+                    ReflectionUtil.Dump(ch.GetType().Name, "health", "max", "hp", "current", "amount",
                            "damage", "hit", "break", "dead", "value");
                 }
                 hp = FirstNumber(ch, HpCurNames);
@@ -643,7 +643,7 @@ namespace RepoHudPlus
             if (float.IsNaN(hp))
             {
                 // fall back to healthAmountTarget
-                float tgt = R.Float(o, "healthAmountTarget");
+                float tgt = ReflectionUtil.Float(o, "healthAmountTarget");
                 // A target of 1 or less is taken as a 0..1 fraction, so max becomes 1. Above that,
                 // max stays unknown.
                 if (!float.IsNaN(tgt)) { hp = tgt; mx = tgt <= 1.0001f ? 1f : float.NaN; src = "healthAmountTarget"; }

@@ -18,7 +18,7 @@ namespace RepoHudPlus
         {
             // Install only once; the static prefix reaches this object through tokInst.
             if (tokHooked) return;
-            Type machineType = R.T("CosmeticShopMachine");
+            Type machineType = ReflectionUtil.GetTypeByName("CosmeticShopMachine");
             // tokHooked stays false when the type is missing, so a later call tries again.
             if (machineType == null) return;
             tokHooked = true;
@@ -87,8 +87,8 @@ namespace RepoHudPlus
             tokPrepLogs++;
             // Nothing selected, or the selected object is gone: no list is touched and the game
             // makes its own choice.
-            if (!tokActive || tokSel == null || !R.Alive(tokSel)) { if (log) Plugin.Log.LogInfo("[TokenSelect] " + from + ": nothing selected, the game decides"); return; }
-            object rarityValue = R.Get(tokSel, "rarity");
+            if (!tokActive || tokSel == null || !ReflectionUtil.Alive(tokSel)) { if (log) Plugin.Log.LogInfo("[TokenSelect] " + from + ": nothing selected, the game decides"); return; }
+            object rarityValue = ReflectionUtil.Get(tokSel, "rarity");
             string rarity = rarityValue == null ? null : rarityValue.ToString();
             // tokSel must be a Component; otherwise the cast throws and the prefix logs the
             // failure.
@@ -96,13 +96,13 @@ namespace RepoHudPlus
             System.Text.StringBuilder sb = new System.Text.StringBuilder("[TokenSelect] " + from + ": selected " + rarity);
 
             // The list the machine shows. Right before that, so it stays after all the game's own changes.
-            System.Type uiType = R.T("CosmeticTokenUI");
+            System.Type uiType = ReflectionUtil.GetTypeByName("CosmeticTokenUI");
             // FindObjectOfType only finds active objects, so with the token UI hidden the tower
             // list is left alone.
             UnityEngine.Object ui = uiType != null ? UnityEngine.Object.FindObjectOfType(uiType) : null;
             if (ui != null)
             {
-                System.Collections.IList towerList = R.Get(ui, "tokenObjects") as System.Collections.IList;
+                System.Collections.IList towerList = ReflectionUtil.Get(ui, "tokenObjects") as System.Collections.IList;
                 if (towerList != null)
                 {
                     int count = towerList.Count;
@@ -127,7 +127,7 @@ namespace RepoHudPlus
             try
             {
                 int selIndex = -1;
-                object indexValue = R.Get(tokSel, "index");
+                object indexValue = ReflectionUtil.Get(tokSel, "index");
                 // A boxed value that is not exactly an int leaves selIndex at -1, which falls back
                 // to the search from the end.
                 if (indexValue is int) selIndex = (int)indexValue;
@@ -136,11 +136,11 @@ namespace RepoHudPlus
                 // made stay.
                 foreach (string systemName in systems)
                 {
-                    System.Type systemType = R.T(systemName);
+                    System.Type systemType = ReflectionUtil.GetTypeByName(systemName);
                     if (systemType == null) continue;
                     // The machine is the hooked instance itself; the other systems are reached
                     // through a static member named "instance".
-                    object target = systemName == "CosmeticShopMachine" ? (object)machine : R.Get(systemType, "instance");
+                    object target = systemName == "CosmeticShopMachine" ? (object)machine : ReflectionUtil.Get(systemType, "instance");
                     // With no such member, the token UI found above stands in.
                     if (target == null && systemName == "CosmeticTokenUI") target = ui;
                     if (target == null) continue;

@@ -90,7 +90,7 @@ namespace RepoHudPlus
         {
             // Tries the namespaced type first, then the bare name; if neither resolves, the
             // coroutine ends without logging.
-            Type t = R.T("Photon.Pun.PhotonNetwork") ?? R.T("PhotonNetwork");
+            Type t = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
             if (t == null) yield break;
 
             // Only parameterless overloads are matched; either method may come back null and is
@@ -104,8 +104,8 @@ namespace RepoHudPlus
 
             // The `as bool? == true` form turns a missing property or a non-bool value into false
             // instead of throwing.
-            bool connected = R.Get(t, "IsConnectedAndReady") as bool? == true;
-            bool inLobby = R.Get(t, "InLobby") as bool? == true;
+            bool connected = ReflectionUtil.Get(t, "IsConnectedAndReady") as bool? == true;
+            bool inLobby = ReflectionUtil.Get(t, "InLobby") as bool? == true;
             // Logged before the connection check so the Photon state is recorded even when nothing
             // is sent.
             Plugin.Log.LogInfo("[ServerList] no method to refresh on the page: asking the lobby again (" + PhotonState() + ")");

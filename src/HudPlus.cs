@@ -488,15 +488,15 @@ namespace RepoHudPlus
 
     private double ReadBudget()
     {
-      Type statsManagerType = R.T("StatsManager");
-      object stats = statsManagerType != null ? R.Get(statsManagerType, new[] { "instance", "Instance" }) : null;
-      if (!R.Alive(stats)) return -1d;
+      Type statsManagerType = ReflectionUtil.GetTypeByName("StatsManager");
+      object stats = statsManagerType != null ? ReflectionUtil.Get(statsManagerType, new[] { "instance", "Instance" }) : null;
+      if (!ReflectionUtil.Alive(stats)) return -1d;
       if (!bgDumped)
       {
         bgDumped = true;
-        R.Dump("StatsManager", new[] { "run", "currency", "money" });
+        ReflectionUtil.Dump("StatsManager", new[] { "run", "currency", "money" });
       }
-      var runStats = R.Get(stats, new[] { "runStats" }) as IDictionary;
+      var runStats = ReflectionUtil.Get(stats, new[] { "runStats" }) as IDictionary;
       if (runStats != null && runStats.Contains("currency"))
       {
         try
@@ -686,7 +686,7 @@ namespace RepoHudPlus
       // and the list order is unspecified.
       nextCvScan = Time.unscaledTime + 2f;
       cvCarts.Clear();
-      Type cartType = R.T("PhysGrabCart");
+      Type cartType = ReflectionUtil.GetTypeByName("PhysGrabCart");
       if (cartType == null) return;
       foreach (UnityEngine.Object found in FindObjectsByType(cartType, FindObjectsInactive.Exclude, FindObjectsSortMode.None))
       {
@@ -698,8 +698,8 @@ namespace RepoHudPlus
       {
         cvLogged = true;
         Plugin.Log.LogInfo("[CartValue] carts in the level: " + cvCarts.Count.ToString());
-        R.Dump("PhysGrabCart", new[] { "haul", "item", "object", "value", "inCart" });
-        R.Dump("PhysGrabInCart", new[] { "item", "object", "value", "inCart" });
+        ReflectionUtil.Dump("PhysGrabCart", new[] { "haul", "item", "object", "value", "inCart" });
+        ReflectionUtil.Dump("PhysGrabInCart", new[] { "item", "object", "value", "inCart" });
       }
     }
 
@@ -720,7 +720,7 @@ namespace RepoHudPlus
         }
         // The haul field is preferred. When it reads as NaN, the valuables inside the cart are
         // summed instead.
-        float haul = R.Float(cart, new[] { "haulCurrent", "haul", "cartValue", "currentHaul" });
+        float haul = ReflectionUtil.Float(cart, new[] { "haulCurrent", "haul", "cartValue", "currentHaul" });
         if (!float.IsNaN(haul))
         {
           total += haul;
@@ -756,13 +756,13 @@ namespace RepoHudPlus
       double total = 0d;
       bool foundList = false;
       // Two places are searched for item lists: the cart itself, then its in-cart helper object.
-      var holders = new object[] { cart, R.Get(cart, new[] { "physGrabInCart", "inCart", "cartInCart" }) };
+      var holders = new object[] { cart, ReflectionUtil.Get(cart, new[] { "physGrabInCart", "inCart", "cartInCart" }) };
       foreach (object holder in holders)
       {
-        if (!R.Alive(holder)) continue;
+        if (!ReflectionUtil.Alive(holder)) continue;
         foreach (string listName in new[] { "itemsInCart", "physGrabObjectsInCart", "inCartObjects", "items", "objectsInCart" })
         {
-          var items = R.Get(holder, new[] { listName }) as IEnumerable;
+          var items = ReflectionUtil.Get(holder, new[] { listName }) as IEnumerable;
           if (items == null) continue;
           foundList = true;
           foreach (object entry in items)
@@ -770,14 +770,14 @@ namespace RepoHudPlus
             var item = entry as Component;
             // List entries may be wrappers, so the item component is looked up on the entry when
             // it is not a component itself.
-            if (item == null) item = R.Get(entry, new[] { "physGrabObject", "item", "obj" }) as Component;
+            if (item == null) item = ReflectionUtil.Get(entry, new[] { "physGrabObject", "item", "obj" }) as Component;
             if (item == null) continue;
-            Type valuableType = R.T("ValuableObject");
+            Type valuableType = ReflectionUtil.GetTypeByName("ValuableObject");
             Component valuable = valuableType != null
               ? (item.GetComponent(valuableType) ?? item.GetComponentInParent(valuableType))
               : null;
-            if (!R.Alive(valuable)) continue;
-            float value = R.Float(valuable, new[] { "dollarValueCurrent", "dollarValueOverride", "dollarValueOriginal" });
+            if (!ReflectionUtil.Alive(valuable)) continue;
+            float value = ReflectionUtil.Float(valuable, new[] { "dollarValueCurrent", "dollarValueOverride", "dollarValueOriginal" });
             // Only positive, non-NaN values are added. The field order prefers the current value
             // over the override and the original.
             if (!float.IsNaN(value) && value > 0f) total += value;

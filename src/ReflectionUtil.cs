@@ -1,4 +1,3 @@
-global using R = RepoHudPlus.ReflectionUtil;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -18,8 +17,6 @@ internal static class ReflectionUtil
 
     private static readonly Dictionary<string, Type> typeCache = new();
     private static readonly Dictionary<(Type, string), MemberInfo> memberCache = new();
-
-    public static Type T(string name) => GetTypeByName(name);
 
     public static Type GetTypeByName(string name)
     {
