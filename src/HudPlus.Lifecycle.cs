@@ -165,9 +165,9 @@ namespace RepoHudPlus
             }
         }
 
-        static Color C(int r, int g, int b)
+        static Color ColorFromRgb255(int r, int g, int b)
         {
-            // Maps 0–255 channels to 0–1. For example, C(255, 51, 0) gives (1, 0.2, 0).
+            // Maps 0–255 channels to 0–1. For example, ColorFromRgb255(255, 51, 0) gives (1, 0.2, 0).
             return new Color(r / 255f, g / 255f, b / 255f);
         }
 
