@@ -136,8 +136,8 @@ namespace RepoHudPlus
             if (tk.phase != 0) return;
             float frac = Mathf.Clamp01(hp / Mathf.Max(1f, tk.maxHp));
             // A 0.0005 dead band keeps rounding noise from triggering the hit or heal flash.
-            if (frac < tk.lastFrac - 0.0005f) tk.hitUntil = Time.unscaledTime + 0.6f;
-            else if (frac > tk.lastFrac + 0.0005f) tk.healUntil = Time.unscaledTime + 0.7f;
+            if (frac < tk.lastFrac - 0.0005f) tk.hitUntil = Time.unscaledTime + TokHitTime;
+            else if (frac > tk.lastFrac + 0.0005f) tk.healUntil = Time.unscaledTime + TokHealTime;
             tk.lastFrac = frac;
             tk.hp = hp;
             if (hp <= 0f) BreakToken(tk);

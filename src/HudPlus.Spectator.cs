@@ -132,12 +132,12 @@ namespace RepoHudPlus
                 if (upgLineH <= 0f)
                 {
                     upgText.fontSize = 40f; // measure the font's real line height once
-                    float bm = upgText.GetPreferredValues("A").y;
+                    float h1 = upgText.GetPreferredValues("A").y;
                     // The line advance is found as a multiple of font size: (height of three lines
                     // − height of one) / 2 / 40. For example, heights 150 and 50 give 50 / 40 =
                     // 1.25. Results outside 0.5–3 fall back to 1.25. This runs only while upgLineH
                     // ≤ 0, and it leaves upgText at size 40.
-                    float spacing = (upgText.GetPreferredValues("A\nA\nA").y - bm) / 2f / 40f;
+                    float spacing = (upgText.GetPreferredValues("A\nA\nA").y - h1) / 2f / 40f;
                     upgLineH = spacing > 0.5f && spacing < 3f ? spacing : 1.25f;
                 }
                 // The first line of specUpg is the name row, so only the lines after it count as
@@ -676,7 +676,7 @@ namespace RepoHudPlus
 
         private void BuildInventoryWidget(RectTransform parent)
         {
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < InvSlots; i++)
             {
                 InvSlot sl = new InvSlot();
                 sl.rt = NewRt("InvSlot" + (i + 1), parent);     // slot box moves and sizes as one
@@ -700,7 +700,7 @@ namespace RepoHudPlus
         /// </summary>
         private void ClearInventory()
         {
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < InvSlots; i++)
             {
                 invSprites[i] = null;
                 invNames[i] = null;

@@ -54,28 +54,28 @@ namespace RepoHudPlus
             if (!invScanWanted || !ReflectionUtil.Alive(invPlayerObj)) return;
             try
             {
-                var castType = ReflectionUtil.GetTypeByName("ItemEquippable");
-                if (castType == null) return;
+                var eqType = ReflectionUtil.GetTypeByName("ItemEquippable");
+                if (eqType == null) return;
                 var ids = new List<int>();
                 AddIds(ids, invPlayerObj);
-                var myIds = new HashSet<int>();
+                var claimed = new HashSet<int>();
                 var paType = ReflectionUtil.GetTypeByName("PlayerAvatar");
                 if (paType != null)
                     foreach (var pa in FindObjectsOfType(paType))
                     {
                         var l = new List<int>();
                         AddIds(l, pa);
-                        foreach (var x in l) myIds.Add(x);
+                        foreach (var x in l) claimed.Add(x);
                     }
 
-                var sprites = new Sprite[3];
-                var names = new string[3];
-                var filled = new bool[3];
+                var sprites = new Sprite[InvSlots];
+                var names = new string[InvSlots];
+                var filled = new bool[InvSlots];
                 // Scan details are logged for at most 30 scans. Failures share the same counter.
                 bool verbose = invLogs < 30;
                 var log = verbose ? new List<string>() : null;
                 // Inactive items are included so equipped items hidden on the player still count.
-                var all = FindObjectsByType(castType, FindObjectsInactive.Include, FindObjectsSortMode.None);
+                var all = FindObjectsByType(eqType, FindObjectsInactive.Include, FindObjectsSortMode.None);
                 foreach (var o in all)
                 {
                     var eq = o as Component;
@@ -91,7 +91,7 @@ namespace RepoHudPlus
                     // An owner id that belongs to some other avatar is never overridden by
                     // latestOwner. The fallback runs only for ids no current avatar claims.
                     if (ids.Contains(owner)) how = "ownerPlayerId";
-                    else if (!myIds.Contains(owner))
+                    else if (!claimed.Contains(owner))
                     {
                         var lo = ReflectionUtil.Get(eq, "latestOwner");
                         var la = ReflectionUtil.Alive(lo) ? ReflectionUtil.Get(lo, "playerAvatar") : null;
@@ -115,7 +115,7 @@ namespace RepoHudPlus
                 }
                 // Results are copied only after the whole scan succeeds, so an exception keeps the
                 // previous slot contents instead of a half-filled set.
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < InvSlots; i++)
                 {
                     invSprites[i] = sprites[i];
                     invNames[i] = names[i];
@@ -151,7 +151,7 @@ namespace RepoHudPlus
             // Layout is redone only when W + H changes. Changes to s alone do not trigger it.
             bool relayout = !Mathf.Approximately(invLayoutW, W + H);
             if (relayout) invLayoutW = W + H;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < InvSlots; i++)
             {
                 var u = invUi[i];
                 if (relayout)
@@ -298,17 +298,17 @@ namespace RepoHudPlus
         {
             // An unknown or non-positive max is treated as full, so colour and art stay at the top
             // band.
-            float bestF = (!float.IsNaN(maxHp) && maxHp > 0f) ? Mathf.Clamp01(hp / maxHp) : 1f;
+            float frac = (!float.IsNaN(maxHp) && maxHp > 0f) ? Mathf.Clamp01(hp / maxHp) : 1f;
             // The broken look applies while alive at 1 hp or less, or at 2% or less. For example,
             // 2 of 100 gives 0.02 and counts.
-            bool thresh = hp > 0f && (hp <= 1f || bestF <= 0.02f);
+            bool thresh = hp > 0f && (hp <= 1f || frac <= 0.02f);
 
             // Animation state machine.
             bool fresh = float.IsNaN(hpPrev) || playerId != hpPlayerId;
             if (fresh)
             {
                 hpPlayerId = playerId;
-                hpFrac = bestF;
+                hpFrac = frac;
                 hpFracVel = 0f;
                 hpNum = hp;
                 hpNumVel = 0f;
@@ -348,7 +348,7 @@ namespace RepoHudPlus
             {
                 hpDead = false;
                 deathT = -1f;
-                hpFrac = bestF;             // jump straight up on revive
+                hpFrac = frac;              // jump straight up on revive
                 hpNum = hp;
                 breakAmt = 0f;
                 breakVel = 0f;
@@ -356,11 +356,11 @@ namespace RepoHudPlus
                 hpShownInt = int.MinValue;
             }
             // start (or restart) the heal blink on every genuine gain.
-            if (!fresh && !hpDead && hp > hpPrev + 0.01f) hpHealLeft = 0.6f;
+            if (!fresh && !hpDead && hp > hpPrev + 0.01f) hpHealLeft = HpHealTime;
             hpPrev = hp;
 
             // Both values settle the same frame they change (no springs).
-            hpFrac = bestF; hpFracVel = 0f;
+            hpFrac = frac; hpFracVel = 0f;
             hpNum = hp; hpNumVel = 0f;
             hpHealLeft = Mathf.MoveTowards(hpHealLeft, 0f, dt);
 
@@ -423,7 +423,7 @@ namespace RepoHudPlus
             Color fill = Color.Lerp(HpColor(hpFrac), HpHit, hitFlash);
             // 'Healing fill': any gain blinks the text and icon for a moment.
             bool healBlink = hpHealLeft > 0f && !hpDead
-                             && (int)((0.6f - hpHealLeft) / 0.1f) % 2 == 0;
+                             && (int)((HpHealTime - hpHealLeft) / 0.1f) % 2 == 0;
             if (healBlink) fill = HpHealFill;
             int art;
             // The small epsilons absorb float error at the band edges. Exactly 70% falls in band 1
@@ -670,14 +670,14 @@ namespace RepoHudPlus
         List<MonoBehaviour> BoxScripts(Component box)
         {
             var primary = new List<MonoBehaviour>();
-            var comp = cosType != null ? cosType.Assembly : null;
+            var asm = cosType != null ? cosType.Assembly : null;
             // Both searches include the box's own GameObject and inactive objects, so duplicates
             // are skipped in the second pass. When cosType is unknown, scripts from every assembly
             // are kept.
             foreach (var s in box.GetComponentsInParent<MonoBehaviour>(true))
-                if (s != null && (comp == null || s.GetType().Assembly == comp)) primary.Add(s);
+                if (s != null && (asm == null || s.GetType().Assembly == asm)) primary.Add(s);
             foreach (var s in box.GetComponentsInChildren<MonoBehaviour>(true))
-                if (s != null && !primary.Contains(s) && (comp == null || s.GetType().Assembly == comp)) primary.Add(s);
+                if (s != null && !primary.Contains(s) && (asm == null || s.GetType().Assembly == asm)) primary.Add(s);
             return primary;
         }
 
