@@ -312,7 +312,7 @@ namespace RepoHudPlus
                         // For 4 s after a launch the glow stays on. If the local tumble reports
                         // not tumbling, it stays on only for the first 0.6 s. So at 1 s after
                         // launch on the ground it is off, and at 1 s still tumbling it is on.
-                        if (!wingsOn && now - fxLaunchAt < 4f)
+                        if (!wingsOn && now - fxLaunchAt < FxLaunchHold)
                         {
                             bool launchActive = true;
                             if (fxLocalTumble != null && ReflectionUtil.Get(fxLocalTumble, new[] { "isTumbling" }) is bool localTumbling && !localTumbling)
@@ -401,7 +401,7 @@ namespace RepoHudPlus
 
             // The glow takes 0.25 s to fade in and 0.45 s to fade out. Its pulse then swings
             // between 0.45 and 0.55 of that level.
-            fxWingA = Mathf.MoveTowards(fxWingA, fxWingOn ? 1f : 0f, dt / (fxWingOn ? 0.25f : 0.45f));
+            fxWingA = Mathf.MoveTowards(fxWingA, fxWingOn ? 1f : 0f, dt / (fxWingOn ? FxWingIn : FxWingOut));
             SetFx(fxWing, FxBlue, fxWingA * (0.5f + 0.05f * Mathf.Sin(now * 2.6f)));
 
             float healDuration = Mathf.Max(0.5f, Plugin.HealVignetteDuration.Value);
@@ -418,13 +418,13 @@ namespace RepoHudPlus
                 // quarter of the peak.
                 float fade = Mathf.Max(1f, Plugin.StunFlashDuration.Value);
                 float since = now - fxFlashAt;
-                if (since < 0.3f)
+                if (since < FxFlashHold)
                 {
                     flashAlpha = fxFlashPeak;
                 }
-                else if (since < 0.3f + fade)
+                else if (since < FxFlashHold + fade)
                 {
-                    float left = 1f - (since - 0.3f) / fade;
+                    float left = 1f - (since - FxFlashHold) / fade;
                     flashAlpha = fxFlashPeak * left * left;
                 }
             }
@@ -681,7 +681,7 @@ namespace RepoHudPlus
                     }
                     // Alt must be held 2 s to toggle. altDone makes one hold toggle only once
                     // until Alt is released.
-                    if (!altDone && now - altHeldSince >= 2f)
+                    if (!altDone && now - altHeldSince >= TokAltHold)
                     {
                         altDone = true;
                         tokActive = !tokActive;

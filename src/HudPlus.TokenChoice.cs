@@ -140,7 +140,7 @@ namespace RepoHudPlus
                     if (systemType == null) continue;
                     // The machine is the hooked instance itself; the other systems are reached
                     // through a static member named "instance".
-                    object target = systemName == "CosmeticShopMachine" ? (object)machine : ReflectionUtil.Get(systemType, "instance");
+                    object target = systemName == "CosmeticShopMachine" ? machine : ReflectionUtil.Get(systemType, "instance");
                     // With no such member, the token UI found above stands in.
                     if (target == null && systemName == "CosmeticTokenUI") target = ui;
                     if (target == null) continue;

@@ -28,11 +28,11 @@ namespace RepoHudPlus {
             float dia = 54 * s;
             // MakeCoin fills TokDiam of its sprite, so a rect of dia / TokDiam shows a coin dia
             // across.
-            float tScale = dia / TokDiam;
-            // mid is the spacing between tokens in a row and midStep the spacing between rows. At
-            // s = 1: dia 54, mid 68, midStep 94.
-            float mid = dia + 14 * s, midStep = dia + 40 * s;
-            // This is the x of slot 0; later slots step left by mid.
+            float rectSize = dia / TokDiam;
+            // gap is the spacing between tokens in a row and rowGap the spacing between rows. At
+            // s = 1: dia 54, gap 68, rowGap 94.
+            float gap = dia + 14 * s, rowGap = dia + 40 * s;
+            // This is the x of slot 0; later slots step left by gap.
             float tx = W - 40 * s - dia / 2 + Plugin.CosOffsetX.Value * s;
             // one row per player, stacked downwards
             float ty = 430 * s + dia / 2 + 26 * s + Plugin.CosOffsetY.Value * s;
@@ -41,7 +41,7 @@ namespace RepoHudPlus {
                 var tr = tokRows[r];
                 // ri only advances for rows that still hold tokens, so an emptied row leaves no
                 // gap.
-                float ry = ty + ri * midStep;
+                float ry = ty + ri * rowGap;
                 if (!tr.yPlaced) { tr.y = ry; tr.yPlaced = true; }
                 else tr.y = Mathf.Lerp(tr.y, ry, 1 - Mathf.Exp(-12 * dt));
                 int ti = 0;
@@ -65,12 +65,12 @@ namespace RepoHudPlus {
                     tk.slide = Mathf.SmoothDamp(tk.slide, on ? 1 : 0, ref tk.slideV, SlideTime, float.PositiveInfinity, dt);
                     // This snaps the SmoothDamp tail to zero so the token really deactivates.
                     if (!on && tk.slide < 0.002f) { tk.slide = 0; tk.slideV = 0; }
-                    float x = tx - ti * mid;
+                    float x = tx - ti * gap;
                     if (!tk.placed) { tk.curX = x; tk.curY = tr.y; tk.placed = true; }
                     else { tk.curX = Mathf.Lerp(tk.curX, x, 1 - Mathf.Exp(-14 * dt)); tk.curY = tr.y; }
                     // A token keeps its slot while shattering (0.8 s) or while its check shows.
                     // After that, the tokens to its left ease in to close the gap.
-                    if (tk.phase == 2 ? now - tk.phaseStart < 0.8f
+                    if (tk.phase == 2 ? now - tk.phaseStart < TokShatterTime
                         : tk.phase != 3 || now - tk.phaseStart < TokCheckTime) ti++;
 
                     bool vis = tk.slide > 0f;
@@ -78,17 +78,17 @@ namespace RepoHudPlus {
                     if (vis) {
                         float h = tk.hitUntil - now;
                         // The hit flash fades linearly over the last 0.6 s before hitUntil.
-                        float flash = h > 0 ? Mathf.Clamp01(h / 0.6f) : 0;
+                        float flash = h > 0 ? Mathf.Clamp01(h / TokHitTime) : 0;
                         float cross = tk.phase == 0 && now - tk.crossStart < TokCrossTime
-                            ? Mathf.Clamp01(1f - (now - tk.crossStart) / 0.93500006f) : 0;
+                            ? Mathf.Clamp01(1f - (now - tk.crossStart) / (TokCrossTime * 0.85f)) : 0;
                         float emph = Mathf.Max(flash, cross);   // one shared shake for flash + cross
                         float sx = Mathf.Sin(now * 75f) * 10f * s * emph;
                         float sy = Mathf.Sin(now * 97f + 1.3f) * 7f * s * emph;
                         // A hidden token is pushed right past the screen edge. Farther slots are
                         // pushed farther so the whole row clears it. At s = 1, slot 2, slide 0: 54
                         // + 120 + 136 = 310.
-                        float spill = (1 - tk.slide) * (dia + 120 * s + ti * mid);
-                        tk.rt.sizeDelta = new Vector2(tScale, tScale);
+                        float spill = (1 - tk.slide) * (dia + 120 * s + ti * gap);
+                        tk.rt.sizeDelta = new Vector2(rectSize, rectSize);
                         // The row y grows downwards, so it is negated here.
                         tk.rt.anchoredPosition = new Vector2(tk.curX + spill + sx, -(tk.curY + sy));
                         tk.rt.localEulerAngles = new Vector3(0, 0, Mathf.Sin(now * 62f + NoticeSlide) * 7f * emph);
@@ -102,7 +102,7 @@ namespace RepoHudPlus {
                         else if (tk.phase == 0) {
                             float hl = tk.healUntil - now;
                             if (hl > 0) {
-                                float f = Mathf.Clamp01(hl / 0.7f);
+                                float f = Mathf.Clamp01(hl / TokHealTime);
                                 coin = Color.Lerp(Color.white, TokLightGreen, 0.85f * f);
                                 coin.a = Mathf.Lerp(1f, Blink(now, 4f, 0.35f), f);
                             } else if (tk.inExtraction) {
@@ -110,24 +110,24 @@ namespace RepoHudPlus {
                             }
                         }
                         // ---- centre marker: a cross on a fresh hit, a check on a check token ----
-                        float cu = 0, cscale = 1;
+                        float markF = 0, cscale = 1;
                         Sprite markSprite = null;
                         if (tk.phase == 3) {   // check token: the check IS the centre marker
                             float ce = now - tk.phaseStart;
-                            markSprite = checkSprite; cu = 1f; cscale = EaseOutBack(ce / TokPreBreak);
+                            markSprite = checkSprite; markF = 1f; cscale = EaseOutBack(ce / TokPreBreak);
                         } else if (tk.phase == 0 && now - tk.crossStart < TokCrossTime) {
                             float ce = now - tk.crossStart;
                             markSprite = crossSprite;
                             cscale = EaseOutBack(ce / TokSelHitTime);
-                            cu = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((ce - 0.75f) / 0.35f));
+                            markF = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((ce - 0.75f) / 0.35f));
                         }
                         // While a marker shows, the coin is dimmed towards grey by up to 45%.
-                        if (markSprite != null) coin = Color.Lerp(coin, new Color(0.6f, 0.6f, 0.6f, coin.a), 0.45f * cu);
+                        if (markSprite != null) coin = Color.Lerp(coin, new Color(0.6f, 0.6f, 0.6f, coin.a), 0.45f * markF);
                         bool showMark = markSprite != null && tk.mark != null;
                         if (tk.markRt != null && tk.markRt.gameObject.activeSelf != showMark) tk.markRt.gameObject.SetActive(showMark);
                         if (showMark) {
                             if (tk.mark.sprite != markSprite) tk.mark.sprite = markSprite;
-                            tk.mark.color = new Color(1, 1, 1, cu);
+                            tk.mark.color = new Color(1, 1, 1, markF);
                             tk.markRt.sizeDelta = new Vector2(dia * 0.82f, dia * 0.82f);
                             // EaseOutBack overshoots to about 1.1 before settling at 1, so the
                             // marker pops in.
@@ -155,8 +155,7 @@ namespace RepoHudPlus {
                             if (warnVis) {
                                 // The triangle is red at a quarter or less and yellow up to half.
                                 // The red one sways faster.
-                                Sprite want = frac <= 0.25f ? triRedSprite : triYellowSprite;
-                                tk.tri.sprite = want;
+                                tk.tri.sprite = frac <= 0.25f ? triRedSprite : triYellowSprite;
                                 float wh = dia * 0.52f, wsway = Mathf.Sin(now * (frac <= 0.25f ? 9f : 5f)) * 2f * s;
                                 tk.warnRt.sizeDelta = new Vector2(wh, wh);
                                 tk.warnRt.localScale = Vector3.one * tk.warn;
@@ -167,7 +166,7 @@ namespace RepoHudPlus {
                             if (tk.warnRt.gameObject.activeSelf) tk.warnRt.gameObject.SetActive(false);
                             // p runs from 0 to 1 over the same 0.8 s after which the removal pass
                             // destroys the token.
-                            float p = Mathf.Clamp01((now - tk.phaseStart) / 0.8f);
+                            float p = Mathf.Clamp01((now - tk.phaseStart) / TokShatterTime);
                             float e = EaseOut(p), fade = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((p - CvUpTime) / 0.45f));
                             for (int k = 0; k < tk.pieceRt.Length; k++) {
                                 Vector2 d = TokenData.PieceDir[tk.rarity][k];
@@ -191,7 +190,7 @@ namespace RepoHudPlus {
                 var tr = tokRows[r];
                 for (int i = tr.list.Count - 1; i >= 0; i--) {
                     var tk = tr.list[i];
-                    if (tk.phase == 2 && Time.unscaledTime - tk.phaseStart >= 0.8f) {
+                    if (tk.phase == 2 && Time.unscaledTime - tk.phaseStart >= TokShatterTime) {
                         DestroyToken(tk); tr.list.RemoveAt(i);
                     } else if (tk.phase == 3 && Time.unscaledTime - tk.phaseStart >= TokCheckTime && tk.slide <= 0.002f) {
                         DestroyToken(tk); tr.list.RemoveAt(i);
@@ -206,8 +205,7 @@ namespace RepoHudPlus {
         private void BuildTokenUi(Token tk) {
             // The sprites for this rarity must exist before they are assigned below.
             EnsureTokenSprites(tk.rarity);
-            string tag = "Token" + tk.id;
-            tk.rt = NewRt(tag, tokRoot);
+            tk.rt = NewRt("Token" + tk.id, tokRoot);
             tk.rt.pivot = new Vector2(0.5f, 0.5f);
 
             tk.coinRt = NewRt("Coin", tk.rt);
