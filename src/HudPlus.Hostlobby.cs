@@ -126,7 +126,7 @@ public partial class HudPlus : MonoBehaviour
                     nl.lobbyRow = PathOf(t.transform).IndexOf("Player Listed Lobby", StringComparison.OrdinalIgnoreCase) >= 0;
                 }
 
-                bool sep = false;
+                bool sep = SideHostTag;
                 if (sep != nl.separate)
                 {
                     nl.separate = sep;
@@ -260,26 +260,26 @@ public partial class HudPlus : MonoBehaviour
         foreach (var kv in nameLabels)
         {
             var nl = kv.Value;
-            hostSide.TryGetValue(kv.Key, out var tmp);
+            hostSide.TryGetValue(kv.Key, out var side);
             if (!(nl.isHost && nl.separate && nl.t != null && nl.t.gameObject.activeInHierarchy && lobbyNow))
             {
-                if (tmp != null && tmp.gameObject.activeSelf) tmp.gameObject.SetActive(false);
+                if (side != null && side.gameObject.activeSelf) side.gameObject.SetActive(false);
                 continue;
             }
             var parent = nl.t.transform.parent as RectTransform;
             if (parent == null) continue;
-            if (tmp == null) { tmp = NewHostSideLabel(nl.t, parent); hostSide[kv.Key] = tmp; }
-            if (!tmp.gameObject.activeSelf) tmp.gameObject.SetActive(true);
+            if (side == null) { side = NewHostSideLabel(nl.t, parent); hostSide[kv.Key] = side; }
+            if (!side.gameObject.activeSelf) side.gameObject.SetActive(true);
             var marker = "[" + HostWord + "]";
-            if (tmp.text != marker) tmp.text = marker;
+            if (side.text != marker) side.text = marker;
             // The marker is 1.3 times the row's font size, and its rect is 14 by 1.6 font sizes. A
             // 20-point row gives 26 points and a 364 by 41.6 rect. Both are written only when the
             // size moves by more than 0.01.
             float fs = nl.t.fontSize * 1.3f;
-            if (Mathf.Abs(tmp.fontSize - fs) > 0.01f)
+            if (Mathf.Abs(side.fontSize - fs) > 0.01f)
             {
-                tmp.fontSize = fs;
-                tmp.rectTransform.sizeDelta = new Vector2(fs * 14f, fs * 1.6f);
+                side.fontSize = fs;
+                side.rectTransform.sizeDelta = new Vector2(fs * 14f, fs * 1.6f);
             }
             try
             {
@@ -290,7 +290,7 @@ public partial class HudPlus : MonoBehaviour
                 // left of the name. A 20-unit-high text leaves a 7-unit gap.
                 var w = tr.TransformPoint(new Vector3(b.min.x, b.center.y, 0f));
                 float vh = tr.TransformVector(new Vector3(0f, b.size.y, 0f)).magnitude;
-                tmp.rectTransform.position = new Vector3(w.x - vh * 0.35f, w.y, w.z);
+                side.rectTransform.position = new Vector3(w.x - vh * 0.35f, w.y, w.z);
             }
             catch { }
         }
@@ -434,17 +434,17 @@ public partial class HudPlus : MonoBehaviour
         /// The font comes off a host text when there is one, else off
         /// the title.
         fontSource = hostText != null ? hostText : title;
-        var a = title != null ? title : hostText;
-        if (a == null || a.canvas == null) return null;
+        var anchor = title != null ? title : hostText;
+        if (anchor == null || anchor.canvas == null) return null;
         var page = ReflectionUtil.GetTypeByName("MenuPageLobby");
         if (page != null)
         {
             // The lookup also checks the text's own object before its parents.
-            var pn = a.GetComponentInParent(page);
-            if (pn != null) pageRoot = pn.transform;
+            var pg = anchor.GetComponentInParent(page);
+            if (pg != null) pageRoot = pg.transform;
         }
         // The root canvas, so a nested canvas's rect does not set the block's size.
-        return a.canvas.rootCanvas;
+        return anchor.canvas.rootCanvas;
     }
 
     private void ScanLobbyInfo()
@@ -471,11 +471,11 @@ public partial class HudPlus : MonoBehaviour
                 if (m != null) { try { int mx = Convert.ToInt32(m); if (mx > 0 && mx < 100) max = mx; } catch { } }
                 if (!lobbyPropsLogged)
                 {
-                    if (ReflectionUtil.Get(room, "CustomProperties") is IDictionary cpP)
+                    if (ReflectionUtil.Get(room, "CustomProperties") is IDictionary props)
                     {
                         lobbyPropsLogged = true;
                         var parts = new List<string>();
-                        foreach (DictionaryEntry e in cpP) parts.Add($"{e.Key}={e.Value}");
+                        foreach (DictionaryEntry e in props) parts.Add($"{e.Key}={e.Value}");
                         Plugin.Log.LogInfo($"[Lobby] room '{name}' players {players} custom properties: {string.Join(" | ", parts)}");
                     }
                 }
@@ -503,12 +503,12 @@ public partial class HudPlus : MonoBehaviour
             var canvas = lobbyCanvas != null ? lobbyCanvas : null;
             if (canvas == null || lobbyWrap == null)
             {
-                var src = FindLobbyCanvas(out var fontSrc, out var pageRoot);
-                if (src == null) { HideLobbyInfo(); return; }
+                var found = FindLobbyCanvas(out var fontSrc, out var pageRoot);
+                if (found == null) { HideLobbyInfo(); return; }
                 // Whatever was left of an earlier block is destroyed before rebuilding, so two
                 // blocks never coexist.
                 DestroyLobbyInfo();
-                canvas = lobbyCanvas = src;
+                canvas = lobbyCanvas = found;
                 lobbyWrap = NewRt("RepoHudPlusLobbyInfo", pageRoot != null ? pageRoot : canvas.transform);
                 lobbyWrap.anchorMin = lobbyWrap.anchorMax = lobbyWrap.pivot = new Vector2(0.5f, 0.5f);
                 // Last sibling draws above the page's other children.
@@ -543,16 +543,16 @@ public partial class HudPlus : MonoBehaviour
                 lobbyWrap.localScale = new Vector3(sp.x != 0f ? sc.x / sp.x : 1f, sp.y != 0f ? sc.y / sp.y : 1f, 1f);
                 lobbyWrap.position = cr.TransformPoint(cr.rect.center);
             }
-            float sc2 = Plugin.LobbyInfoScale.Value;
+            float scale = Plugin.LobbyInfoScale.Value;
             // Offsets are in pixels of a 1080-high canvas and scale with the real height: 100 on a
             // 540-high canvas moves 50. Y is negated, so a positive offset moves the block down.
             float ox = Plugin.LobbyInfoOffsetX.Value / 1080f * ch, oy = Plugin.LobbyInfoOffsetY.Value / 1080f * ch;
             /// Two lines stacked at one anchor point, counts above the
             /// room name. Offsets are given for a 1080-pixel-high canvas.
-            PlaceLobbyLabel(lobbyPlayers, 0.506f, 0.712f, ox, -oy, ch * 0.046f * sc2, LobbyGrey, Loc.Players() + players + "/" + max);
+            PlaceLobbyLabel(lobbyPlayers, 0.506f, 0.712f, ox, -oy, ch * 0.046f * scale, LobbyGrey, Loc.Players() + players + "/" + max);
             lobbyRoom.gameObject.SetActive(named);
             // A name that looks like an id is hidden, not shown.
-            if (named) PlaceLobbyLabel(lobbyRoom, 0.506f, 0.662f, ox, -oy, ch * 0.034f * sc2, LobbyOrange, name.ToUpperInvariant());
+            if (named) PlaceLobbyLabel(lobbyRoom, 0.506f, 0.662f, ox, -oy, ch * 0.034f * scale, LobbyOrange, name.ToUpperInvariant());
         }
         catch (Exception ex) { Plugin.Log.LogWarning($"[Lobby] room info failed: {ex.Message}"); }
     }

@@ -334,7 +334,7 @@ namespace RepoHudPlus
             // time keeps the three seconds running while the game's time scale is changed.
             if (Time.unscaledTime >= lbConfirmUntil)
             {
-                lbConfirmUntil = Time.unscaledTime + 3f;
+                lbConfirmUntil = Time.unscaledTime + LbConfirmTime;
                 Plugin.Log.LogInfo("[Lobby] waiting for the confirmation click");
                 return;
             }
@@ -520,10 +520,10 @@ namespace RepoHudPlus
         {
             for (int pass = 0; pass < 2; pass++)
             {
-                foreach (MethodInfo stock in rmT.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+                foreach (MethodInfo mi in rmT.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
                 {
-                    if (stock.Name != "ChangeLevel") continue;
-                    ParameterInfo[] ps = stock.GetParameters();
+                    if (mi.Name != "ChangeLevel") continue;
+                    ParameterInfo[] ps = mi.GetParameters();
                     object[] args = new object[ps.Length];
                     bool ok = true, hasEnum = false, hasBool = false;
                     for (int i = 0; i < ps.Length; i++)
@@ -569,7 +569,7 @@ namespace RepoHudPlus
                     if (pass == 1 && !hasBool) continue;
                     try
                     {
-                        stock.Invoke(rm, args);
+                        mi.Invoke(rm, args);
                         Plugin.Log.LogInfo("[Lobby] arena: ChangeLevel(" + string.Join(", ", Array.ConvertAll(args, a => a == null ? "null" : a.ToString())) + ")");
                         return true;
                     }
@@ -585,17 +585,17 @@ namespace RepoHudPlus
         // Calls RunManager.ChangeLevel with the enum value named after the lobby and every bool off.
         private bool ChangeLevelToLobby(Type rmT, object rm)
         {
-            foreach (MethodInfo stock in rmT.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+            foreach (MethodInfo mi in rmT.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             {
-                if (stock.Name != "ChangeLevel") continue;
-                ParameterInfo[] ps = stock.GetParameters();
-                object[] lb = new object[ps.Length];
-                bool ok = true, flagFromEnum = false;
+                if (mi.Name != "ChangeLevel") continue;
+                ParameterInfo[] ps = mi.GetParameters();
+                object[] args = new object[ps.Length];
+                bool ok = true, hasEnum = false;
                 for (int i = 0; i < ps.Length; i++)
                 {
                     Type pt = ps[i].ParameterType;
                     // Every bool is passed as false.
-                    if (pt == typeof(bool)) { lb[i] = false; continue; }
+                    if (pt == typeof(bool)) { args[i] = false; continue; }
                     if (pt.IsEnum)
                     {
                         object enumVal = null;
@@ -609,8 +609,8 @@ namespace RepoHudPlus
                             ok = false;
                             break;
                         }
-                        lb[i] = enumVal;
-                        flagFromEnum = true;
+                        args[i] = enumVal;
+                        hasEnum = true;
                         continue;
                     }
                     ok = false;
@@ -618,12 +618,12 @@ namespace RepoHudPlus
                 }
                 // An overload without an enum parameter, such as one taking no arguments, is never
                 // called here.
-                if (ok && flagFromEnum)
+                if (ok && hasEnum)
                 {
                     try
                     {
-                        stock.Invoke(rm, lb);
-                        Plugin.Log.LogInfo("[Lobby] ChangeLevel(" + string.Join(", ", Array.ConvertAll(lb, a => a == null ? "null" : a.ToString())) + ")");
+                        mi.Invoke(rm, args);
+                        Plugin.Log.LogInfo("[Lobby] ChangeLevel(" + string.Join(", ", Array.ConvertAll(args, a => a == null ? "null" : a.ToString())) + ")");
                         return true;
                     }
                     catch (Exception ex)
