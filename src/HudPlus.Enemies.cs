@@ -108,8 +108,8 @@ namespace RepoHudPlus
 
             // Pose: dead pose while spectating, otherwise the current stage. The pose lying before it stays on top,
             // fading out, so the change does not cut. The first pose is applied at once, without a fade
-            int site = heartDead ? 4 : heartStage;
-            if (site != heartSpriteIdx)
+            int pose = heartDead ? 4 : heartStage;
+            if (pose != heartSpriteIdx)
             {
                 if (heartSpriteIdx >= 0)
                 {
@@ -117,8 +117,8 @@ namespace RepoHudPlus
                     heartPrevImg.sprite = heartSprites[heartSpriteIdx];
                     heartPrevFade = 1f;
                 }
-                heartImg.sprite = heartSprites[site];
-                heartSpriteIdx = site;
+                heartImg.sprite = heartSprites[pose];
+                heartSpriteIdx = pose;
             }
             // Fades from 1 to 0 over 0.35 s, whatever the frame rate.
             heartPrevFade = Mathf.MoveTowards(heartPrevFade, 0f, dt / 0.35f);
@@ -352,7 +352,7 @@ namespace RepoHudPlus
         Component FindGrabbedEnemy()
         {
             enSpec = false;
-            object attacker;
+            object physGrabber;
             object player = null;
             if (lastSpectating)
             {
@@ -360,17 +360,17 @@ namespace RepoHudPlus
                 object cam = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("SpectateCamera"), "instance");
                 player = ReflectionUtil.Alive(cam) ? ReflectionUtil.Get(cam, "player") : null;
                 if (!ReflectionUtil.Alive(player)) { enSig = null; return null; }
-                attacker = ReflectionUtil.Get(player, "physGrabber");
+                physGrabber = ReflectionUtil.Get(player, "physGrabber");
                 enSpec = true;
             }
             else
             {
-                attacker = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PhysGrabber"), "instance");
+                physGrabber = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("PhysGrabber"), "instance");
             }
-            if (!ReflectionUtil.Alive(attacker)) { enSig = null; return null; }
+            if (!ReflectionUtil.Alive(physGrabber)) { enSig = null; return null; }
 
-            Component obj = ReflectionUtil.Get(attacker, "grabbedPhysGrabObject") as Component;
-            bool grabbed = ReflectionUtil.Get(attacker, "grabbed") is bool && (bool)ReflectionUtil.Get(attacker, "grabbed");
+            Component obj = ReflectionUtil.Get(physGrabber, "grabbedPhysGrabObject") as Component;
+            bool grabbed = ReflectionUtil.Get(physGrabber, "grabbed") is bool && (bool)ReflectionUtil.Get(physGrabber, "grabbed");
             if (enSpec)
             {
                 // "grabbed" belongs to the local player, which the spectator is not.

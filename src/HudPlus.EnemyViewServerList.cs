@@ -103,21 +103,21 @@ namespace RepoHudPlus
             // below the top and are negated when placed.
             float atkY = hpY - 114f * s;
             // Shake for 0.3 s after a hit.
-            float hit = Mathf.Clamp01((enHitAt + 0.3f - Time.unscaledTime) / 0.3f);
+            float hit = Mathf.Clamp01((enHitAt + EnHitTime - Time.unscaledTime) / EnHitTime);
             // Noise is sampled along two different axes so the two offsets move independently. At
             // a full hit each stays within about ±5·s px.
             float t2 = Time.unscaledTime * 55f;
             float dx2 = (Mathf.PerlinNoise(t2, 0.4f) - 0.5f) * 2f * 5f * s * hit;
-            // Despite its name, this offset is added to the vertical position.
-            float twist = (Mathf.PerlinNoise(0.6f, t2) - 0.5f) * 2f * 5f * s * hit;
+            // This offset is added to the vertical position.
+            float dy2 = (Mathf.PerlinNoise(0.6f, t2) - 0.5f) * 2f * 5f * s * hit;
 
             enHpIconRt.sizeDelta = new Vector2(size, size);
             // Only the HP row shakes; the ATK row pops in size instead.
-            enHpIconRt.anchoredPosition = new Vector2(startX + size / 2f + dx2, -hpY + twist);
+            enHpIconRt.anchoredPosition = new Vector2(startX + size / 2f + dx2, -hpY + dy2);
             enHpText.rectTransform.sizeDelta = new Vector2(tw + 40f * s, size);
             // The left pivot makes the text grow rightwards from the gap after the icon.
             enHpText.rectTransform.pivot = new Vector2(0f, 0.5f);
-            enHpText.rectTransform.anchoredPosition = new Vector2(startX + size + gap + dx2, -hpY + twist);
+            enHpText.rectTransform.anchoredPosition = new Vector2(startX + size + gap + dx2, -hpY + dy2);
             Color tc = EnTextCols[stage];
             tc.a = enAlpha;
             enHpText.color = tc;

@@ -119,7 +119,7 @@ namespace RepoHudPlus
             mmTitle.gameObject.SetActive(false);
             mmText = NewText("MapMoney", root);
             mmText.alignment = TextAlignmentOptions.BottomLeft;
-            mmText.color = new Color(0.45f, 1f, 0.2f, 1f);
+            mmText.color = MmGreen;
             mmText.gameObject.SetActive(false);
 
             // Applies to the texts made so far. Bar texts made later in NewSlot set the font
@@ -129,11 +129,10 @@ namespace RepoHudPlus
 
             // Both money texts get a black outline. Only the title gets a visible width, because
             // the value text's width is 0.
-            var rMask = mmTitle; var rMasterMask = mmText;
-            rMasterMask.outlineColor = new UnityEngine.Color32(0, 0, 0, 255);
-            rMask.outlineColor = new UnityEngine.Color32(0, 0, 0, 255);
+            mmText.outlineColor = new UnityEngine.Color32(0, 0, 0, 255);
+            mmTitle.outlineColor = new UnityEngine.Color32(0, 0, 0, 255);
             mmTitle.outlineWidth = 0.2f;
-            rMasterMask.outlineWidth = 0f;
+            mmText.outlineWidth = 0f;
             if (!usingOwnCanvas) LogHudCanvas(hudCanvas);
             return true;
         }
@@ -294,9 +293,8 @@ namespace RepoHudPlus
                 if (!tmp.LoadImage(Convert.FromBase64String(base64))) throw new Exception("PNG decode failed");
                 // Copies into a mipmapped texture. Apply(true) then builds the mip chain for
                 // trilinear filtering.
-                var cap = new Texture2D(tmp.width, tmp.height, TextureFormat.RGBA32, true)
+                rgb = new Texture2D(tmp.width, tmp.height, TextureFormat.RGBA32, true)
                     { filterMode = FilterMode.Trilinear, wrapMode = TextureWrapMode.Clamp };
-                rgb = cap;
                 rgb.SetPixels32(tmp.GetPixels32());
                 rgb.Apply(true);
             }
@@ -318,9 +316,8 @@ namespace RepoHudPlus
             try { px = tex.GetPixels32(); } catch { return src; }
             // Alpha is left as it is, so the shape is unchanged.
             for (int i = 0; i < px.Length; i++) { px[i].r = 255; px[i].g = 255; px[i].b = 255; }
-            var cap = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, true)
+            var dst = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, true)
                 { filterMode = FilterMode.Trilinear, wrapMode = TextureWrapMode.Clamp };
-            var dst = cap;
             dst.SetPixels32(px);
             dst.Apply(true);
             return Sprite.Create(dst, new Rect(0, 0, dst.width, dst.height), new Vector2(0.5f, 0.5f), 100f);

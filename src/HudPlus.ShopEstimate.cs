@@ -197,7 +197,7 @@ namespace RepoHudPlus
                 Color tint = shopBaseCol.TryGetValue(kv.Key, out Color c) ? c : lt.color;
                 float until = shopHitUntil.TryGetValue(kv.Key, out float u) ? u : 0;
                 // amt falls from 1 to 0 over the 0.25 s burst set when the text changes.
-                float amt = Mathf.Clamp01((until - t) / 0.25f);
+                float amt = Mathf.Clamp01((until - t) / ShopHitTime);
 
                 RectTransform rt = lt.rectTransform;
                 if (amt > 0)
@@ -355,8 +355,8 @@ namespace RepoHudPlus
             }
             try
             {
-                var all = new List<KeyValuePair<TMP_Text, double>>();       // "$x / $y"
-                var reds = new List<KeyValuePair<TMP_Text, double>>();       // cost-style text (red signal)
+                var reds = new List<KeyValuePair<TMP_Text, double>>();       // "-$x" cost text (red)
+                var purples = new List<KeyValuePair<TMP_Text, double>>();     // "$x" money text
                 foreach (var t in FindObjectsOfType<TMP_Text>())
                 {
                     if (t == null || !t.gameObject.activeInHierarchy) continue;
@@ -368,25 +368,25 @@ namespace RepoHudPlus
                     raw = raw.Trim();
                     var ce = CostRx.Match(raw);
                     if (ce.Success && ParseMoney(ce.Groups[1].Value, ce.Groups[2].Value, out double pv))
-                        all.Add(new KeyValuePair<TMP_Text, double>(t, pv));
+                        reds.Add(new KeyValuePair<TMP_Text, double>(t, pv));
                     else
                     {
                         var cc = MoneyRx.Match(raw);
                         if (cc.Success && ParseMoney(cc.Groups[1].Value, cc.Groups[2].Value, out double rv))
-                            reds.Add(new KeyValuePair<TMP_Text, double>(t, rv));
+                            purples.Add(new KeyValuePair<TMP_Text, double>(t, rv));
                     }
                 }
                 // Without a money text no remainder can be computed, so every label goes.
-                if (reds.Count == 0) { ClearShopLabels(); return; }
+                if (purples.Count == 0) { ClearShopLabels(); return; }
 
                 // Money label = the largest money text on screen, judged by font size times its scale.
                 TMP_Text money = null; double moneyVal = 0;
                 float moneyBest = -1f;
-                foreach (var p in reds)
+                foreach (var p in purples)
                 {
                     float score = p.Key.fontSize * Mathf.Abs(p.Key.transform.lossyScale.y);
                     // The best score starts below zero, so the first entry wins even at size 0.
-                    // This means money is never null once reds has entries, which the path log
+                    // This means money is never null once purples has entries, which the path log
                     // below relies on.
                     if (score > moneyBest) { moneyBest = score; money = p.Key; moneyVal = p.Value; }
                 }
@@ -402,7 +402,7 @@ namespace RepoHudPlus
                     // candidate that lands on a price text ends the search.
                     if (gv <= 0.5) continue;
                     var hits = new List<KeyValuePair<TMP_Text, double>>();
-                    foreach (var p in all) if (Math.Abs(p.Value - gv) < 1.0) hits.Add(p);
+                    foreach (var p in reds) if (Math.Abs(p.Value - gv) < 1.0) hits.Add(p);
                     if (hits.Count == 0) continue;
                     if (hits.Count == 1)
                     {
@@ -430,7 +430,7 @@ namespace RepoHudPlus
                     && Time.unscaledTime - lastCartAt < 0.8f)
                 {
                     // The cart's own total may briefly go unmatched, so keep its last value while it still shows it.
-                    foreach (var p in all) if (p.Key == lastCartT && Math.Abs(p.Value - lastCartTotal) < 1.0) { cartT = lastCartT; cartTotal = lastCartTotal; break; }
+                    foreach (var p in reds) if (p.Key == lastCartT && Math.Abs(p.Value - lastCartTotal) < 1.0) { cartT = lastCartT; cartTotal = lastCartTotal; break; }
                 }
 
                 string sl = src + " | " + string.Join(",", cands) + " | "
@@ -439,20 +439,20 @@ namespace RepoHudPlus
                 {
                     lastTotalSig = sl; shopLogs++;
                     Plugin.Log.LogInfo("[Shop] game cart total candidates: " + sl + " | red prices: "
-                        + string.Join(", ", all.ConvertAll(x => x.Value + (x.Key == cartT ? "*" : "") + "@y" + CanvasY(x.Key).ToString("0"))));
+                        + string.Join(", ", reds.ConvertAll(x => x.Value + (x.Key == cartT ? "*" : "") + "@y" + CanvasY(x.Key).ToString("0"))));
                 }
-                if (!shopPathsLogged && all.Count > 0)
+                if (!shopPathsLogged && reds.Count > 0)
                 {
                     shopPathsLogged = true;
                     var paths = new List<string>();
-                    foreach (var p in all) paths.Add(PathOf(p.Key.transform) + "=" + p.Value + (p.Key == cartT ? " (cart total)" : ""));
+                    foreach (var p in reds) paths.Add(PathOf(p.Key.transform) + "=" + p.Value + (p.Key == cartT ? " (cart total)" : ""));
                     Plugin.Log.LogInfo("[Shop] money text: " + PathOf(money.transform) + "=" + moneyVal
                         + " | red prices: " + string.Join(" | ", paths));
                 }
 
                 // One label per red price; only the cart total's is shown, with money left after buying.
                 var used = new HashSet<int>();
-                foreach (var pr in all)
+                foreach (var pr in reds)
                 {
                     bool isCart = pr.Key == cartT;
                     int key = pr.Key.GetInstanceID(); used.Add(key);
@@ -474,27 +474,27 @@ namespace RepoHudPlus
                     shopBaseCol[key] = diff < 0 ? ShopRed : ShopPurple;
                     // The arrow is used only when the game's font has it, so no missing-glyph box
                     // appears.
-                    string mm = (pr.Key.font != null && pr.Key.font.HasCharacter('→') ? "→" : ">") + FormatMoney(diff);
+                    string want = (pr.Key.font != null && pr.Key.font.HasCharacter('→') ? "→" : ">") + FormatMoney(diff);
                     // The first text assignment starts no burst; later changes do. shopLogs is
                     // shared with the signature log, so these lines stop at 25 while that one runs
                     // to 40.
-                    if (lt.text != mm) { bool firstShow = string.IsNullOrEmpty(lt.text); lt.text = mm; if (!firstShow) shopHitUntil[key] = Time.unscaledTime + 0.25f; if (shopLogs < 25) { shopLogs++; Plugin.Log.LogInfo("[Shop] cart: money " + moneyVal + ", cart " + cartTotal + " -> " + diff); } }
+                    if (lt.text != want) { bool firstShow = string.IsNullOrEmpty(lt.text); lt.text = want; if (!firstShow) shopHitUntil[key] = Time.unscaledTime + ShopHitTime; if (shopLogs < 25) { shopLogs++; Plugin.Log.LogInfo("[Shop] cart: money " + moneyVal + ", cart " + cartTotal + " -> " + diff); } }
                     lt.fontSize = pr.Key.fontSize * 0.9f;
                     if (LocalGlyphBox(pr.Key, out float gx, out float gr, out float gyMin, out float gyMax))
                     {
-                        float hz = pr.Key.fontSize;
-                        float shx = Plugin.ShopCartX.Value * hz, shy = Plugin.ShopCartY.Value * hz;
+                        float fs = pr.Key.fontSize;
+                        float shx = Plugin.ShopCartX.Value * fs, shy = Plugin.ShopCartY.Value * fs;
                         lt.gameObject.SetActive(true);
                         RectTransform rt = lt.rectTransform;
                         // A top-left pivot makes the saved position the label's top-left corner,
                         // in the parent's local space, which matches LocalGlyphBox.
                         rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f); rt.pivot = new Vector2(0, 1);
-                        rt.sizeDelta = new Vector2(hz * 8f, hz * 1.4f);
+                        rt.sizeDelta = new Vector2(fs * 8f, fs * 1.4f);
                         // The position is only saved here; AnimateShopLabels applies it every
                         // frame. The label goes 0.2 em right of the leftmost glyph and 0.08 em
                         // below the lowest one. ShopCartX/Y shift it in em, and positive Y moves
                         // it down: at fontSize 36, ShopCartY 1 lowers it by 36.
-                        shopBasePos[key] = new Vector3(gx + hz * 0.2f + shx, gyMin - hz * 0.08f - shy, 0);
+                        shopBasePos[key] = new Vector3(gx + fs * 0.2f + shx, gyMin - fs * 0.08f - shy, 0);
                     }
                     else lt.gameObject.SetActive(false);
                 }
