@@ -94,7 +94,7 @@ public partial class HudPlus : MonoBehaviour
         // back to blue. A down move wins unless an up move came after it.
         float dAge = now - cvDownAt, uAge = now - cvUpAt;
         Color c = CvBlue; float dx = 0, dy = 0;
-        float decayD = 0.8f;    // how long the down effect takes to fade back to normal
+        float decayD = CvDownTime;    // how long the down effect takes to fade back to normal
         if (dAge < decayD && dAge <= uAge)
         {
             float strength = 1f - dAge / decayD;

@@ -35,43 +35,43 @@ namespace RepoHudPlus
             InstallSuicideHooks();
             try
             {
-                Type ptS = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
-                object roomS = ptS != null ? ReflectionUtil.Get(ptS, "CurrentRoom") : null;
+                Type pt = ReflectionUtil.GetTypeByName("Photon.Pun.PhotonNetwork") ?? ReflectionUtil.GetTypeByName("PhotonNetwork");
+                object room = pt != null ? ReflectionUtil.Get(pt, "CurrentRoom") : null;
                 // Leaving the room drops the count and all recorded states. The lobby flag is
                 // cleared, so the next lobby menu resets again.
-                if (roomS == null) { runDeaths = 0; deadSeen.Clear(); deathsLobbyMenuLast = false; return; }
+                if (room == null) { runDeaths = 0; deadSeen.Clear(); deathsLobbyMenuLast = false; return; }
 
-                bool menuS = SemiBool("RunIsLobbyMenu");
-                bool arenaS = DetectArena();
+                bool lobbyMenu = SemiBool("RunIsLobbyMenu");
+                bool arena = DetectArena();
                 // Going back to the lobby menu, or a game over in the arena, begins a
                 // fresh count.
-                if ((menuS && !deathsLobbyMenuLast) || (arenaS && !deathsArenaLast))
+                if ((lobbyMenu && !deathsLobbyMenuLast) || (arena && !deathsArenaLast))
                 {
                     if (runDeaths != 0)
-                        Plugin.Log.LogInfo("[MenuInfo] " + (arenaS && !deathsArenaLast
+                        Plugin.Log.LogInfo("[MenuInfo] " + (arena && !deathsArenaLast
                             ? "game over (arena)" : "back in the lobby menu")
                             + ": the death count starts again from 0 (was " + runDeaths + ")");
                     runDeaths = 0; deadSeen.Clear();
                 }
                 // These are stored after the check, so the reset fires once when the menu or arena
                 // begins, not on every scan while it lasts.
-                deathsLobbyMenuLast = menuS;
-                deathsArenaLast = arenaS;
+                deathsLobbyMenuLast = lobbyMenu;
+                deathsArenaLast = arena;
 
-                Type avatarsT = ReflectionUtil.GetTypeByName("PlayerAvatar");
-                if (avatarsT == null) return;
+                Type avatarType = ReflectionUtil.GetTypeByName("PlayerAvatar");
+                if (avatarType == null) return;
 
                 HashSet<int> seen = new HashSet<int>();
-                object myAvatarS = ReflectionUtil.Get(avatarsT, "instance");
+                object myAvatar = ReflectionUtil.Get(avatarType, "instance");
                 // FindObjectsOfType lists every avatar in the scene, not just this client's
                 // (instance is the local one): left it, a remote player dying would cost
                 // this player a point.
-                foreach (UnityEngine.Object o in FindObjectsOfType(avatarsT))
+                foreach (UnityEngine.Object o in FindObjectsOfType(avatarType))
                 {
                     // Without a live local avatar nothing is recorded, so the pruning below
                     // empties deadSeen.
-                    if (o == null || !ReflectionUtil.Alive(myAvatarS)) continue;
-                    if (!ReferenceEquals(o, myAvatarS) && !o.Equals(myAvatarS)) continue;
+                    if (o == null || !ReflectionUtil.Alive(myAvatar)) continue;
+                    if (!ReferenceEquals(o, myAvatar) && !o.Equals(myAvatar)) continue;
                     int id = o.GetInstanceID();
                     seen.Add(id);
 
@@ -105,7 +105,7 @@ namespace RepoHudPlus
                             + ", menu self-destruct method " + (suicideAge > 90f ? "not called" : suicideAge.ToString("F1") + " s ago") + ")";
                         // Arena is tested first, so an arena death is never counted, self-destruct
                         // or not.
-                        if (arenaS) Plugin.Log.LogInfo("[MenuInfo] death in the arena: not counted" + why);
+                        if (arena) Plugin.Log.LogInfo("[MenuInfo] death in the arena: not counted" + why);
                         else if (self) Plugin.Log.LogInfo("[MenuInfo] self-destruct: not counted, still " + runDeaths + why);
                         else
                         {
@@ -149,8 +149,8 @@ namespace RepoHudPlus
                 Component page = null;
                 if (Plugin.MenuInfoEnabled.Value)
                 {
-                    object mmS = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("MenuManager"), "instance");
-                    if (ReflectionUtil.Alive(mmS)) page = ReflectionUtil.Get(mmS, "currentMenuPage") as Component;
+                    object menuManager = ReflectionUtil.Get(ReflectionUtil.GetTypeByName("MenuManager"), "instance");
+                    if (ReflectionUtil.Alive(menuManager)) page = ReflectionUtil.Get(menuManager, "currentMenuPage") as Component;
                 }
                 if (page == null)
                 {
@@ -241,7 +241,7 @@ namespace RepoHudPlus
 
                 // The three lines go under the page itself; the block is rebuilt whenever
                 // the page changes.
-                if (menuWrap == null || menuPage != (Transform)page.transform)
+                if (menuWrap == null || menuPage != page.transform)
                 {
                     // The old block hangs under the previous page and is removed before a new one
                     // is built.

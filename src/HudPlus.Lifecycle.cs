@@ -123,7 +123,7 @@ namespace RepoHudPlus
             float target = moonState == 0 ? 0f
                 : (moonState >= 2 && now - moonStateAt > MoonMarkTime) ? 0f : 1f;
             // Fast fade in (TokSelHitTime ~0.22s) / slow fade out (~0.45s).
-            moonAlpha = Mathf.MoveTowards(moonAlpha, target, dt / (target > moonAlpha ? TokSelHitTime : 0.45f));
+            moonAlpha = Mathf.MoveTowards(moonAlpha, target, dt / (target > moonAlpha ? TokSelHitTime : MoonFadeTime));
 
             // Near-zero alpha hides the object rather than drawing an invisible moon.
             bool vis = moonAlpha > 0.003f;
@@ -235,7 +235,7 @@ namespace RepoHudPlus
 
         bool DetectShop()
         {
-            bool byEntity = false;
+            bool gameSays = false;
             try
             {
                 if (!runIsShopSearched)
@@ -245,15 +245,15 @@ namespace RepoHudPlus
                     runIsShop = sf?.GetMethod("RunIsShop",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, Type.EmptyTypes, null);
                 }
-                if (runIsShop != null && runIsShop.Invoke(null, null) is bool b) byEntity = b;
+                if (runIsShop != null && runIsShop.Invoke(null, null) is bool b) gameSays = b;
             }
             catch { }
             // The game's answer or a scene name containing "shop" is enough. Logging happens only
             // when the result differs from inShop.
-            bool by = byEntity || IsShopName(SceneManager.GetActiveScene().name);
-            if (by != inShop)
-                Plugin.Log.LogInfo("In shop: " + by + " (scene=" + SceneManager.GetActiveScene().name + ", game=" + byEntity + ")");
-            return by;
+            bool shop = gameSays || IsShopName(SceneManager.GetActiveScene().name);
+            if (shop != inShop)
+                Plugin.Log.LogInfo("In shop: " + shop + " (scene=" + SceneManager.GetActiveScene().name + ", game=" + gameSays + ")");
+            return shop;
         }
 
         void Awake()
