@@ -176,7 +176,7 @@ namespace RepoHudPlus
                           -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -2 };
             int item = seq[testStep % seq.Length];
             if (item >= 0)
-                testTokens.Add(AddToken(item, MmLowShift, MmLowShift));
+                testTokens.Add(AddToken(item, 100f, 100f));
             else if (item == -1 && testTokens.Count > 0)
             {
                 var t = testTokens[UnityEngine.Random.Range(0, testTokens.Count)];

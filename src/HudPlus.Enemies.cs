@@ -69,7 +69,7 @@ namespace RepoHudPlus
         static float Pulse(float x)
         {
             // Zero before the beat starts, so the second beat stays silent until the phase reaches
-            // TokSelHitTime.
+            // 0.22.
             if (x < 0f) return 0f;
             // Sharp decay: at x = 0.1 it gives exp(-1.4), about 0.25 of the peak.
             return Mathf.Exp(-x * 14f);
@@ -130,7 +130,7 @@ namespace RepoHudPlus
             {
                 heartBreakT += dt;
                 // Annihilation: a short spasm before the cut-off, then a decay of the shake.
-                scale = 1f + TokPreBreak * Mathf.Exp(-heartBreakT * 9f);
+                scale = 1f + 0.28f * Mathf.Exp(-heartBreakT * 9f);
                 // The shake amplitude halves about every 0.15 s.
                 float a = Mathf.Exp(-heartBreakT * 4.5f);
                 float t = Time.unscaledTime * 55f;
@@ -148,7 +148,7 @@ namespace RepoHudPlus
                 // Wraps the phase into [0, 1).
                 heartPhase -= Mathf.Floor(heartPhase);
                 // The second beat has 0.6 of the first beat's height.
-                float beat = Pulse(heartPhase) + 0.6f * Pulse(heartPhase - TokSelHitTime);
+                float beat = Pulse(heartPhase) + 0.6f * Pulse(heartPhase - 0.22f);
                 scale = 1f + HeartAmp[heartStage] * beat;
                 if (heartStage == 3 && Plugin.DeafShake.Value)
                 {
@@ -194,7 +194,7 @@ namespace RepoHudPlus
         void TickEnemyTracks(float now)
         {
             if (now < nextEnTick) return;
-            nextEnTick = now + NoticeSlide;
+            nextEnTick = now + 0.4f;
             // Removing ids during the foreach would invalidate the enumerator, so they are
             // collected first and removed afterwards.
             enTickDel.Clear();

@@ -94,7 +94,7 @@ namespace RepoHudPlus
                 Color nc = EnTextCols[0];
                 nc.a = enAlpha;
                 enNameText.color = nc;
-                enNameTop = ny - nfs * CvUpTime;
+                enNameTop = ny - nfs * 0.55f;
             }
             Show(enNameText.gameObject, showName);
             // HP sits under the name when there is one, ATK 114 px below HP.

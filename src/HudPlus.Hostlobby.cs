@@ -450,7 +450,7 @@ public partial class HudPlus : MonoBehaviour
     private void ScanLobbyInfo()
     {
         if (Time.unscaledTime < nextLobbyInfo) return;
-        nextLobbyInfo = Time.unscaledTime + NoticeSlide;
+        nextLobbyInfo = Time.unscaledTime + 0.4f;
         if (!Plugin.LobbyInfoEnabled.Value || !IsLobbyNow())
         {
             HideLobbyInfo();

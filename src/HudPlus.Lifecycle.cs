@@ -122,8 +122,8 @@ namespace RepoHudPlus
             // Otherwise it is 1.
             float target = moonState == 0 ? 0f
                 : (moonState >= 2 && now - moonStateAt > MoonMarkTime) ? 0f : 1f;
-            // Fast fade in (TokSelHitTime ~0.22s) / slow fade out (~0.45s).
-            moonAlpha = Mathf.MoveTowards(moonAlpha, target, dt / (target > moonAlpha ? TokSelHitTime : MoonFadeTime));
+            // Fast fade in (~0.22s) / slow fade out (~0.45s).
+            moonAlpha = Mathf.MoveTowards(moonAlpha, target, dt / (target > moonAlpha ? 0.22f : MoonFadeTime));
 
             // Near-zero alpha hides the object rather than drawing an invisible moon.
             bool vis = moonAlpha > 0.003f;

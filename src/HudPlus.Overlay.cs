@@ -277,7 +277,7 @@ namespace RepoHudPlus
                 }
             }
             tex.SetPixels32(px); tex.Apply();
-            return Sprite.Create(tex, new Rect(0, 0, N, N), new Vector2(0.5f, 0.5f), MmLowShift);
+            return Sprite.Create(tex, new Rect(0, 0, N, N), new Vector2(0.5f, 0.5f), 100f);
         }
 
         // Decode a base64 PNG into a mipmapped sprite; a clear pixel if it fails.

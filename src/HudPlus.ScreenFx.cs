@@ -82,7 +82,7 @@ namespace RepoHudPlus {
                     px[y * SZ + x] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(a * 255));
                 }
             tex.SetPixels32(px); tex.Apply();
-            return Sprite.Create(tex, new Rect(0, 0, SZ, SZ), new Vector2(0.5f, 0.5f), MmLowShift);
+            return Sprite.Create(tex, new Rect(0, 0, SZ, SZ), new Vector2(0.5f, 0.5f), 100f);
         }
         private void BuildScreenFx() {
             // Both sprites are made once and reused when the overlay is rebuilt.
@@ -91,7 +91,7 @@ namespace RepoHudPlus {
                 var t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 t.SetPixels32(new Color32[]{ new Color32(255,255,255,255), new Color32(255,255,255,255), new Color32(255,255,255,255), new Color32(255,255,255,255) });
                 t.Apply();
-                fxWhiteSprite = Sprite.Create(t, new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f), MmLowShift);
+                fxWhiteSprite = Sprite.Create(t, new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f), 100f);
             }
             fxRt = NewRt("ScreenFx", root);
             fxRt.sizeDelta = Vector2.zero;

@@ -133,7 +133,7 @@ namespace RepoHudPlus
             // camera never divides by zero.
             if (dist > 0.1f && Vector3.Dot(cam.transform.forward, toGrenade / dist) < 0f)
             {
-                strength *= CvUpTime;
+                strength *= 0.55f;
             }
             TriggerStunFlash(strength, now, "grenade at " + dist.ToString("0.0") + " m");
         }
@@ -245,7 +245,7 @@ namespace RepoHudPlus
                     }
                     if (Plugin.HealVignetteEnabled.Value && now >= nextFxAv)
                     {
-                        nextFxAv = now + HpArtFadeTime;
+                        nextFxAv = now + 0.15f;
                         try
                         {
                             ScanHealGiven(player, now);
@@ -475,7 +475,7 @@ namespace RepoHudPlus
             switch ((r ?? "").ToLowerInvariant())
             {
                 case "common":
-                    return new Color(0.25f, TokCheckTime, 0.35f, 1f);
+                    return new Color(0.25f, 0.95f, 0.35f, 1f);
                 case "uncommon":
                     return new Color(0.25f, 0.6f, 1f, 1f);
                 case "rare":
@@ -522,7 +522,7 @@ namespace RepoHudPlus
             }
             tex.SetPixels32(pixels);
             tex.Apply();
-            return Sprite.Create(tex, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), MmLowShift);
+            return Sprite.Create(tex, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 100f);
         }
 
         /// <summary>
@@ -698,7 +698,7 @@ namespace RepoHudPlus
                     altDone = false;
                 }
 
-                tokAnim = Mathf.MoveTowards(tokAnim, tokActive ? 1f : 0f, Time.unscaledDeltaTime / (tokActive ? TokPreBreak : 0.16f));
+                tokAnim = Mathf.MoveTowards(tokAnim, tokActive ? 1f : 0f, Time.unscaledDeltaTime / (tokActive ? 0.28f : 0.16f));
                 if (!tokActive && tokAnim <= 0f)
                 {
                     HideTokFrame();
@@ -820,7 +820,7 @@ namespace RepoHudPlus
                 // Max(0) keeps either easing from producing a negative, flipping scale.
                 float scale = tokActive ? EaseOutBack(tokAnim) : tokAnim * tokAnim;
                 tokArrow.localScale = new Vector3((arrowRight ? -1f : 1f) * Mathf.Max(0f, scale), Mathf.Max(0f, scale), 1f);
-                float arrowX = arrowRight ? rightL.x + size * HpArtFadeTime - bob : leftL.x - size * HpArtFadeTime + bob;
+                float arrowX = arrowRight ? rightL.x + size * 0.15f - bob : leftL.x - size * 0.15f + bob;
                 // hit is 1 right after a selection and falls linearly to 0. It drives a shake of
                 // up to 7% of the arrow size and a white tint of up to 45%.
                 float hit = Mathf.Clamp01((tokHitUntil - Time.unscaledTime) / TokSelHitTime);

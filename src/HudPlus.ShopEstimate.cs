@@ -66,7 +66,7 @@ namespace RepoHudPlus
                     px[y * s + x] = new Color32(255, 255, 255, (byte)(a * 255));
                 }
             tex.SetPixels32(px); tex.Apply();
-            return Sprite.Create(tex, new Rect(0, 0, s, s), new Vector2(0.5f, 0.5f), MmLowShift);
+            return Sprite.Create(tex, new Rect(0, 0, s, s), new Vector2(0.5f, 0.5f), 100f);
         }
 
         // Soft-edged white disc, smoothstep-feathered out to r = size/2. A 9-slice with borders worth half the
@@ -87,7 +87,7 @@ namespace RepoHudPlus
                     px[y * s + x] = new Color32(255, 255, 255, (byte)(a * 255));
                 }
             tex.SetPixels32(px); tex.Apply();
-            return Sprite.Create(tex, new Rect(0, 0, s, s), new Vector2(0.5f, 0.5f), MmLowShift, 0, SpriteMeshType.FullRect, new Vector4(31, 31, 31, 31));
+            return Sprite.Create(tex, new Rect(0, 0, s, s), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(31, 31, 31, 31));
         }
 
         // Even-odd ray cast; polygon runs first vertex -> last -> ... -> first.
@@ -204,10 +204,10 @@ namespace RepoHudPlus
                 {
                     // Noise advances one unit per 1/60 s, so the jitter moves about every frame.
                     // Swapped noise coordinates keep x and y apart, and the offset spans
-                    // +-fontSize*CvWhiteTime*amt.
+                    // +-fontSize*0.12*amt.
                     float sz = lt.fontSize, tick = t * 60f;
-                    rt.localPosition = basePos + new Vector3((Mathf.PerlinNoise(tick, .3f) - .5f) * 2f * sz * CvWhiteTime * amt,
-                        (Mathf.PerlinNoise(.7f, tick) - .5f) * 2f * sz * CvWhiteTime * amt, 0);
+                    rt.localPosition = basePos + new Vector3((Mathf.PerlinNoise(tick, .3f) - .5f) * 2f * sz * 0.12f * amt,
+                        (Mathf.PerlinNoise(.7f, tick) - .5f) * 2f * sz * 0.12f * amt, 0);
                     // The label stays fully white while amt >= 2/3, the first third of the burst.
                     lt.color = Color.Lerp(tint, Color.white, Mathf.Clamp01(amt * 1.5f));
                 }
@@ -406,10 +406,10 @@ namespace RepoHudPlus
                     if (hits.Count == 0) continue;
                     if (hits.Count == 1)
                     {
-                        // A lone hit counts only within TokSelHitTime of the money text, in
+                        // A lone hit counts only within 0.22 of the money text, in
                         // canvas-height units. Several hits skip that distance test. A lone hit
                         // that is too far leaves cartT null, so the next candidate is tried.
-                        if ((money != null ? NormDist(hits[0].Key, money) : 0f) <= TokSelHitTime) { cartT = hits[0].Key; cartTotal = hits[0].Value; }
+                        if ((money != null ? NormDist(hits[0].Key, money) : 0f) <= 0.22f) { cartT = hits[0].Key; cartTotal = hits[0].Value; }
                     }
                     else
                     {

@@ -108,7 +108,7 @@ namespace RepoHudPlus
             bool showStamina = tracking && !headMode && !float.IsNaN(curEnergy);
             if (showStamina)
             {
-                float enY = (130f + MmLowShift * Plugin.HealthScale.Value) * s;
+                float enY = (130f + 100f * Plugin.HealthScale.Value) * s;
                 Place(bolt, baseMargin + 2f * s, enY + 14f * s, 50f * s, 82f * s);
                 boltImg.color = EnCyan;
                 StatText(enText, enTextRt, baseMargin + 70f * s, enY, curEnergy, maxEnergy, EnCyan, s);
@@ -125,7 +125,7 @@ namespace RepoHudPlus
                 float uEm = 30f * s * Plugin.UpgradesScale.Value;
                 // The upgrades start below the health row, plus 100 for the energy bar when it
                 // shows, plus an 8-unit gap.
-                float uTop = (130f + MmLowShift * Plugin.HealthScale.Value + (showStamina ? 100 : 0) + 8f) * s;
+                float uTop = (130f + 100f * Plugin.HealthScale.Value + (showStamina ? 100 : 0) + 8f) * s;
                 float uBot = specBlockTop > 0f ? specBlockTop - 12f * s : H - 20f * s;
                 // At least 80·s high, so a crowded screen still yields a positive area.
                 float uH = Mathf.Max(80f * s, uBot - uTop);
@@ -199,9 +199,9 @@ namespace RepoHudPlus
                 {
                     if (hLvlRaw > headMax) headMax = hLvlRaw;
                     baseF = headMax > 0f && headMax <= 1.001f ? 1f // already a 0..1 fraction
-                        : Mathf.Max(MmLowShift, headMax);
+                        : Mathf.Max(100f, headMax);
                 }
-                int hPct = Mathf.RoundToInt(Mathf.Clamp(hLvlRaw / baseF * MmLowShift, 0f, MmLowShift));
+                int hPct = Mathf.RoundToInt(Mathf.Clamp(hLvlRaw / baseF * 100f, 0f, 100f));
                 if (hPct != dhLastPct) { dhLastPct = hPct; dhText.text = hPct + "%"; }
                 dhText.color = BatteryColor(hPct);
                 dhText.fontSize = 44f * s;
@@ -209,7 +209,7 @@ namespace RepoHudPlus
                 float hTarget = !float.IsNaN(headPromptTop) ? headPromptTop - 8f * s - hBlockH
                     : H - 330f * s;
                 if (float.IsNaN(dhY)) { dhY = hTarget; dhYV = 0f; }
-                else dhY = Mathf.SmoothDamp(dhY, hTarget, ref dhYV, HpArtFadeTime, Mathf.Infinity, dt);
+                else dhY = Mathf.SmoothDamp(dhY, hTarget, ref dhYV, 0.15f, Mathf.Infinity, dt);
                 Place(dhRt, (float.IsNaN(headIconCx) ? W / 2f : headIconCx) - 150f * s, dhY, 300f * s, hBlockH);
             }
             dhAlpha = Mathf.MoveTowards(dhAlpha, hInfo ? 1f : 0f, dt / 0.25f);
@@ -230,7 +230,7 @@ namespace RepoHudPlus
                 batText.alignment = TextAlignmentOptions.Midline;
                 batText.fontSize = 26f * s;
                 batText.color = pct >= 100 ? Green : Color.white;
-                Place(batTextRt, W - 140f * s, H - 130f * s, MmLowShift * s, 30f * s);
+                Place(batTextRt, W - 140f * s, H - 130f * s, 100f * s, 30f * s);
                 batText.text = pct + "%";
             }
             // A positive offset slides this row off to the right, unlike the left-side rows.
@@ -493,7 +493,7 @@ namespace RepoHudPlus
                     if (gp.IndexOf("Player UI Head", StringComparison.OrdinalIgnoreCase) >= 0) continue; // spectate target switcher
                     float x0, x1, yTop, yBot;
                     if (!RectBounds(g.rectTransform, W, H, out x0, out x1, out yTop, out yBot)) continue;
-                    if (yTop < CvUpTime * H || yBot > 1.02f * H) continue;
+                    if (yTop < 0.55f * H || yBot > 1.02f * H) continue;
                     // Widths between 8 units and a quarter of the canvas exclude specks and
                     // full-screen panels.
                     if (x1 - x0 < 8f || x1 - x0 > 0.25f * W) continue;
@@ -565,8 +565,8 @@ namespace RepoHudPlus
                     }
                     // World prompt near the head icon, else near the screen center
                     if ((float.IsNaN(headIconCx) ? tcx >= 0.3f * W && tcx <= 0.7f * W
-                            : Mathf.Abs(tcx - headIconCx) < CvWhiteTime * W)
-                        && yTop >= CvUpTime * H && yBot <= 1.01f * H && yTop < bestY)
+                            : Mathf.Abs(tcx - headIconCx) < 0.12f * W)
+                        && yTop >= 0.55f * H && yBot <= 1.01f * H && yTop < bestY)
                     {
                         bestY = yTop;
                         promptCx = tcx;
@@ -670,7 +670,7 @@ namespace RepoHudPlus
             tex.Apply();
             // The 18-pixel border on every side keeps the corners unstretched when the slot is
             // 9-sliced to other sizes.
-            return Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f), MmLowShift, 0,
+            return Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f), 100f, 0,
                 SpriteMeshType.FullRect, new Vector4(18f, 18f, 18f, 18f));
         }
 

@@ -144,7 +144,7 @@ namespace RepoHudPlus
             invWrap.anchoredPosition = new Vector2(Plugin.InvOffsetX.Value * s,
                 -(1f - invSl) * 220f * s - Plugin.InvOffsetY.Value * s);
 
-            float sq = MmLowShift * s;
+            float sq = 100f * s;
             float sqH = 92f * s;
             float pitch = 108f * s;
             float slotY = H - 58f * s;
@@ -164,7 +164,7 @@ namespace RepoHudPlus
                     Place(u.numRt, 0f, 0f, sq, sqH);
                     u.num.fontSize = 64f * s;
                     u.lastName = null;
-                    u.panel.color = new Color(0.10f, 0.10f, CvWhiteTime, 0.8f);
+                    u.panel.color = new Color(0.10f, 0.10f, 0.12f, 0.8f);
                 }
                 // A slot that is filled but has no sprite shows the item name as text. An empty
                 // slot shows its number.
@@ -185,7 +185,7 @@ namespace RepoHudPlus
                         u.num.text = (i + 1).ToString();
                         u.num.fontSize = 64f * s;
                     }
-                    u.num.color = new Color(1f, 1f, 1f, CvUpTime);
+                    u.num.color = new Color(1f, 1f, 1f, 0.55f);
                 }
                 else
                 {
@@ -197,7 +197,7 @@ namespace RepoHudPlus
                         u.num.text = nm;
                         u.num.fontSize = 22f * s;
                     }
-                    u.num.color = new Color(1f, 1f, 1f, TokCheckTime);
+                    u.num.color = new Color(1f, 1f, 1f, 0.95f);
                 }
             }
         }
@@ -337,7 +337,7 @@ namespace RepoHudPlus
                 {
                     hitFlash = 1f;
                     shake = 1f;
-                    float denom = maxHp > 0f ? maxHp : MmLowShift;
+                    float denom = maxHp > 0f ? maxHp : 100f;
                     // The jolt scales with the fraction lost and is clamped to 0.5..1.2. With a
                     // max of 100, losing 20 gives 0.5 + 3 * 20 / 100 = 1.1, and losing 40 gives
                     // 1.7, clamped to 1.2.
@@ -388,7 +388,7 @@ namespace RepoHudPlus
             }
             else
             {
-                hitFlash = Mathf.MoveTowards(hitFlash, 0f, dt / CvUpTime);
+                hitFlash = Mathf.MoveTowards(hitFlash, 0f, dt / 0.55f);
                 shake = Mathf.MoveTowards(shake, 0f, dt / 0.5f);
             }
             float collapse = hpDead ? Mathf.Clamp01((deathT - 0.5f) / 0.7f) : 0f;
@@ -436,7 +436,7 @@ namespace RepoHudPlus
             else art = 3;
             if (!hpDead && Mathf.RoundToInt(hpNum) == 67)                // 'sixty seven'
             {
-                fill = Color.HSVToRGB(Mathf.Repeat(Mathf.Repeat(Time.unscaledTime * 0.7f, 1f) + CvWhiteTime, 1f), 0.7f, 1f);
+                fill = Color.HSVToRGB(Mathf.Repeat(Mathf.Repeat(Time.unscaledTime * 0.7f, 1f) + 0.12f, 1f), 0.7f, 1f);
                 // Every RainbowArt entry must be a valid index into hpArtSprites and hpArtWhite.
                 art = RainbowArt[((int)(Time.unscaledTime / 0.25f)) % RainbowArt.Length];
             }
@@ -504,7 +504,7 @@ namespace RepoHudPlus
                              float max, Color col, float s)
         {
             t.alignment = TextAlignmentOptions.Left;
-            t.fontSize = MmLowShift * s;
+            t.fontSize = 100f * s;
             t.color = col;
             Place(rt, x, y, 420f * s, 110f * s);
             string txt = Mathf.RoundToInt(val).ToString();

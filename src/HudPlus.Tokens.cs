@@ -91,14 +91,14 @@ namespace RepoHudPlus {
                         tk.rt.sizeDelta = new Vector2(rectSize, rectSize);
                         // The row y grows downwards, so it is negated here.
                         tk.rt.anchoredPosition = new Vector2(tk.curX + spill + sx, -(tk.curY + sy));
-                        tk.rt.localEulerAngles = new Vector3(0, 0, Mathf.Sin(now * 62f + NoticeSlide) * 7f * emph);
+                        tk.rt.localEulerAngles = new Vector3(0, 0, Mathf.Sin(now * 62f + 0.4f) * 7f * emph);
 
                         float frac = tk.lastFrac;
                         // The red tint is full once flash reaches about 0.77.
                         Color coin = Color.Lerp(Color.white, new Color(1, 0.2f, 0.2f), Mathf.Clamp01(flash * 1.3f));
                         // A hit flash takes priority over the heal glow and the extraction pulse.
                         // Those two show only on an intact coin.
-                        if (flash > 0.01f) coin.a = Mathf.Lerp(1f, Blink(now, 8f, NoticeSlide), flash);
+                        if (flash > 0.01f) coin.a = Mathf.Lerp(1f, Blink(now, 8f, 0.4f), flash);
                         else if (tk.phase == 0) {
                             float hl = tk.healUntil - now;
                             if (hl > 0) {
@@ -114,11 +114,11 @@ namespace RepoHudPlus {
                         Sprite markSprite = null;
                         if (tk.phase == 3) {   // check token: the check IS the centre marker
                             float ce = now - tk.phaseStart;
-                            markSprite = checkSprite; markF = 1f; cscale = EaseOutBack(ce / TokPreBreak);
+                            markSprite = checkSprite; markF = 1f; cscale = EaseOutBack(ce / 0.28f);
                         } else if (tk.phase == 0 && now - tk.crossStart < TokCrossTime) {
                             float ce = now - tk.crossStart;
                             markSprite = crossSprite;
-                            cscale = EaseOutBack(ce / TokSelHitTime);
+                            cscale = EaseOutBack(ce / 0.22f);
                             markF = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((ce - 0.75f) / 0.35f));
                         }
                         // While a marker shows, the coin is dimmed towards grey by up to 45%.
@@ -167,7 +167,7 @@ namespace RepoHudPlus {
                             // p runs from 0 to 1 over the same 0.8 s after which the removal pass
                             // destroys the token.
                             float p = Mathf.Clamp01((now - tk.phaseStart) / TokShatterTime);
-                            float e = EaseOut(p), fade = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((p - CvUpTime) / 0.45f));
+                            float e = EaseOut(p), fade = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((p - 0.55f) / 0.45f));
                             for (int k = 0; k < tk.pieceRt.Length; k++) {
                                 Vector2 d = TokenData.PieceDir[tk.rarity][k];
                                 float rot = ShardRot[k % ShardRot.Length] * 220f * e;
@@ -177,7 +177,7 @@ namespace RepoHudPlus {
                                 tk.pieceRt[k].localRotation = Quaternion.Euler(0, 0, rot);
                                 tk.pieceRt[k].localScale = Vector3.one * (1f - 0.25f * p);
                                 // Shards start reddish and whiten as they fall. Alpha only fades
-                                // once p passes CvUpTime.
+                                // once p passes 0.55.
                                 tk.piece[k].color = new Color(1, Mathf.Lerp(0.3f, 1, p), Mathf.Lerp(0.3f, 1, p), fade);
                             }
                         }

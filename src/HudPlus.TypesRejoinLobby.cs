@@ -123,7 +123,7 @@ namespace RepoHudPlus
                 { Plugin.Log.LogWarning("[ServerList] LeaveLobby failed: " + e.Message); }
                 // Realtime wait, so a paused or scaled Time.timeScale does not stretch the gap
                 // between leaving and rejoining.
-                yield return new WaitForSecondsRealtime(NoticeSlide);
+                yield return new WaitForSecondsRealtime(0.4f);
             }
 
             if (join != null)

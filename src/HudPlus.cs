@@ -622,7 +622,7 @@ namespace RepoHudPlus
       }
       else
       {
-        bgX = Mathf.SmoothDamp(bgX, targetX, ref bgXv, CvWhiteTime, float.PositiveInfinity, dt);
+        bgX = Mathf.SmoothDamp(bgX, targetX, ref bgXv, 0.12f, float.PositiveInfinity, dt);
       }
       // slideX is added after damping, so the slide moves the budget immediately instead of being
       // smoothed.
